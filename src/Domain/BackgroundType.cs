@@ -1,0 +1,9 @@
+namespace QuickPen.App.Domain;
+
+public enum BackgroundType
+{
+    None,
+    Solid,
+    Pattern,
+    PatternDark
+}

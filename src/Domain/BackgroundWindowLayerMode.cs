@@ -1,0 +1,8 @@
+namespace QuickPen.App.Domain;
+
+public enum BackgroundWindowLayerMode
+{
+    BehindApps,
+    BetweenApps,
+    OnTop
+}

@@ -1,0 +1,10 @@
+namespace QuickPen.App.Domain;
+
+public enum DrawingFontId
+{
+    Inter,
+    PatrickHand,
+    ArchitectsDaughter,
+    ComicNeue,
+    CascadiaCode
+}

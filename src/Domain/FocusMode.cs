@@ -1,0 +1,9 @@
+namespace QuickPen.App.Domain;
+
+public enum FocusMode
+{
+    Blur,
+    Spotlight,
+    Mask,
+    Snapshot
+}

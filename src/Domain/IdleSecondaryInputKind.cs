@@ -1,0 +1,8 @@
+namespace QuickPen.App.Domain;
+
+public enum IdleSecondaryInputKind
+{
+    RightClick,
+    MiddleClick,
+    MouseWheel
+}

@@ -1,0 +1,11 @@
+namespace QuickPen.App.Domain;
+
+public enum InputLabelMouseIconKind
+{
+    None,
+    LeftClick,
+    RightClick,
+    MiddleClick,
+    ScrollUp,
+    ScrollDown
+}

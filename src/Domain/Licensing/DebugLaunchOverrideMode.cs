@@ -1,0 +1,8 @@
+namespace QuickPen.App.Domain.Licensing;
+
+public enum DebugLaunchOverrideMode
+{
+    None,
+    ForceFree,
+    ForcePro
+}

@@ -1,0 +1,7 @@
+namespace QuickPen.App.Domain.Licensing;
+
+public enum PlanType
+{
+    Free,
+    Pro
+}

@@ -1,0 +1,7 @@
+namespace QuickPen.App.Domain;
+
+public enum ScreenFreezeMode
+{
+    Unlocked,
+    Locked
+}

@@ -1,0 +1,9 @@
+namespace QuickPen.App.Domain;
+
+public enum ScreenshotMode
+{
+    Printscreen,
+    Ocr,
+    Video,
+    Gif
+}

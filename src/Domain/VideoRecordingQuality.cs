@@ -1,0 +1,8 @@
+namespace QuickPen.App.Domain;
+
+public enum VideoRecordingQuality
+{
+    Low,
+    Mid,
+    High
+}

@@ -1,0 +1,9 @@
+namespace QuickPen.App.Infrastructure.Recording;
+
+public enum AudioCaptureOption
+{
+    None,
+    SystemLoopback,
+    Microphone,
+    Mixed
+}

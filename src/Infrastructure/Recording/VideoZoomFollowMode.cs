@@ -1,0 +1,8 @@
+namespace QuickPen.App.Infrastructure.Recording;
+
+public enum VideoZoomFollowMode
+{
+    Normal,
+    CatchUp,
+    Emergency
+}

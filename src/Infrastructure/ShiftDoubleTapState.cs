@@ -1,0 +1,9 @@
+namespace QuickPen.App.Infrastructure;
+
+internal enum ShiftDoubleTapState
+{
+    Idle,
+    WaitingSecondTap,
+    Armed,
+    Active
+}

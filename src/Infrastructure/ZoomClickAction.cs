@@ -1,0 +1,9 @@
+namespace QuickPen.App.Infrastructure;
+
+public enum ZoomClickAction
+{
+    None,
+    StepBack,
+    ExitToIdentity,
+    RestoreLastRoot
+}

@@ -1,0 +1,8 @@
+namespace QuickPen.App.Licensing;
+
+public enum UpgradePromptChoice
+{
+    ContinueFree,
+    Upgrade,
+    AlreadyHaveKey
+}

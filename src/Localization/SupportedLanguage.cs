@@ -1,0 +1,8 @@
+namespace QuickPen.App.Localization;
+
+public enum SupportedLanguage
+{
+    English,
+    Portuguese,
+    Spanish
+}

@@ -1,0 +1,8 @@
+namespace QuickPen.App.Overlay.Recording;
+
+internal enum SelectionSuggestionKind
+{
+    WindowFrame,
+    WindowClientArea,
+    ChildWindow
+}

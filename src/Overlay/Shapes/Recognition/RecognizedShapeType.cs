@@ -1,0 +1,13 @@
+namespace QuickPen.App.Overlay.Shapes.Recognition;
+
+public enum RecognizedShapeType
+{
+    None,
+    Line,
+    Ellipse,
+    Rectangle,
+    RoundedRectangle,
+    CurvedLine,
+    CurvedArrow,
+    GenericClosedShape
+}

@@ -1,0 +1,12 @@
+namespace QuickPen.App.RadialMenu;
+
+public enum RadialStyleSelectionKind
+{
+    None,
+    Color,
+    Opacity,
+    Brightness,
+    Eyedropper,
+    Pin,
+    StrokeStyle
+}

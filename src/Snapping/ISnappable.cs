@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QuickPen.App.Snapping;
+
+public interface ISnappable
+{
+    Rect GetSnapBounds();
+}

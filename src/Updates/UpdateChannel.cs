@@ -1,0 +1,8 @@
+namespace QuickPen.App.Updates;
+
+public enum UpdateChannel
+{
+    Alpha,
+    Beta,
+    Stable
+}

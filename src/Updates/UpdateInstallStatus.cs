@@ -1,0 +1,9 @@
+namespace QuickPen.App.Updates;
+
+public enum UpdateInstallStatus
+{
+    Succeeded,
+    DownloadFailed,
+    HashMismatch,
+    LaunchFailed
+}

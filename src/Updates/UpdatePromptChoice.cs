@@ -1,0 +1,8 @@
+namespace QuickPen.App.Updates;
+
+public enum UpdatePromptChoice
+{
+    Cancel,
+    Update,
+    SeeChanges
+}
