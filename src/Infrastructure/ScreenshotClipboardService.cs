@@ -79,7 +79,7 @@ public sealed class ScreenshotClipboardService
     {
         // With no live dispatcher the timer cannot run, so the file reference is published at
         // once.
-        var dispatcher = Application.Current?.Dispatcher;
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher is null || dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
         {
             PublishFileReference(pngBytes, bitmap, dibBytes, filePath);
