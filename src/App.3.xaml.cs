@@ -426,7 +426,7 @@ public partial class App : Application
     {
         // Focus, screenshot and timer shortcuts open a toollet on top of the current selection.
         bool isToolletShortcut =
-            action == ToolShortcutAction.ActivateFocusTool ||
+            action == ToolShortcutAction.FocusBlur ||
             action == ToolShortcutAction.ActivateScreenshotTool ||
             action == ToolShortcutAction.ActivateTimerTool;
 

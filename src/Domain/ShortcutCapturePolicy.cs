@@ -1,5 +1,3 @@
-using QuickPen.App.ViewModels;
-
 namespace QuickPen.App.Domain;
 
 public static class ShortcutCapturePolicy

@@ -33,5 +33,7 @@ public enum ToolShortcutAction
     ShapeLine,
     ToggleDashedMode,
     ToggleCanvasVisibility,
-    ClearAll
+    ClearAll,
+    ActivateScreenshotTool,
+    ActivateTimerTool
 }

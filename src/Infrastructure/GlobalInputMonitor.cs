@@ -1013,7 +1013,7 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
                     var printScreenActionId = _shortcutManager.TryMatchActionId(
                         System.Windows.Input.Key.PrintScreen,
                         mods,
-                        treatAsKeyDown: true);
+                        isGlobal: true);
                     if (!string.IsNullOrWhiteSpace(printScreenActionId))
                     {
                         suppressShortcut = true;
@@ -1185,9 +1185,9 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
         var actionId = _shortcutManager.TryMatchActionId(
             finalKey,
             modifiers,
-            treatAsKeyDown: true,
-            allowPluginSpecificFallback: true,
-            fallbackBindingModifiersOverride: ResolveLocalFallbackModifiers(modifiers));
+            isGlobal: true,
+            includeLocalFallback: true,
+            localFallbackModifiers: ResolveLocalFallbackModifiers(modifiers));
         if (string.IsNullOrWhiteSpace(actionId))
         {
             return false;
@@ -1275,9 +1275,9 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
                     var storedActionId = _shortcutManager.TryMatchActionId(
                         storedKey,
                         modifiers,
-                        treatAsKeyDown: true,
-                        allowPluginSpecificFallback: _lastNonModifierKeyDownCapturable,
-                        fallbackBindingModifiersOverride: ResolveLocalFallbackModifiers(modifiers));
+                        isGlobal: true,
+                        includeLocalFallback: _lastNonModifierKeyDownCapturable,
+                        localFallbackModifiers: ResolveLocalFallbackModifiers(modifiers));
                     if (!string.IsNullOrWhiteSpace(storedActionId))
                     {
                         matchedVirtualKey = storedVk;
@@ -1319,9 +1319,9 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
             var actionId = _shortcutManager.TryMatchActionId(
                 matchKey,
                 modifiers,
-                treatAsKeyDown: true,
-                allowPluginSpecificFallback: _shouldCaptureLocalShortcutsGlobally(),
-                fallbackBindingModifiersOverride: ResolveLocalFallbackModifiers(modifiers));
+                isGlobal: true,
+                includeLocalFallback: _shouldCaptureLocalShortcutsGlobally(),
+                localFallbackModifiers: ResolveLocalFallbackModifiers(modifiers));
 
             if (string.IsNullOrWhiteSpace(actionId))
             {

@@ -171,7 +171,7 @@ public sealed class ShortcutManager
         return true;
     }
 
-    public string? TryMatchActionId(Key key, ModifierKeys modifiers, bool isGlobal, bool includeLocalFallback = false, ModifierKeys? localFallbackModifiers = null)
+    public string? TryMatchActionId(Key key, ModifierKeys modifiers, bool isGlobal = false, bool includeLocalFallback = false, ModifierKeys? localFallbackModifiers = null)
     {
         // Numpad digits are folded onto the top-row digit keys, so NumPad3 fires whatever is bound
         // to D3. Stored chords are folded the same way in MatchesChord, so a binding saved as Num3

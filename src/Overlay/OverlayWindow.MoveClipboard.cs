@@ -585,8 +585,8 @@ public partial class OverlayWindow
                 }
 
                 PromoteMoveSelectionToShortcut(isLabel
-                    ? ToolShortcutAction.TextLabel
-                    : ToolShortcutAction.TextPlain);
+                    ? ToolShortcutAction.LabelText
+                    : ToolShortcutAction.Text);
                 return;
             }
 
