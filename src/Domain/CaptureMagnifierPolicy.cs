@@ -12,7 +12,7 @@ public static class CaptureMagnifierPolicy
 
     public static bool IsSupportedMode(ScreenshotMode mode)
     {
-        return mode is ScreenshotMode.Screenshot or ScreenshotMode.ShareScreenshot or ScreenshotMode.Gif;
+        return mode is ScreenshotMode.Printscreen or ScreenshotMode.Ocr or ScreenshotMode.Gif;
     }
 
     public static bool ShouldShow(

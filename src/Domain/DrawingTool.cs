@@ -36,5 +36,18 @@ public enum DrawingTool
     BackgroundSolid,
     BackgroundPattern,
     BackgroundBlackCanvas,
-    PostIt
+    PostIt,
+    ShapeTriangle,
+    ShapeTriangleFilled,
+    Simple,
+    Angle,
+    Multi,
+    SelectionMode,
+    ScreenshotMode,
+    PrintScreen,
+    Video,
+    RectangleMultiPoint,
+    EllipseMultiPoint,
+    Spray,
+    StarTool
 }

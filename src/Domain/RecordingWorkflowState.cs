@@ -9,5 +9,7 @@ public enum RecordingWorkflowState
     Paused,
     Finalizing,
     Cancelled,
-    Completed
+    Completed,
+    StartSoonCountdown,
+    StopSoonCooldown
 }

@@ -1,5 +1,3 @@
-using QuickPen.App.ViewModels;
-
 namespace QuickPen.App.Domain;
 
 public static class UndoRedoRoutingPolicy
@@ -8,8 +6,8 @@ public static class UndoRedoRoutingPolicy
     /// When a focus tool is active, undo and redo go to the focus history first.
     /// </summary>
     public static bool ShouldPrioritizeFocusHistory(DrawingTool activeTool) =>
-        activeTool is DrawingTool.Focus
-            or DrawingTool.FocusRegion
-            or DrawingTool.FocusNoneRegion
-            or DrawingTool.FocusBrushRegion;
+        activeTool is DrawingTool.FocusBlur
+            or DrawingTool.FocusSpotlight
+            or DrawingTool.FocusMask
+            or DrawingTool.FocusSnapshot;
 }

@@ -10,6 +10,6 @@ internal static class FreehandInputModePolicy
     public static bool ShouldUseNativeInk(DrawingTool tool, bool isRadialLogicallyVisible)
     {
         return !isRadialLogicallyVisible &&
-            tool is DrawingTool.FreehandPen or DrawingTool.ArrowPen;
+            tool is DrawingTool.Pen or DrawingTool.ArrowPen;
     }
 }

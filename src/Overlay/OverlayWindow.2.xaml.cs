@@ -101,7 +101,7 @@ public partial class OverlayWindow
         // refreshed after it commits.
         if (e.Key == Key.Enter && (_textTool.IsEditing || _counterTool.IsTextEditingActive))
         {
-            if (_activeTool is DrawingTool.Text or DrawingTool.MultiLineText or DrawingTool.InputLabel)
+            if (_activeTool is DrawingTool.Text or DrawingTool.LabelText or DrawingTool.InputLabel)
             {
                 ScheduleTextCursorRefreshAfterEditorEnterCommit();
             }
@@ -437,7 +437,7 @@ public partial class OverlayWindow
         {
             // The tool may have changed before the queued callback runs, so it is checked again
             // here.
-            if (_activeTool is not DrawingTool.Text and not DrawingTool.MultiLineText and not DrawingTool.InputLabel)
+            if (_activeTool is not DrawingTool.Text and not DrawingTool.LabelText and not DrawingTool.InputLabel)
             {
                 return;
             }

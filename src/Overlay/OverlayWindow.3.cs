@@ -571,7 +571,7 @@ public partial class OverlayWindow : Window
         {
             DrawingTool.InputLabel => TextElementStyle.InputLabel,
             DrawingTool.LabelText => TextElementStyle.Label,
-            _ => TextElementStyle.Regular
+            _ => TextElementStyle.Plain
         });
         if (tool == DrawingTool.InputLabel)
             _textTool.ResetInputLabelContent();
@@ -676,7 +676,7 @@ public partial class OverlayWindow : Window
 
     public void SetTemporaryToolOverride(TemporaryToolOverrideKind kind, bool active)
     {
-        if (kind == TemporaryToolOverrideKind.MiddleMouseMove)
+        if (kind == TemporaryToolOverrideKind.MiddleMove)
         {
             if (active)
             {

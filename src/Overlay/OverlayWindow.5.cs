@@ -330,11 +330,11 @@ public partial class OverlayWindow
         return e.Key == Key.System && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
     }
 
-    /// <see cref="F:QuickPen.App.Domain.DrawingTool.FocusModeBlur" />
-    /// <see cref="F:QuickPen.App.Domain.DrawingTool.FocusModeSpotlight" />
+    /// <see cref="F:QuickPen.App.Domain.DrawingTool.FocusBlur" />
+    /// <see cref="F:QuickPen.App.Domain.DrawingTool.FocusSpotlight" />
     private static bool IsFocusBlurTool(DrawingTool tool)
     {
-        return tool is DrawingTool.FocusModeBlur or DrawingTool.FocusModeSpotlight;
+        return tool is DrawingTool.FocusBlur or DrawingTool.FocusSpotlight;
     }
 
     /// <see cref="F:QuickPen.App.Domain.DrawingTool.Pen" />

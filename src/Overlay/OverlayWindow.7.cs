@@ -503,7 +503,7 @@ public partial class OverlayWindow
 
     private bool ShouldShowDrawableVertexEditing()
     {
-        if (_activeTool is DrawingTool.ShapeMultiPoint or DrawingTool.ShapeLine or DrawingTool.ShapeDoubleArrow ||
+        if (_activeTool is DrawingTool.ShapeMultiPoint or DrawingTool.ShapeLine or DrawingTool.ShapeArrow ||
             _activeTool == DrawingTool.ShapeMultiPointFilled ||
             _activeTool == DrawingTool.HighlighterMultiPoint)
         {
@@ -520,7 +520,7 @@ public partial class OverlayWindow
         if (TryGetDrawablePrimaryStroke(out Stroke? selectedStroke) &&
             DrawableStrokeMetadata.TryGetTool(selectedStroke!, out DrawingTool strokeTool))
         {
-            return strokeTool is DrawingTool.ShapeMultiPoint or DrawingTool.ShapeLine or DrawingTool.ShapeDoubleArrow ||
+            return strokeTool is DrawingTool.ShapeMultiPoint or DrawingTool.ShapeLine or DrawingTool.ShapeArrow ||
                    strokeTool == DrawingTool.ShapeMultiPointFilled;
         }
 
@@ -544,7 +544,7 @@ public partial class OverlayWindow
         }
 
         bool isLinearByTool = DrawableStrokeMetadata.TryGetTool(stroke, out DrawingTool strokeTool) &&
-                              strokeTool is DrawingTool.ShapeLine or DrawingTool.ShapeDoubleArrow;
+                              strokeTool is DrawingTool.ShapeLine or DrawingTool.ShapeArrow;
         bool hasCurveControl = controlPoint.HasValue;
         // A shapes-family stroke counts as linear when it has a curve control point or only two
         // path points, even without a line tool recorded.

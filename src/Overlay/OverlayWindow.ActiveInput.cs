@@ -538,15 +538,15 @@ public partial class OverlayWindow
             _ => 0d
         };
 
-        if (_activeTool is DrawingTool.Pen or DrawingTool.StraightPen or DrawingTool.Spray or DrawingTool.Eraser
-            or DrawingTool.RectangleTool or DrawingTool.EllipseTool or DrawingTool.TriangleTool
-            or DrawingTool.RegularPolygonTool or DrawingTool.StarTool or DrawingTool.ArrowTool
-            or DrawingTool.ArrowPen or DrawingTool.StraightArrowTool)
+        if (_activeTool is DrawingTool.Pen or DrawingTool.ShapeLine or DrawingTool.Spray or DrawingTool.Eraser
+            or DrawingTool.ShapeRectangle or DrawingTool.ShapeCircle or DrawingTool.ShapeTriangle
+            or DrawingTool.ShapeMultiPoint or DrawingTool.StarTool or DrawingTool.ShapeArrow
+            or DrawingTool.ArrowPen or DrawingTool.ShapeArrow)
         {
             // Shape tools use the shape size, and the stroke tools in this list use the pen size.
             sizeForPreview = IsShapeTool(_activeTool) ? _shapeSize : _penSize;
         }
-        else if (_activeTool is DrawingTool.Text or DrawingTool.Numbers or DrawingTool.InputLabel)
+        else if (_activeTool is DrawingTool.Text or DrawingTool.LabelText or DrawingTool.InputLabel)
         {
             sizeForPreview = _textTool.PreviewFontSize;
         }

@@ -207,10 +207,10 @@ public partial class OverlayWindow
     {
         return tool is
             DrawingTool.ShapeRectangle or
-            DrawingTool.ShapeEllipse or
+            DrawingTool.ShapeCircle or
             DrawingTool.ShapeTriangle or
             DrawingTool.ShapeRectangleFilled or
-            DrawingTool.ShapeEllipseFilled or
+            DrawingTool.ShapeCircleFilled or
             DrawingTool.ShapeTriangleFilled;
     }
 
@@ -624,9 +624,9 @@ public partial class OverlayWindow
     private static bool IsShapeTool(DrawingTool tool)
     {
         return tool == DrawingTool.Highlighter ||
-               tool is DrawingTool.ShapeRectangle or DrawingTool.ShapeEllipse or DrawingTool.ShapeTriangle or
+               tool is DrawingTool.ShapeRectangle or DrawingTool.ShapeCircle or DrawingTool.ShapeTriangle or
                    DrawingTool.ShapeLine or DrawingTool.ShapeArrow or
-                   DrawingTool.ShapeRectangleFilled or DrawingTool.ShapeEllipseFilled or DrawingTool.ShapeTriangleFilled ||
+                   DrawingTool.ShapeRectangleFilled or DrawingTool.ShapeCircleFilled or DrawingTool.ShapeTriangleFilled ||
                tool == DrawingTool.HighlighterMultiPoint;
     }
 

@@ -573,9 +573,9 @@ public partial class OverlayWindow
 
     private bool IsActiveFreehandDashed()
     {
-        // Pattern matching binds tighter than &&, so this reads as dashed AND (Freehand or
+        // Pattern matching binds tighter than &&, so this reads as dashed AND (Pen or
         // ArrowPen).
-        return _isStrokeStyleDashed && _activeTool is DrawingTool.Freehand or DrawingTool.ArrowPen;
+        return _isStrokeStyleDashed && _activeTool is DrawingTool.Pen or DrawingTool.ArrowPen;
     }
 
     private bool IsActiveShapeDashed()

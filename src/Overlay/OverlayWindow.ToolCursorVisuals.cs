@@ -280,7 +280,7 @@ public partial class OverlayWindow
     }
 
     private static bool IsStrokeStyleRingAvailableForTool(DrawingTool tool) =>
-        tool == DrawingTool.None ||
+        tool == DrawingTool.Pen ||
         tool == DrawingTool.ArrowPen ||
         tool == DrawingTool.ShapeCircle ||
         tool == DrawingTool.ShapeRectangle ||

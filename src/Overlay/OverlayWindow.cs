@@ -31,7 +31,7 @@ public partial class OverlayWindow : Window
     {
         // Dwell recognition is skipped while the stroke is angle-constrained, because that mode
         // already produces straight segments.
-        if (_activeTool != DrawingTool.FreehandPen || _isFreehandStrokeConstrainedToAngles)
+        if (_activeTool != DrawingTool.Pen || _isFreehandStrokeConstrainedToAngles)
             return;
         if (_freehandDwellTimer == null)
         {
@@ -69,7 +69,7 @@ public partial class OverlayWindow : Window
         _freehandDwellTimer?.Stop();
         // Recognition happens only while the button is still held, so a stroke already released is
         // never replaced.
-        if (_activeTool != DrawingTool.FreehandPen
+        if (_activeTool != DrawingTool.Pen
             || !_isFreehandStrokeInProgress
             || _isConstrainedFreehandSyntheticCapture
             || Mouse.LeftButton != MouseButtonState.Pressed)

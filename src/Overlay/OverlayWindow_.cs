@@ -446,7 +446,7 @@ public partial class OverlayWindow
     {
         // With no tool or the arrow pen active, brush, arrow and shape strokes can be selected but
         // markers cannot. Strokes without family metadata fall back to the highlighter flag.
-        if (_activeTool is DrawingTool.None or DrawingTool.ArrowPen)
+        if (_activeTool is DrawingTool.Pen or DrawingTool.ArrowPen)
         {
             if (DrawableStrokeMetadata.TryGetFamily(stroke, out var strokeFamily))
             {

@@ -403,7 +403,7 @@ internal sealed partial class ScreenshotToolController
     /// </summary>
     public bool CanForceCancel =>
         !IsRecordingMode(_mode) ||
-        _recordingState is not (RecordingWorkflowState.Recording or RecordingWorkflowState.Paused or RecordingWorkflowState.Stopping);
+        _recordingState is not (RecordingWorkflowState.Recording or RecordingWorkflowState.Paused or RecordingWorkflowState.Finalizing);
 
     public event Action<ScreenshotCaptureRequest>? CaptureConfirmed;
     public event Action? CaptureCancelled;

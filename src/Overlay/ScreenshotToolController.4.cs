@@ -209,7 +209,7 @@ internal sealed partial class ScreenshotToolController
     {
         // Screenshot and Video ignore Shift for aspect locking while drawing; every other mode
         // keeps it.
-        return _mode is not (ScreenshotMode.Screenshot or ScreenshotMode.Video);
+        return _mode is not (ScreenshotMode.Printscreen or ScreenshotMode.Video);
     }
 
     private Rect ResolveViewportGlobalBounds()
@@ -478,7 +478,7 @@ internal sealed partial class ScreenshotToolController
     }
 
     public bool HasPendingPrintscreenSelection =>
-        _mode == ScreenshotMode.Screenshot
+        _mode == ScreenshotMode.Printscreen
         && _state == ScreenshotSessionState.PendingConfirmation
         && _selectionGlobal.IsSelectionValid();
 
@@ -488,7 +488,7 @@ internal sealed partial class ScreenshotToolController
         && _selectionGlobal.IsSelectionValid();
 
     public bool HasPendingPrintscreenBookmarkPreviewSelection =>
-        _mode == ScreenshotMode.Screenshot
+        _mode == ScreenshotMode.Printscreen
         && _state == ScreenshotSessionState.PendingConfirmation
         && _isBookmarkPreviewSelection
         && _selectionGlobal.IsSelectionValid();
@@ -500,7 +500,7 @@ internal sealed partial class ScreenshotToolController
 
     private static bool SupportsAutoSuggestion(ScreenshotMode mode)
     {
-        return mode is ScreenshotMode.Screenshot or ScreenshotMode.Video or ScreenshotMode.Gif;
+        return mode is ScreenshotMode.Printscreen or ScreenshotMode.Video or ScreenshotMode.Gif;
     }
 
     private bool CanDeletePendingSelection()
@@ -508,7 +508,7 @@ internal sealed partial class ScreenshotToolController
         return _isSelectionEditable
             && _state == ScreenshotSessionState.PendingConfirmation
             && _selectionGlobal.IsSelectionValid()
-            && _mode is ScreenshotMode.Screenshot or ScreenshotMode.Video;
+            && _mode is ScreenshotMode.Printscreen or ScreenshotMode.Video;
     }
 
     private bool IsRecordingControlsVisible()
@@ -520,7 +520,7 @@ internal sealed partial class ScreenshotToolController
     {
         return IsRecordingMode(_mode)
             && _selectionGlobal.IsSelectionValid()
-            && _recordingState is RecordingWorkflowState.Ready
+            && _recordingState is RecordingWorkflowState.ReadyToRecord
                 or RecordingWorkflowState.Recording
                 or RecordingWorkflowState.Paused
                 or RecordingWorkflowState.Finalizing;
@@ -528,14 +528,14 @@ internal sealed partial class ScreenshotToolController
 
     private bool IsPrintscreenPendingConfirmationVisible()
     {
-        return _mode == ScreenshotMode.Screenshot
+        return _mode == ScreenshotMode.Printscreen
             && _state == ScreenshotSessionState.PendingConfirmation
             && _selectionGlobal.IsSelectionValid();
     }
 
     private RecordingControlsPanelKind ResolveRecordingControlsPanelKind()
     {
-        if (_mode == ScreenshotMode.Screenshot)
+        if (_mode == ScreenshotMode.Printscreen)
         {
             return RecordingControlsPanelKind.Screenshot;
         }

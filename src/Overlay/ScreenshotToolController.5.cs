@@ -520,7 +520,7 @@ internal sealed partial class ScreenshotToolController
 
     private bool CanRunAutoCapture()
     {
-        return _mode == ScreenshotMode.Image &&
+        return _mode == ScreenshotMode.Printscreen &&
                _state == ScreenshotSessionState.PendingConfirmation &&
                ScreenshotSelectionMath.IsSelectionValid(_selectionGlobal);
     }

@@ -297,7 +297,7 @@ internal sealed partial class ScreenshotToolController
 
         // The cycle order is Printscreen, then Video, then Gif, and back to Printscreen. Leaving
         // Printscreen stops auto capture, because auto capture only belongs to still mode. The
-        // recording state is reset so a new mode never inherits Finalizing or Unavailable from the
+        // recording state is reset so a new mode never inherits Finalizing or Idle from the
         // last one.
         _mode = NextCaptureCycleMode(_mode);
 
@@ -308,7 +308,7 @@ internal sealed partial class ScreenshotToolController
 
         _recordingState = IsRecordingMode(_mode)
             ? RecordingWorkflowState.ReadyToRecord
-            : RecordingWorkflowState.Unavailable;
+            : RecordingWorkflowState.Idle;
 
         CaptureModeChanged?.Invoke(_mode);
         UpdateVisuals();
@@ -599,7 +599,7 @@ internal sealed partial class ScreenshotToolController
         _confirmedSelectionProcessName = null;
         _state = ScreenshotSessionState.PendingConfirmation;
         _isBookmarkPreviewSelection = true;
-        _recordingState = IsRecordingMode(_mode) ? RecordingWorkflowState.ReadyToRecord : RecordingWorkflowState.Unavailable;
+        _recordingState = IsRecordingMode(_mode) ? RecordingWorkflowState.ReadyToRecord : RecordingWorkflowState.Idle;
         _bookmarkNameTextBox.Text = string.IsNullOrWhiteSpace(entry.Name)
             ? ResolveBookmarkNamePlaceholder()
             : entry.Name;

@@ -239,7 +239,7 @@ internal sealed partial class ScreenshotToolController
                     {
                         _outerBorder.Stroke = new SolidColorBrush(selectionDashColor);
                         _outerBorder.StrokeThickness = 1.5;
-                        _outerBorder.StrokeDashArray = _mode is ScreenshotMode.Area or ScreenshotMode.Video && renderingDashedSelection ? DashedStrokePattern : null;
+                        _outerBorder.StrokeDashArray = _mode is ScreenshotMode.Printscreen or ScreenshotMode.Video && renderingDashedSelection ? DashedStrokePattern : null;
                         _outerBorder.StrokeDashOffset = 0;
                         _outerBorder.StrokeStartLineCap = PenLineCap.Flat;
                         _outerBorder.StrokeEndLineCap = PenLineCap.Flat;
@@ -333,7 +333,7 @@ internal sealed partial class ScreenshotToolController
 
     private void UpdateSelectionSizeBadge()
     {
-        if (_mode is not (ScreenshotMode.Area or ScreenshotMode.Recording or ScreenshotMode.Video))
+        if (_mode is not (ScreenshotMode.Printscreen or ScreenshotMode.Gif or ScreenshotMode.Video))
         {
             _selectionSizeBadge.Hide();
             return;

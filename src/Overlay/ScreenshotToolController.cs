@@ -161,7 +161,7 @@ internal sealed partial class ScreenshotToolController
     private readonly TextBox _saveSelectionNameTextBox;
 
     private ScreenshotSessionState _state;
-    private ScreenshotMode _mode = ScreenshotMode.ScreenshotBalanced;
+    private ScreenshotMode _mode = ScreenshotMode.Printscreen;
     private SuggestionGranularity _suggestionGranularity = SuggestionGranularity.Window;
     private SelectionSuggestion? _activeSuggestion;
     private Point _dragStartGlobal;

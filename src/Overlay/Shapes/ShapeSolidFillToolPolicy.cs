@@ -16,6 +16,6 @@ public static class ShapeSolidFillToolPolicy
         tool is DrawingTool.Highlighter
             or DrawingTool.ShapeCircleFilled
             or DrawingTool.ShapeRectangleFilled
-            or DrawingTool.ShapePolygonFilled
+            or DrawingTool.ShapeMultiPointFilled
             or DrawingTool.HighlighterMultiPoint;
 }
