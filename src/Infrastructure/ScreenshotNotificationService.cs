@@ -13,6 +13,11 @@ namespace QuickPen.App.Infrastructure;
 
 public sealed class ScreenshotNotificationService : IDisposable
 {
+    /// <summary>
+    /// Names the video notification's click action in diagnostics: it reveals the file in its
+    /// folder.
+    /// </summary>
+    public const string RevealBalloonActionValue = "reveal-in-folder";
     private const int NotificationMargin = 14;
     private const int NotificationSpacing = 10;
     private static readonly TimeSpan PreviewAutoDismiss = TimeSpan.FromSeconds(5);
@@ -44,6 +49,24 @@ public sealed class ScreenshotNotificationService : IDisposable
             ? _localization.Get("notification.capture_saved")
             : _localization.Format("notification.capture_kind_saved", captureKind);
         ShowScreenshotPreviewNotification(title, BuildSavedText(filePath), filePath, () => OpenFile(filePath));
+    }
+
+    /// <summary>
+    /// A video has no image preview, so a tray balloon tells of it; when opening is allowed, a click
+    /// shows the file in its folder.
+    /// </summary>
+    public void ShowVideoSaved(string filePath, int? gifClipCount, bool canOpenPathInteraction)
+    {
+        var message = BuildSavedText(filePath);
+        if (gifClipCount is > 0)
+        {
+            message += $" ({gifClipCount} GIF)";
+        }
+
+        ShowNotification(
+            _localization.Get("notification.capture_saved"),
+            message,
+            canOpenPathInteraction ? () => RevealInFolder(filePath) : null);
     }
 
     public void ShowInfo(string title, string message)
@@ -190,6 +213,18 @@ public sealed class ScreenshotNotificationService : IDisposable
         return string.IsNullOrWhiteSpace(fileName)
             ? _localization.Get("notification.capture_saved")
             : _localization.Format("notification.saved_file", fileName);
+    }
+
+    private static void RevealInFolder(string filePath)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{filePath}\"") { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("Failed to reveal saved video from notification click.", ex);
+        }
     }
 
     private static bool OpenFile(string filePath)

@@ -1,8 +1,10 @@
 using QuickPen.App.Domain;
 using QuickPen.App.Infrastructure.Recording;
+using QuickPen.App.Tests.Support;
 
 namespace QuickPen.App.Tests;
 
+[Collection(EnvironmentCollection.Name)]
 public class RecordingRulesTests
 {
     [Theory]

@@ -14,4 +14,9 @@ public interface IVideoRecordingZoomSession
     VideoRecordingZoomLevel CurrentZoomLevel { get; }
 
     void SetZoomLevel(VideoRecordingZoomLevel zoomLevel);
+
+    /// <summary>
+    /// Every published frame state with the recorded time it was published at, in order.
+    /// </summary>
+    IReadOnlyList<(TimeSpan RecordedAt, VideoRecordingZoomFrameState State)> GetZoomTimeline();
 }

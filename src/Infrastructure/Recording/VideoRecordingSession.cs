@@ -15,6 +15,7 @@ public sealed class VideoRecordingSession : RecordingSessionBase, IVideoRecordin
     private readonly VideoZoomController _zoomController;
     private readonly VideoZoomRecordingTransform _zoomTransform = new();
     private VideoRecordingZoomFrameState _lastZoomState;
+    private readonly List<(TimeSpan RecordedAt, VideoRecordingZoomFrameState State)> _zoomTimeline = new();
 
     public VideoRecordingSession(
         ScreenshotRegion region,
@@ -42,6 +43,19 @@ public sealed class VideoRecordingSession : RecordingSessionBase, IVideoRecordin
     public VideoRecordingZoomLevel CurrentZoomLevel => _zoomController.CurrentZoomLevel;
 
     public event Action<VideoRecordingZoomFrameState>? ZoomFrameStateChanged;
+
+    /// <summary>
+    /// An MP4 session exports no GIF clips.
+    /// </summary>
+    public int? GifExportClipCount => null;
+
+    public IReadOnlyList<(TimeSpan RecordedAt, VideoRecordingZoomFrameState State)> GetZoomTimeline()
+    {
+        lock (_zoomTimeline)
+        {
+            return _zoomTimeline.ToList();
+        }
+    }
 
     protected override bool RequiresEncodingBuffer => true;
 
@@ -101,6 +115,11 @@ public sealed class VideoRecordingSession : RecordingSessionBase, IVideoRecordin
         }
 
         _lastZoomState = state;
+        lock (_zoomTimeline)
+        {
+            _zoomTimeline.Add((RecordedDuration, state));
+        }
+
         ZoomFrameStateChanged?.Invoke(state);
     }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using NAudio.Wave;
 using QuickPen.App.Domain;
 
@@ -165,7 +166,7 @@ public sealed class WavSpeedRetimer
         int bufferSize = Math.Max(1, reader.WaveFormat.SampleRate * Math.Max(1, reader.WaveFormat.Channels));
         float[] buffer = new float[bufferSize];
         int read;
-        while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
+        while ((read = reader.Read(buffer.AsSpan())) > 0)
         {
             for (int i = 0; i < read; i++)
             {
