@@ -3141,7 +3141,7 @@ internal sealed class FocusToolController
 
         try
         {
-            ClipboardService.TryCopyImageBytes(pngBytes, copiedBlurPercent: null);
+            ClipboardService.TryCopyImageBytes(pngBytes, filePath: null);
         }
         catch
         {

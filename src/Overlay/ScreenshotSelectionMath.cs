@@ -129,7 +129,7 @@ internal static class ScreenshotSelectionMath
         }
     }
 
-    public static bool IsSelectionValid(Rect rect) =>
+    public static bool IsSelectionValid(this Rect rect) =>
         rect.Width >= MinimumSelectionSize && rect.Height >= MinimumSelectionSize;
 
     public static Rect ClampToVirtualDesktop(Rect rect)
@@ -175,13 +175,13 @@ internal static class ScreenshotSelectionMath
         return new QuickPen.App.Domain.ScreenshotRegion(left, top, width, height);
     }
 
-    public static bool IsRenderableSelection(Rect rect) =>
+    public static bool IsRenderableSelection(this Rect rect) =>
         rect.Width >= 1d && rect.Height >= 1d;
 
     /// <summary>
     /// Right and Bottom are checked too, since adding finite values can still overflow to infinity.
     /// </summary>
-    public static bool IsFiniteRect(Rect rect) =>
+    public static bool IsFiniteRect(this Rect rect) =>
         IsFinite(rect.Left) &&
         IsFinite(rect.Top) &&
         IsFinite(rect.Width) &&
@@ -196,7 +196,7 @@ internal static class ScreenshotSelectionMath
         return Math.Sqrt(dx * dx + dy * dy);
     }
 
-    public static Rect NormalizeRect(Rect rect)
+    public static Rect NormalizeRect(this Rect rect)
     {
         var left = Math.Min(rect.Left, rect.Right);
         var top = Math.Min(rect.Top, rect.Bottom);

@@ -6,7 +6,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using QuickPen.App.Domain;
 using QuickPen.App.Overlay.Recording;
-using QuickPen.App.Services;
 
 namespace QuickPen.App.Overlay;
 
@@ -201,13 +200,14 @@ internal sealed partial class ScreenshotToolController
         // itself.
         _currentProcessId = Environment.ProcessId;
 
-        // A dash length of 0 draws a solid line. Pairing a light outer stroke with a dark dashed
-        // inner stroke keeps the selection edge visible on both light and dark content. The
+        // The dark inner dashes are offset by 4 from the light outer ones. Pairing a light outer
+        // stroke with a dark dashed inner stroke keeps the selection edge visible on both light and
+        // dark content. The
         // suggested-window borders reuse the pattern at lower alpha (77 of 255, about 30%).
-        ConfigureDashedBorder(_outerBorder, Color.FromArgb(230, 255, 255, 255), strokeThickness: 2, dashLength: 0);
-        ConfigureDashedBorder(_innerBorder, Color.FromArgb(230, 15, 15, 15), strokeThickness: 1, dashLength: 4);
-        ConfigureDashedBorder(_suggestedOuterBorder, Color.FromArgb(77, 255, 255, 255), strokeThickness: 1.5, dashLength: 0);
-        ConfigureDashedBorder(_suggestedInnerBorder, Color.FromArgb(77, 15, 15, 15), strokeThickness: 1, dashLength: 4);
+        ConfigureDashedBorder(_outerBorder, Color.FromArgb(230, 255, 255, 255), strokeThickness: 2, dashOffset: 0);
+        ConfigureDashedBorder(_innerBorder, Color.FromArgb(230, 15, 15, 15), strokeThickness: 1, dashOffset: 4);
+        ConfigureDashedBorder(_suggestedOuterBorder, Color.FromArgb(77, 255, 255, 255), strokeThickness: 1.5, dashOffset: 0);
+        ConfigureDashedBorder(_suggestedInnerBorder, Color.FromArgb(77, 15, 15, 15), strokeThickness: 1, dashOffset: 4);
         _selectionInteractionSurface = new Rectangle
         {
             Fill = Brushes.Transparent,
@@ -362,7 +362,7 @@ internal sealed partial class ScreenshotToolController
         };
     }
 
-    public bool IsActive => _state is not ScreenshotSessionState.Inactive;
+    public bool IsActive => _state is not ScreenshotSessionState.Idle;
 
     public bool IsSelectionEditingEnabled => _isSelectionEditable;
 

@@ -439,7 +439,7 @@ internal sealed partial class ScreenshotToolController
 
         if (IsShiftKey(key))
         {
-            UpdateMagnifierVisual(shiftPressed: true);
+            UpdateMagnifierVisual(true);
             return false;
         }
 
@@ -522,14 +522,14 @@ internal sealed partial class ScreenshotToolController
                 CaptureConfirmed?.Invoke(new ScreenshotCaptureRequest(
                     _mode,
                     region,
-                    ExportMode: false,
-                    ExportWithoutOverlay: false,
-                    CopyWithoutOverlay: true,
-                    CopyToClipboard: false,
-                    StopAfterCapture: false,
-                    VideoQuality: VideoRecordingQuality.High,
-                    RecordingSpeed: 1.0f,
-                    CaptureSelectionProcessName: _confirmedSelectionProcessName));
+                    false,
+                    false,
+                    true,
+                    false,
+                    false,
+                    VideoRecordingQuality.High,
+                    1.0f,
+                    _confirmedSelectionProcessName));
             };
             settleTimer.Start();
             return true;
@@ -550,7 +550,7 @@ internal sealed partial class ScreenshotToolController
 
         if (IsShiftKey(key))
         {
-            UpdateMagnifierVisual(shiftPressed: false);
+            UpdateMagnifierVisual(false);
             return;
         }
 
@@ -853,7 +853,7 @@ internal sealed partial class ScreenshotToolController
                     // OCR confirms as soon as the drag ends, with no extra confirm step.
                     if (_mode == ScreenshotMode.Ocr)
                     {
-                        ConfirmCurrentSelection(exportMode: false);
+                        ConfirmCurrentSelection(false);
                         SelectionPendingConfirmationReached?.Invoke();
                         handled = true;
                         break;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using QuickPen.App.Core;
 using QuickPen.App.Domain;
 using QuickPen.App.Overlay.Recording;
 using WpfPoint = System.Windows.Point;
@@ -250,6 +249,13 @@ internal sealed partial class ScreenshotToolController
         rectangle.StrokeEndLineCap = PenLineCap.Flat;
     }
 
+    private static SolidColorBrush CreateFrozenSolidColorBrush(Color color)
+    {
+        var brush = new SolidColorBrush(color);
+        brush.Freeze();
+        return brush;
+    }
+
     private static SolidColorBrush CreateOutsideMaskBrush()
     {
         var brush = new SolidColorBrush(Color.FromArgb(115, 0, 0, 0));
@@ -446,7 +452,7 @@ internal sealed partial class ScreenshotToolController
         }
 
         // The caller owns the indicator, so it is not restored and no dim-to-end effect runs.
-        StopAutoCapture(restoreIndicatorVisibility: false, dimToEnd: false);
+        StopAutoCapture(false, false);
         UpdateVisuals();
     }
 

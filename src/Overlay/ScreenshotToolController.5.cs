@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using QuickPen.App.Domain;
 using QuickPen.App.Overlay.Recording;
-using QuickPen.Assets;
 using Application = System.Windows.Application;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
@@ -502,19 +501,19 @@ internal sealed partial class ScreenshotToolController
 
         ScreenshotRegion region = ScreenshotSelectionMath.CreateRegionFromGlobalRect(clampedSelection);
         TrackPendingBookmarkCommit(region);
-        // Auto captures always use fixed options: cursor included, no audio, high quality and
-        // normal speed, closing the overlay and copying to the clipboard at once.
+        // Auto captures always use fixed options: the selection stays active, cursor included, no
+        // audio, high quality and normal speed.
         CaptureConfirmed?.Invoke(new ScreenshotCaptureRequest(
             _mode,
             region,
-            closeOverlayImmediately: true,
-            copyToClipboardImmediately: true,
-            includeCursor: true,
-            includeSystemAudio: false,
-            includeMicrophone: false,
-            videoQuality: VideoRecordingQuality.High,
-            recordingSpeed: 1f,
-            confirmedSelectionProcessName: _confirmedSelectionProcessName));
+            true,
+            true,
+            true,
+            false,
+            false,
+            VideoRecordingQuality.High,
+            1f,
+            _confirmedSelectionProcessName));
         return true;
     }
 
@@ -648,14 +647,14 @@ internal sealed partial class ScreenshotToolController
         RecordingStartRequested?.Invoke(new ScreenshotCaptureRequest(
             _mode,
             region,
-            closeOverlayImmediately: false,
-            copyToClipboardImmediately: false,
-            includeCursor: _isRecordingCursorCaptureEnabled,
-            includeSystemAudio: _mode == ScreenshotMode.Video && _isRecordingSystemAudioCaptureEnabled,
-            includeMicrophone: _mode == ScreenshotMode.Video && _isRecordingMicrophoneCaptureEnabled,
-            videoQuality: _recordingVideoQuality,
-            recordingSpeed: _recordingSpeed,
-            confirmedSelectionProcessName: _confirmedSelectionProcessName));
+            false,
+            false,
+            _isRecordingCursorCaptureEnabled,
+            _mode == ScreenshotMode.Video && _isRecordingSystemAudioCaptureEnabled,
+            _mode == ScreenshotMode.Video && _isRecordingMicrophoneCaptureEnabled,
+            _recordingVideoQuality,
+            _recordingSpeed,
+            _confirmedSelectionProcessName));
     }
 
     private void OnRecordingPauseRequested()

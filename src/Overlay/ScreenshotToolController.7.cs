@@ -13,8 +13,6 @@ using Color = System.Windows.Media.Color;
 using FontFamily = System.Windows.Media.FontFamily;
 using Point = System.Windows.Point;
 using QuickPen.App.Domain;
-using QuickPen.App.I18n;
-using QuickPen.App.Services;
 using Cursors = System.Windows.Input.Cursors;
 using Cursor = System.Windows.Input.Cursor;
 using Application = System.Windows.Application;

@@ -92,7 +92,7 @@ internal sealed partial class ScreenshotToolController
     {
         // Resets recording, zoom, speed and padding state along with the visuals, so the next
         // session starts at 1x zoom, speed 1 and no padding.
-        StopAutoCapture(notifyState: true, resetPermanentTargetGuidance: true);
+        StopAutoCapture(true, true);
         _dragVisualUpdateTimer.Stop();
         _pendingDragVisualUpdate = false;
         _state = ScreenshotSessionState.Idle;
@@ -142,7 +142,7 @@ internal sealed partial class ScreenshotToolController
         _isRecordingControlsHorizontalAnchorPinned = false;
         _recordingControlsPinnedKind = null;
         _selectionWheelPanel.Visibility = Visibility.Collapsed;
-        HideSaveSelectionNamePrompt(restoreFocus: true);
+        HideSaveSelectionNamePrompt(cancelled: true);
         InvalidateRecordingControlsLayoutCache();
     }
 
@@ -155,7 +155,7 @@ internal sealed partial class ScreenshotToolController
         }
         if (_isAutoCaptureRunning && !CanRunAutoCapture())
         {
-            StopAutoCapture(notifyState: false, resetPermanentTargetGuidance: false);
+            StopAutoCapture(false, false);
         }
 
         var hasRenderableSelection = ScreenshotSelectionMath.IsRenderableSelection(_selectionGlobal);

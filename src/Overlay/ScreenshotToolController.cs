@@ -162,7 +162,7 @@ internal sealed partial class ScreenshotToolController
 
     private ScreenshotSessionState _state;
     private ScreenshotMode _mode = ScreenshotMode.Printscreen;
-    private SuggestionGranularity _suggestionGranularity = SuggestionGranularity.Window;
+    private SuggestionGranularity _suggestionGranularity = SuggestionGranularity.Base;
     private SelectionSuggestion? _activeSuggestion;
     private Point _dragStartGlobal;
     private Point _dragCurrentGlobal;
