@@ -12,7 +12,6 @@ using QuickPen.App.Abstractions;
 using QuickPen.App.Domain;
 using QuickPen.App.Infrastructure;
 using QuickPen.App.Localization;
-using QuickPen.App.Rendering;
 using QuickPen.App.RadialMenu;
 using QuickPen.App.Updates;
 using WinFormsClipboard = System.Windows.Forms.Clipboard;

@@ -3,16 +3,9 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Windows.Threading;
 using QuickPen.App.Abstractions;
-using QuickPen.App.Application.Eyedropping;
 using QuickPen.App.Domain;
-using QuickPen.App.Infrastructure.Input;
-using QuickPen.App.Infrastructure.Local;
-using QuickPen.App.Infrastructure.Persistence;
 using QuickPen.App.RadialMenu;
-using QuickPen.App.Application.Screenshot;
 using QuickPen.App.Overlay;
-using QuickPen.App.Presentation;
-using QuickPen.App.Theming;
 using Point = System.Windows.Point;
 using WpfMessageBox = System.Windows.MessageBox;
 

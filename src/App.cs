@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using QuickPen.App.Abstractions;
 using QuickPen.App.Abstractions.Licensing;
-using QuickPen.App.Actions;
 using QuickPen.App.Application;
 using QuickPen.App.Application.Licensing;
 using QuickPen.App.Domain.Licensing;

@@ -8,7 +8,6 @@ using QuickPen.App.Infrastructure;
 using QuickPen.App.Localization;
 using QuickPen.App.Native;
 using QuickPen.App.Overlay;
-using QuickPen.App.RadialMenu.Tools;
 using QuickPen.App.RadialMenu;
 using QuickPen.App.Tray;
 using System.Threading;

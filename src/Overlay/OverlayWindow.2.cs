@@ -8,7 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using QuickPen.App.Abstractions;
-using QuickPen.App.Application.SlotBackgrounds;
 using QuickPen.App.Domain;
 using QuickPen.App.Infrastructure;
 using QuickPen.App.Overlay.Shapes;

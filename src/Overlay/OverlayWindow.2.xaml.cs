@@ -443,7 +443,7 @@ public partial class OverlayWindow
             }
 
             _isPointerOverTextElement = _textTool.IsPointerOverText(_lastPointerPositionInOverlay);
-            ApplyToolPreview(force: false);
+            ApplyToolPreview(false);
             UpdateToolCursorVisual();
         });
     }
@@ -609,7 +609,7 @@ public partial class OverlayWindow
             return;
         }
 
-        SetTemporaryToolOverride(TemporaryToolOverrideKind.AltEraser, isActive: false);
+        SetTemporaryToolOverride(TemporaryToolOverrideKind.AltEraser, false);
     }
 
     private bool TryHandleClipboardImagePaste()

@@ -21,10 +21,6 @@ using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WindowsMouse = System.Windows.Input.Mouse;
 using WpfPath = System.Windows.Shapes.Path;
-using QuickPen.App.Overlay.Roulette;
-using QuickPen.App.Overlay.Sketch;
-using QuickPen.App.Overlay.Coffee;
-using QuickPen.App.Overlay.Timer;
 using System.Media;
 using NAudio.Wave;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
@@ -35,8 +31,6 @@ using System.Windows.Controls;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using System.Windows.Text;
-using QuickPen.App.Application.Playground;
 using QuickPen.App.Overlay.Shapes;
 using WpfPen = System.Windows.Media.Pen;
 using WpfSize = System.Windows.Size;
@@ -46,7 +40,6 @@ using WpfFontWeight = System.Windows.FontWeight;
 using WpfFontWeights = System.Windows.FontWeights;
 using WpfFontDialog = System.Windows.Forms.FontDialog;
 using WpfFontStyle = System.Windows.FontStyle;
-using Encoder = System.Windows.Media.Imaging.Encoder;
 using IOPath = System.IO.Path;
 
 namespace QuickPen.App.Overlay

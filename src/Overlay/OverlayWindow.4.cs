@@ -11,15 +11,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using QuickPen.App.Domain;
-using QuickPen.App.Focus;
-using QuickPen.App.Interop;
-using QuickPen.App.Labels;
 using QuickPen.App.Native;
-using QuickPen.App.Overlay.Brushes;
 using QuickPen.App.RadialMenu;
-using QuickPen.App.Config;
-using QuickPen.App.Settings;
-using QuickPen.App.Slots;
 using WinForms = System.Windows.Forms;
 
 namespace QuickPen.App.Overlay
@@ -174,7 +167,7 @@ namespace QuickPen.App.Overlay
 
             // With no background image, or with drawings hidden, the layer manager is reset
             // instead of applying a z-order, so no ordering is left behind.
-            if (_activeBackground.Type == SlotBackgroundType.None || !_drawingsVisible)
+            if (_activeBackground.Type == BackgroundType.None || !_drawingsVisible)
             {
                 _backgroundLayerWindowManager.Reset();
                 return;
@@ -752,7 +745,7 @@ namespace QuickPen.App.Overlay
         {
             if (delta == 0 ||
                 !IsBackgroundTool(_activeTool) ||
-                _activeBackground.Type == SlotBackgroundType.None ||
+                _activeBackground.Type == BackgroundType.None ||
                 IsBackgroundLayerWheelBlockedByEditing())
             {
                 return false;

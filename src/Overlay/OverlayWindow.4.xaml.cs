@@ -19,8 +19,6 @@ using Microsoft.Win32;
 using DrawingColor = System.Drawing.Color;
 using IoPath = System.IO.Path;
 using QuickPen.App.Domain;
-using QuickPen.App.Commands;
-using QuickPen.App.History;
 using QuickPen.App.Overlay.Shapes;
 using Rect = System.Windows.Rect;
 

@@ -529,7 +529,7 @@ public partial class OverlayWindow
             return points;
         }
 
-        return StrokeGeometry.Smooth(points, iterations: 2);
+        return StrokeGeometry.Smooth(points, 2);
     }
 
     /// <see cref="F:QuickPen.App.Domain.DrawingTool.Pen" />
@@ -630,7 +630,7 @@ public partial class OverlayWindow
                 new SyntheticStrokeSpec(
                     pointsToCommit,
                     attributes,
-                    SuppressDefaultCanvasSelection: true)
+                    true)
             };
 
         // For the arrow pen, the head strokes use the same attributes and join the same spec list,
@@ -647,7 +647,7 @@ public partial class OverlayWindow
                 specs.Add(new SyntheticStrokeSpec(
                     arrowStrokePoints,
                     attributes,
-                    SuppressDefaultCanvasSelection: true));
+                    true));
             }
         }
 

@@ -12,9 +12,7 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Threading;
 using QuickPen.App.Domain;
-using QuickPen.App.Integrations;
 using QuickPen.App.Overlay.Shapes;
-using QuickPen.App.Services;
 using QuickPen.App.Snapping;
 
 namespace QuickPen.App.Overlay;
@@ -31,7 +29,9 @@ public partial class OverlayWindow : Window
         BottomRight,
         Bottom,
         BottomLeft,
-        Left
+        Left,
+        Inside,
+        Rotation
     }
 
     private enum DrawableEditMode
@@ -54,18 +54,6 @@ public partial class OverlayWindow : Window
         TopRight,
         BottomRight,
         BottomLeft
-    }
-
-    /// <summary>
-    /// Holds the strokes, vector shapes and text elements captured before and after an edit, so
-    /// undo restores all of them together.
-    /// </summary>
-    private sealed class MoveToolSnapshot
-    {
-        public required List<StrokeSnapshot> Strokes { get; init; }
-        public required List<System.Windows.Shapes.Path> VectorShapes { get; init; }
-        public required List<QuickPen.App.Overlay.Shapes.IVectorShape> VectorShapeBackings { get; init; }
-        public required List<OverlayVectorTextElement> VectorTextElements { get; init; }
     }
 
     /// <summary>
@@ -804,12 +792,12 @@ public partial class OverlayWindow : Window
             ApplyDrawableMetadata(part, sourceFamily, sourceElementId, sourceTool);
             DrawableStrokeMetadata.SetStrokeStyle(
                 part,
-                isClosedShapeRelevant: true,
-                isDashEligible: sourceDashEligible,
-                basePath: rotatedPath);
+                true,
+                sourceDashEligible,
+                rotatedPath);
             DrawableStrokeMetadata.SetCornerRadii(part, tl, tr, br, bl);
             DrawableStrokeMetadata.SetRotationAngleDegrees(part, angle);
-            DrawableStrokeMetadata.SetSolidFill(part, filled: false, fillLocked: false);
+            DrawableStrokeMetadata.SetSolidFill(part, false, false);
             // The index increases after each insert, so the new parts stay together and in the
             // order they were built.
             DrawingCanvas.Strokes.Insert(

@@ -13,15 +13,7 @@ using System.Windows.Threading;
 using SharpVectors.Converters;
 using SharpVectors.Renderers.Wpf;
 using QuickPen.App.Domain;
-using QuickPen.App.Audio;
-using QuickPen.App.Export;
-using QuickPen.App.Input;
-using QuickPen.App.Recording;
-using QuickPen.App.Screenshots;
 using QuickPen.App.Snapping;
-using QuickPen.App.State;
-using QuickPen.App.Storage;
-using QuickPen.App.Styling;
 
 namespace QuickPen.App.Overlay;
 

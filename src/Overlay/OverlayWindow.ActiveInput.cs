@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using QuickPen.App.Domain;
 using QuickPen.App.Infrastructure;
-using QuickPen.App.Services;
 
 namespace QuickPen.App.Overlay;
 
@@ -521,7 +520,7 @@ public partial class OverlayWindow
         return _inputLabelDisplayedKeyboardKeys;
     }
 
-    private void ApplyToolPreview(bool highlight, string temporaryFeedback)
+    private void ApplyToolPreview(bool highlight = false, string? temporaryFeedback = null)
     {
         if (!_isRadialVisible)
         {
@@ -716,7 +715,7 @@ public partial class OverlayWindow
                     var highlightId = Guid.NewGuid();
                     var drawableFamily = ResolveDrawableFamilyForTool(_activeTool);
                     ApplyDrawableMetadata(e.Stroke, drawableFamily, highlightId, _activeTool);
-                    DrawableStrokeMetadata.SetStrokeStyle(e.Stroke, isDashed: false, isCollected: true, sourcePoints: collectedPoints);
+                    DrawableStrokeMetadata.SetStrokeStyle(e.Stroke, false, true, collectedPoints);
                     committedStrokes.Add(e.Stroke);
                     TrackCommittedStrokes(committedStrokes);
                 }
@@ -759,9 +758,9 @@ public partial class OverlayWindow
                             _activeTool);
                         DrawableStrokeMetadata.SetStrokeStyle(
                             snappedStroke,
-                            isDashed: false,
-                            isCollected: true,
-                            sourcePoints: renderedPath);
+                            false,
+                            true,
+                            renderedPath);
                         committedStrokes.Add(snappedStroke);
                     }
                 }
@@ -781,8 +780,8 @@ public partial class OverlayWindow
                 committedStrokes.AddRange(
                     AddSyntheticStrokeSpecs(
                         dashedFreehandSpecs,
-                        highlightId: highlightIdForFreehand,
-                        drawableFamily: drawableFamilyForFreehand));
+                        highlightIdForFreehand,
+                        drawableFamilyForFreehand));
             }
             else if (!_isFreehandStrokeConstrainedToAngles)
             {
@@ -803,7 +802,7 @@ public partial class OverlayWindow
                 }
 
                 ApplyDrawableMetadata(committedStroke, drawableFamilyForFreehand, highlightIdForFreehand, _activeTool);
-                DrawableStrokeMetadata.SetStrokeStyle(committedStroke, isDashed: false, isCollected: true, sourcePoints: renderedPath);
+                DrawableStrokeMetadata.SetStrokeStyle(committedStroke, false, true, renderedPath);
                 // Added only if still on the canvas, since the replacement may have removed the
                 // original.
                 if (DrawingCanvas.Strokes.Contains(committedStroke))
@@ -826,16 +825,16 @@ public partial class OverlayWindow
                     .Select(segment => new SyntheticStrokeSpec(
                         segment,
                         arrowHeadAttributes,
-                        isCenterlineOnly: false,
-                        isEraseOnly: false,
-                        isEraseEndpointRound: false))
+                        false,
+                        false,
+                        false))
                     .ToArray();
 
                 committedStrokes.AddRange(
                     AddSyntheticStrokeSpecs(
                         arrowHeadSpecs,
-                        highlightId: highlightIdForFreehand,
-                        drawableFamily: drawableFamilyForFreehand));
+                        highlightIdForFreehand,
+                        drawableFamilyForFreehand));
             }
 
             TrackCommittedStrokes(committedStrokes);
@@ -917,13 +916,13 @@ public partial class OverlayWindow
         {
             DrawingCanvas.EditingMode = InkCanvasEditingMode.None;
             DrawingCanvas.CaptureMouse();
-            UpdateFreehandConstraintPreview(_freehandStrokeStartPoint, forceVisible: true);
+            UpdateFreehandConstraintPreview(_freehandStrokeStartPoint, true);
             BeginFreehandDwell(_freehandStrokeStartPoint);
             e.Handled = true;
         }
         else
         {
-            UpdateFreehandConstraintPreview(_freehandStrokeStartPoint, forceVisible: true);
+            UpdateFreehandConstraintPreview(_freehandStrokeStartPoint, true);
             BeginFreehandDwell(_freehandStrokeStartPoint);
         }
     }

@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using WpfColor = System.Windows.Media.Color;
 using QuickPen.App.Domain;
-using QuickPen.App.Platform.Windows;
-using StrokeStylus = QuickPen.App.Domain.StrokeStylus;
 
 namespace QuickPen.App.Overlay;
 
@@ -301,7 +299,7 @@ public partial class OverlayWindow
     /// <summary>
     /// Applies a background snapshot and records history when actual state changes.
     /// </summary>
-    private void ApplyBackgroundWithHistory(SlotBackgroundSnapshot next, bool mergeWithPrevious)
+    private void ApplyBackgroundWithHistory(SlotBackgroundSnapshot next, bool mergeWithPrevious = false)
     {
         var before = CloneBackground(_activeBackground);
         var normalizedNext = NormalizeBackground(next);

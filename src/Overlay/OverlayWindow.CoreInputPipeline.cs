@@ -320,7 +320,7 @@ public partial class OverlayWindow
 
     public bool RemoveAllInputLabelElements()
     {
-        var changed = _textTool.RemoveAllInputLabels(historyAction: true);
+        var changed = _textTool.RemoveAllInputLabels(true);
         ResetInputLabelTransientState();
         return changed;
     }
@@ -487,7 +487,7 @@ public partial class OverlayWindow
         // Slots are numbered 1 to 9, and out-of-range selections are clamped. For example, 0
         // becomes 1 and 12 becomes 9.
         _activeSlotIndex = Math.Clamp(state.SelectedSlot, 1, 9);
-        ApplySlotDocument(_slotDocumentsByIndex[_activeSlotIndex], clearHistory: true, clearUndoRedo: true);
+        ApplySlotDocument(_slotDocumentsByIndex[_activeSlotIndex], true, true);
         _slotRuntimeByIndex[_activeSlotIndex] = CaptureCurrentSlotRuntime();
     }
 
@@ -509,7 +509,7 @@ public partial class OverlayWindow
             return;
         }
 
-        ApplySlotDocument(_slotDocumentsByIndex[normalizedIndex], clearHistory: true, clearUndoRedo: true);
+        ApplySlotDocument(_slotDocumentsByIndex[normalizedIndex], true, true);
         _slotRuntimeByIndex[normalizedIndex] = CaptureCurrentSlotRuntime();
     }
 
@@ -565,8 +565,8 @@ public partial class OverlayWindow
             return false;
         }
 
-        // Removal is applied without recording a history action.
-        ApplyBackgroundWithHistory(new SlotBackgroundSnapshot { Type = BackgroundType.None }, recordHistoryAction: false);
+        // Removal is recorded as its own history entry, not merged into the previous one.
+        ApplyBackgroundWithHistory(new SlotBackgroundSnapshot { Type = BackgroundType.None }, false);
         return true;
     }
 

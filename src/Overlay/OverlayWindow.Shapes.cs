@@ -142,9 +142,9 @@ public partial class OverlayWindow
         // works in physical pixels.
         var sampled = AdaptiveDashColorResolver.ResolveContrastColor(
             ConvertWindowPointToGlobalPixels(currentCenter),
-            targetR: 255,
-            targetG: 255,
-            targetB: 24);
+            255,
+            255,
+            24);
 
         // Alpha is forced to 255 so the text stays fully opaque whatever the resolver returns.
         var resolved = Color.FromArgb(255, sampled.R, sampled.G, sampled.B);
@@ -232,7 +232,7 @@ public partial class OverlayWindow
             return 9.0;
         }
 
-        var resolvedFontFamily = QuickPen.App.Application.FontCatalog.Resolve(fontId, isBold: true, isItalic: false, out var fontWeight, out var fontStyle);
+        var resolvedFontFamily = QuickPen.App.Application.FontCatalog.Resolve(fontId, true, false, out var fontWeight, out var fontStyle);
         var typeface = new Typeface(resolvedFontFamily, fontStyle, fontWeight, FontStretches.Normal);
         var value = text ?? string.Empty;
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;

@@ -219,10 +219,10 @@ public partial class OverlayWindow
             strokeSpecs.Add(new SyntheticStrokeSpec(
                 path,
                 BuildShapeFillDrawingAttributes(),
-                fitToCurve: false,
-                isDashed: false,
-                hasSolidFill: true,
-                isSolidFillProxy: true));
+                false,
+                false,
+                true,
+                true));
         }
         else if (IsFilledShapeTool(_activeTool))
         {
@@ -233,8 +233,8 @@ public partial class OverlayWindow
                 strokeSpecs.Add(new SyntheticStrokeSpec(
                     fillSegment,
                     BuildShapeFillDrawingAttributes(),
-                    fitToCurve: false,
-                    isDashed: false));
+                    false,
+                    false));
             }
         }
 
@@ -251,7 +251,7 @@ public partial class OverlayWindow
             }
             else
             {
-                strokeSpecs.Add(new SyntheticStrokeSpec(path, attributes, fitToCurve: true, isDashed: false));
+                strokeSpecs.Add(new SyntheticStrokeSpec(path, attributes, true, false));
             }
         }
 
@@ -273,12 +273,12 @@ public partial class OverlayWindow
                     strokeSpecs.Add(new SyntheticStrokeSpec(
                         arrowSegment,
                         attributes,
-                        fitToCurve: true,
-                        isDashed: false,
-                        hasSolidFill: false,
-                        isSolidFillProxy: false,
-                        sourcePath: null,
-                        editableBasePath: path));
+                        true,
+                        false,
+                        false,
+                        false,
+                        null,
+                        path));
                 }
             }
         }
@@ -325,10 +325,10 @@ public partial class OverlayWindow
             strokeSpecs.Add(new SyntheticStrokeSpec(
                 path,
                 BuildShapeFillDrawingAttributes(),
-                fitToCurve: false,
-                isDashed: false,
-                hasSolidFill: true,
-                isSolidFillProxy: true));
+                false,
+                false,
+                true,
+                true));
         }
         else if (IsFilledShapeTool(_activeTool) && _multiPointSession.IsClosed)
         {
@@ -339,8 +339,8 @@ public partial class OverlayWindow
                 strokeSpecs.Add(new SyntheticStrokeSpec(
                     fillSegment,
                     BuildShapeFillDrawingAttributes(),
-                    fitToCurve: false,
-                    isDashed: false));
+                    false,
+                    false));
             }
         }
 
@@ -353,7 +353,7 @@ public partial class OverlayWindow
             }
             else
             {
-                strokeSpecs.Add(new SyntheticStrokeSpec(path, strokeAttributes, fitToCurve: true, isDashed: false));
+                strokeSpecs.Add(new SyntheticStrokeSpec(path, strokeAttributes, true, false));
             }
         }
 
@@ -447,7 +447,7 @@ public partial class OverlayWindow
         var strokeSpecs = new List<SyntheticStrokeSpec>(paths.Count);
         foreach (var path in paths)
         {
-            strokeSpecs.Add(new SyntheticStrokeSpec(path, attributes, fitToCurve: true, isDashed: false));
+            strokeSpecs.Add(new SyntheticStrokeSpec(path, attributes, true, false));
         }
 
         return AddSyntheticStrokeSpecs(strokeSpecs, forcedElementId, forcedFamily);
@@ -535,12 +535,12 @@ public partial class OverlayWindow
             specs.Add(new SyntheticStrokeSpec(
                 dash,
                 attributes,
-                fitToCurve: true,
-                isDashed: true,
-                hasSolidFill: false,
-                isSolidFillProxy: false,
-                sourcePath: path,
-                editableBasePath: editableBasePath));
+                true,
+                true,
+                false,
+                false,
+                path,
+                editableBasePath));
         }
 
         return specs;

@@ -14,10 +14,8 @@ using IoPath = System.IO.Path;
 using DrawingImage = System.Drawing.Image;
 using DrawingRectangle = System.Drawing.Rectangle;
 using WpfPath = System.Windows.Shapes.Path;
-using QuickPen.App.Capture;
 using QuickPen.App.Domain;
 using QuickPen.App.Infrastructure;
-using QuickPen.App.Input;
 using QuickPen.App.Overlay.Shapes;
 using QuickPen.App.Overlay.Shapes.Recognition;
 using QuickPen.App.RadialMenu;
@@ -159,7 +157,7 @@ public partial class OverlayWindow : Window
                 if (points.Count >= 2) return CommitRecognizedPath(BuildRoundedRectanglePath(points[0], points[1], result.CornerRadius), DrawingTool.ShapeMultiPoint, bodyAttributes, dashed);
                 return new();
             case RecognizedShapeType.GenericClosedShape:
-                if (points.Count >= 3) return CommitRecognizedPath(_shapeGeometryBuilder.BuildPoly(points, closed: true), DrawingTool.ShapeMultiPoint, bodyAttributes, dashed);
+                if (points.Count >= 3) return CommitRecognizedPath(_shapeGeometryBuilder.BuildPoly(points, true), DrawingTool.ShapeMultiPoint, bodyAttributes, dashed);
                 return new();
             default:
                 return new();
@@ -341,7 +339,7 @@ public partial class OverlayWindow : Window
         {
             foreach (var spec in specs)
             {
-                var stroke = CreateStroke(spec.Path, spec.Attributes, isErasing: false);
+                var stroke = CreateStroke(spec.Path, spec.Attributes, false);
                 // Points that cannot form a stroke are skipped, so fewer strokes than specs may be
                 // returned.
                 if (stroke == null)
@@ -375,7 +373,7 @@ public partial class OverlayWindow : Window
             var group = new StrokeCollection();
             foreach (var spec in specs)
             {
-                var stroke = CreateStroke(spec.Path, spec.Attributes, isErasing: false);
+                var stroke = CreateStroke(spec.Path, spec.Attributes, false);
                 if (stroke == null)
                     continue;
 

@@ -314,7 +314,7 @@ public partial class OverlayWindow : Window
     /// Corner radii captured when a corner radius drag starts, in the same tuple order as the
     /// handles use.
     /// </summary>
-    private (double, double, double, double) _drawableCornerRadiusStartRadii;
+    private (double TL, double TR, double BR, double BL) _drawableCornerRadiusStartRadii;
     private Point _lastCornerRadiusClickPoint;
     private DateTime _lastCornerRadiusClickUtc;
     private DrawableCornerRadiusHandle _lastCornerRadiusClickHandle;

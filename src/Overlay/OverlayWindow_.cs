@@ -13,8 +13,6 @@ using System.Windows.Shapes;
 using QuickPen.App.Domain;
 using QuickPen.App.Infrastructure;
 using QuickPen.App.Overlay.Tracking;
-using QuickPen.App.Settings;
-using QuickPen.App.UI;
 using Color = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;
 

@@ -6,7 +6,7 @@ namespace QuickPen.App.Overlay.Shapes;
 
 public sealed class ShapeGeometryBuilder
 {
-    public IReadOnlyList<Point> BuildEllipse(Point start, Point current, bool constrained, bool centeredFromStart = false)
+    public IReadOnlyList<Point> BuildEllipse(Point start, Point current, bool constrained = false, bool centeredFromStart = false)
     {
         var rect = centeredFromStart
             ? ShapeConstraintUtility.BuildCenteredRect(start, current, constrained)
@@ -35,7 +35,7 @@ public sealed class ShapeGeometryBuilder
         return points;
     }
 
-    public IReadOnlyList<Point> BuildRectangle(Point start, Point current, bool constrained, bool centeredFromStart = false)
+    public IReadOnlyList<Point> BuildRectangle(Point start, Point current, bool constrained = false, bool centeredFromStart = false)
     {
         var rect = centeredFromStart
             ? ShapeConstraintUtility.BuildCenteredRect(start, current, constrained)
