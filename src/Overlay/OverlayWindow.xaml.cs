@@ -43,7 +43,7 @@ public partial class OverlayWindow : Window
     /// Shape recognition for freehand strokes. It works together with the dwell timer, anchor and
     /// pending flag below.
     /// </summary>
-    private readonly ShapeRecognitionService _shapeRecognitionService;
+    private readonly ShapeRecognitionService _shapeRecognitionService = new();
     /// <summary>
     /// Created on demand, so it stays null until a freehand dwell is first armed.
     /// </summary>
@@ -177,9 +177,9 @@ public partial class OverlayWindow : Window
     private readonly DispatcherTimer _inputLabelObservationTimer;
     private readonly DispatcherTimer _screenshotSlotToastTimer;
     private readonly DispatcherTimer _drawableWheelCommitTimer;
-    private readonly RadialAssetCatalog _assetCatalog;
-    private readonly RadialMenuImageLoader _imageLoader;
-    private readonly RadialLayoutConfig _layoutConfig;
+    private readonly RadialAssetCatalog _assetCatalog = new();
+    private readonly RadialMenuImageLoader _imageLoader = new();
+    private readonly RadialLayoutConfig _layoutConfig = new();
     private readonly RadialStyleSelectionService _styleSelectionService;
     private readonly RadialAnimationService _animation;
     private readonly RadialRenderer _renderer;
@@ -188,45 +188,45 @@ public partial class OverlayWindow : Window
     private readonly PostItToolController _postItTool;
     private readonly MouseHighlightController _mouseHighlightController;
     private readonly PointerSpotlightController _pointerSpotlightController;
-    private readonly NativeInput _nativeInput;
+    private readonly NativeInput _nativeInput = new();
     private readonly IScreenCaptureService _screenCaptureService;
-    private readonly MouseIndicatorController _inputLabelMouseIndicator;
-    private readonly HashSet<int> _inputLabelDisplayedKeyboardKeys;
-    private readonly HashSet<int> _inputLabelLastPhysicalKeyboardKeys;
+    private readonly MouseIndicatorController _inputLabelMouseIndicator = new(TimeSpan.FromMilliseconds(InputLabelWheelIndicatorMilliseconds));
+    private readonly HashSet<int> _inputLabelDisplayedKeyboardKeys = new();
+    private readonly HashSet<int> _inputLabelLastPhysicalKeyboardKeys = new();
     private readonly CounterToolController _counterTool;
     private readonly FocusToolController _focusTool;
     private readonly ScreenshotToolController _screenshotTool;
     private readonly OverlayInteractionZoneService _interactionZones;
     private readonly StrokeHistoryController _history;
     private readonly CanvasVisibilityAnimator _canvasVisibilityAnimator;
-    private readonly ShapeGeometryBuilder _shapeGeometryBuilder;
-    private readonly FullscreenMagnificationService _fullscreenZoom;
+    private readonly ShapeGeometryBuilder _shapeGeometryBuilder = new();
+    private readonly FullscreenMagnificationService _fullscreenZoom = new();
     private readonly ScreenTrackerEngine _screenTracker;
     private readonly ITrackerCoordinateSpaceConverter _trackerCoordinateConverter;
-    private readonly Rectangle _trackerDebugSearchRect;
-    private readonly Rectangle _trackerDebugDetectedRect;
-    private readonly Rectangle _trackerDebugCurrentRect;
-    private readonly TextBlock _trackerDebugLabel;
+    private readonly Rectangle _trackerDebugSearchRect = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly Rectangle _trackerDebugDetectedRect = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly Rectangle _trackerDebugCurrentRect = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly TextBlock _trackerDebugLabel = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
     private readonly ImageSource _zoomCursorSource;
     private readonly ImageSource _zoomMinusCursorSource;
-    private readonly ArrowGeometryBuilder _arrowGeometryBuilder;
-    private readonly FreehandPenSession _freehandPenSession;
-    private readonly MultiPointSession _multiPointSession;
-    private readonly ArrowHeadSettings _arrowHeadSettings;
+    private readonly ArrowGeometryBuilder _arrowGeometryBuilder = new();
+    private readonly FreehandPenSession _freehandPenSession = new();
+    private readonly MultiPointSession _multiPointSession = new(14d);
+    private readonly ArrowHeadSettings _arrowHeadSettings = ArrowHeadSettings.Default;
     /// <summary>
     /// Exists only while a drag-to-size shape is being drawn, and is null otherwise.
     /// </summary>
     private DragShapeSession? _dragShapeSession;
-    private readonly Path _shapePreviewPath;
-    private readonly Path _shapePreviewArrowHeadPath;
-    private readonly Ellipse _multiPointFirstPointMarker;
-    private readonly List<Point> _freehandSyntheticPath;
+    private readonly Path _shapePreviewPath = new();
+    private readonly Path _shapePreviewArrowHeadPath = new();
+    private readonly Ellipse _multiPointFirstPointMarker = new();
+    private readonly List<Point> _freehandSyntheticPath = new();
     private bool _isAddingSyntheticStrokes;
     private bool _isFreehandStrokeConstrainedToAngles;
     private bool _isFreehandStrokeInProgress;
     private bool _isFreehandSyntheticCaptureActive;
     private bool _isConstrainedFreehandSyntheticCapture;
-    private readonly FreehandCaptureState _freehandCaptureState;
+    private readonly FreehandCaptureState _freehandCaptureState = new();
     /// <summary>
     /// Stroke under a press that may turn out to be a tap on a drawable, not a new stroke. It
     /// counts as a tap only while the pointer stays within DrawableTapMaxMovement of
@@ -277,36 +277,36 @@ public partial class OverlayWindow : Window
     /// Strokes finished while _deferLifetimeUntilPointerUp is set. Their lifetime starts on pointer
     /// up rather than at creation.
     /// </summary>
-    private readonly List<Stroke> _deferredLifetimeStrokes;
+    private readonly List<Stroke> _deferredLifetimeStrokes = new();
     private ScreenFreezeCapture? _screenFreezeCapture;
-    private readonly List<TimedStrokeElement> _timedStrokeElements;
-    private readonly List<TimedTextElement> _timedTextElements;
-    private readonly HashSet<Stroke> _expiringStrokes;
-    private readonly List<Stroke> _selectedDrawableStrokes;
+    private readonly List<TimedStrokeElement> _timedStrokeElements = new();
+    private readonly List<TimedTextElement> _timedTextElements = new();
+    private readonly HashSet<Stroke> _expiringStrokes = new();
+    private readonly List<Stroke> _selectedDrawableStrokes = new();
     /// <summary>
     /// Original stylus points for each stroke, captured at the start of a drag. Each move is
     /// applied from these points rather than added on top, so rounding errors do not build up.
     /// </summary>
-    private readonly Dictionary<Stroke, StylusPointCollection> _drawableDragBasePoints;
-    private readonly Dictionary<Stroke, DrawingAttributes> _selectedDrawableOriginalAttributes;
-    private readonly Dictionary<Guid, Border> _shapeTextVisualsByElementId;
-    private readonly Border _shapeTextEditorHost;
-    private readonly TextBox _shapeTextEditor;
+    private readonly Dictionary<Stroke, StylusPointCollection> _drawableDragBasePoints = new();
+    private readonly Dictionary<Stroke, DrawingAttributes> _selectedDrawableOriginalAttributes = new();
+    private readonly Dictionary<Guid, Border> _shapeTextVisualsByElementId = new();
+    private readonly Border _shapeTextEditorHost = new() { Visibility = Visibility.Collapsed };
+    private readonly TextBox _shapeTextEditor = new() { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), TextAlignment = TextAlignment.Center };
     private Guid? _shapeTextEditingElementId;
     private string? _shapeTextEditSessionOriginalText;
     private double _shapeTextEditingFontSize;
     private DrawingFontId _shapeTextEditingFontId;
     private Rect _shapeTextEditingBounds;
-    private readonly Dictionary<Guid, Color> _shapeTextDynamicColorByElementId;
-    private readonly Dictionary<Guid, Point> _shapeTextDynamicSamplePointByElementId;
-    private readonly Dictionary<Guid, DateTime> _shapeTextDynamicSampleUtcByElementId;
+    private readonly Dictionary<Guid, Color> _shapeTextDynamicColorByElementId = new();
+    private readonly Dictionary<Guid, Point> _shapeTextDynamicSamplePointByElementId = new();
+    private readonly Dictionary<Guid, DateTime> _shapeTextDynamicSampleUtcByElementId = new();
     private Guid _lastShapeTextEditClickElementId;
     private Point _lastShapeTextEditClickPoint;
     private DateTime _lastShapeTextEditClickUtc;
-    private readonly Path _drawableSelectionOuterPath;
-    private readonly Path _drawableSelectionInnerPath;
-    private readonly Dictionary<DrawableResizeHandle, Rectangle> _drawableResizeHandles;
-    private readonly Dictionary<DrawableCornerRadiusHandle, Ellipse> _drawableCornerRadiusHandles;
+    private readonly Path _drawableSelectionOuterPath = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly Path _drawableSelectionInnerPath = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly Dictionary<DrawableResizeHandle, Rectangle> _drawableResizeHandles = new();
+    private readonly Dictionary<DrawableCornerRadiusHandle, Ellipse> _drawableCornerRadiusHandles = new();
     private DrawableCornerRadiusHandle _activeCornerRadiusHandle;
     private bool _hasActiveCornerRadiusHandle;
     private Rect _drawableCornerRadiusStartBounds;
@@ -318,11 +318,11 @@ public partial class OverlayWindow : Window
     private Point _lastCornerRadiusClickPoint;
     private DateTime _lastCornerRadiusClickUtc;
     private DrawableCornerRadiusHandle _lastCornerRadiusClickHandle;
-    private readonly Ellipse _drawableRotationHandle;
-    private readonly List<Ellipse> _drawableVertexHandles;
-    private readonly List<Ellipse> _shapeTextColorSwatches;
-    private readonly List<(Rect, Color)> _shapeTextColorSwatchHits;
-    private readonly TextBlock _shapeTextPlaceholder;
+    private readonly Ellipse _drawableRotationHandle = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly List<Ellipse> _drawableVertexHandles = new();
+    private readonly List<Ellipse> _shapeTextColorSwatches = new();
+    private readonly List<(Rect, Color)> _shapeTextColorSwatchHits = new();
+    private readonly TextBlock _shapeTextPlaceholder = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
     private Guid _shapeTextEditAffordanceElementId;
     private Rect _shapeTextEditAffordanceHitRect;
     private Point _drawableDragStartPoint;
@@ -335,44 +335,44 @@ public partial class OverlayWindow : Window
     private LinearCurveShape? _activeDrawableLinearShapeBase;
     private Rect _drawableStartBounds;
     private Point _drawableRotationCenter;
-    private readonly Dictionary<Stroke, StylusPointCollection> _drawableTransformBasePoints;
-    private readonly Dictionary<Stroke, StylusPointCollection> _drawableTransformDashSegments;
-    private readonly Dictionary<Stroke, Point> _drawableTransformBaseCurveControlPoints;
+    private readonly Dictionary<Stroke, StylusPointCollection> _drawableTransformBasePoints = new();
+    private readonly Dictionary<Stroke, StylusPointCollection> _drawableTransformDashSegments = new();
+    private readonly Dictionary<Stroke, Point> _drawableTransformBaseCurveControlPoints = new();
     private MoveToolSnapshot? _drawableTransformBeforeSnapshot;
     private bool _drawableTransformDirty;
-    private readonly Path _moveSelectionLassoPath;
-    private readonly Path _moveSelectionHighlightPath;
-    private readonly Path _moveSelectionGroupBoundsPath;
-    private readonly Line _snapGuideVerticalLine;
-    private readonly Line _snapGuideHorizontalLine;
-    private readonly SnapService _snapService;
-    private readonly SnapSettings _snapSettings;
+    private readonly Path _moveSelectionLassoPath = new();
+    private readonly Path _moveSelectionHighlightPath = new();
+    private readonly Path _moveSelectionGroupBoundsPath = new();
+    private readonly Line _snapGuideVerticalLine = new();
+    private readonly Line _snapGuideHorizontalLine = new();
+    private readonly SnapService _snapService = new();
+    private readonly SnapSettings _snapSettings = new();
     private Rect _moveDragGroupBoundsAtStart;
     private bool _hasMoveDragGroupBoundsAtStart;
-    private readonly SolidColorBrush _moveLassoStrokeBrush;
-    private readonly SolidColorBrush _moveLassoFillBrush;
-    private readonly SolidColorBrush _moveHighlightStrokeBrush;
-    private readonly SolidColorBrush _moveHighlightFillBrush;
-    private readonly SolidColorBrush _moveGroupStrokeBrush;
-    private readonly List<Point> _moveSelectionLassoPoints;
-    private readonly HashSet<Stroke> _moveSelectedStrokes;
+    private readonly SolidColorBrush _moveLassoStrokeBrush = new(Color.FromArgb(220, 255, 255, 255));
+    private readonly SolidColorBrush _moveLassoFillBrush = new(Color.FromArgb(24, 255, 255, 255));
+    private readonly SolidColorBrush _moveHighlightStrokeBrush = new(Color.FromArgb(200, 88, 166, 255));
+    private readonly SolidColorBrush _moveHighlightFillBrush = new(Color.FromArgb(28, 88, 166, 255));
+    private readonly SolidColorBrush _moveGroupStrokeBrush = new(Color.FromArgb(220, 88, 166, 255));
+    private readonly List<Point> _moveSelectionLassoPoints = new();
+    private readonly HashSet<Stroke> _moveSelectedStrokes = new();
     /// <summary>
     /// Two maps kept in step between highlight ids and strokes, since one id can cover several
     /// strokes. Adding or removing a stroke must update both maps.
     /// </summary>
-    private readonly Dictionary<Guid, HashSet<Stroke>> _highlightStrokesById;
-    private readonly Dictionary<Stroke, Guid> _highlightIdByStroke;
-    private readonly Dictionary<Stroke, byte> _highlightBaseAlphaByStroke;
-    private readonly Dictionary<Guid, Path> _solidFillVisualByElementId;
-    private readonly Dictionary<Guid, Rectangle> _trackerAmbiguityGhostByHighlightId;
-    private readonly HashSet<Guid> _moveSelectedTextIds;
-    private readonly HashSet<Guid> _moveSelectedPostItIds;
-    private readonly HashSet<Guid> _moveSelectedFocusIds;
-    private readonly HashSet<Guid> _moveSelectedCounterIds;
-    private readonly List<Stroke> _clipboardStrokes;
-    private readonly List<Guid> _clipboardTextIds;
-    private readonly List<Guid> _clipboardFocusIds;
-    private readonly List<Guid> _clipboardCounterIds;
+    private readonly Dictionary<Guid, HashSet<Stroke>> _highlightStrokesById = new();
+    private readonly Dictionary<Stroke, Guid> _highlightIdByStroke = new();
+    private readonly Dictionary<Stroke, byte> _highlightBaseAlphaByStroke = new();
+    private readonly Dictionary<Guid, Path> _solidFillVisualByElementId = new();
+    private readonly Dictionary<Guid, Rectangle> _trackerAmbiguityGhostByHighlightId = new();
+    private readonly HashSet<Guid> _moveSelectedTextIds = new();
+    private readonly HashSet<Guid> _moveSelectedPostItIds = new();
+    private readonly HashSet<Guid> _moveSelectedFocusIds = new();
+    private readonly HashSet<Guid> _moveSelectedCounterIds = new();
+    private readonly List<Stroke> _clipboardStrokes = new();
+    private readonly List<Guid> _clipboardTextIds = new();
+    private readonly List<Guid> _clipboardFocusIds = new();
+    private readonly List<Guid> _clipboardCounterIds = new();
     private bool _hasInternalClipboard;
     private Point _moveDragStartPoint;
     private Point _moveDragLastPoint;
@@ -388,9 +388,9 @@ public partial class OverlayWindow : Window
     /// A LinkedList lets entries be added or dropped at either end in constant time, so the oldest
     /// history entries can be trimmed.
     /// </summary>
-    private readonly LinkedList<MoveToolHistoryEntry> _moveUndoStack;
-    private readonly LinkedList<MoveToolHistoryEntry> _moveRedoStack;
-    private readonly Dictionary<Guid, MoveToolSnapshot> _screenshotSessionSnapshots;
+    private readonly LinkedList<MoveToolHistoryEntry> _moveUndoStack = new();
+    private readonly LinkedList<MoveToolHistoryEntry> _moveRedoStack = new();
+    private readonly Dictionary<Guid, MoveToolSnapshot> _screenshotSessionSnapshots = new();
     private DateTime _lastClipboardImagePasteUtc;
     private DateTime _lastInternalSelectionPasteUtc;
     private DateTime _lastDuplicateSelectionUtc;
@@ -412,14 +412,14 @@ public partial class OverlayWindow : Window
     private DrawableWheelAdjustmentKind _pendingDrawableWheelKind;
     private bool _isPointerSpotlightEnabled;
     private bool _isPointerSpotlightHotkeyActive;
-    private readonly SolidColorBrush _toolCursorFillBrush;
-    private readonly SolidColorBrush _toolCursorLightStrokeBrush;
-    private readonly SolidColorBrush _toolCursorDarkStrokeBrush;
-    private readonly SolidColorBrush _textCursorDarkBorderBrush;
-    private readonly SolidColorBrush _textCursorLightBorderBrush;
-    private readonly SolidColorBrush _textCursorNeutralBackgroundBrush;
-    private readonly SolidColorBrush _textCursorForegroundBrush;
-    private readonly SolidColorBrush _textCursorLabelBackgroundBrush;
+    private readonly SolidColorBrush _toolCursorFillBrush = new(Color.FromArgb(64, 255, 255, 255));
+    private readonly SolidColorBrush _toolCursorLightStrokeBrush = new(Color.FromArgb(230, 255, 255, 255));
+    private readonly SolidColorBrush _toolCursorDarkStrokeBrush = new(Color.FromArgb(220, 16, 20, 26));
+    private readonly SolidColorBrush _textCursorDarkBorderBrush = new(Color.FromArgb(220, 16, 20, 26));
+    private readonly SolidColorBrush _textCursorLightBorderBrush = new(Color.FromArgb(220, 255, 255, 255));
+    private readonly SolidColorBrush _textCursorNeutralBackgroundBrush = new(Color.FromArgb(200, 16, 20, 26));
+    private readonly SolidColorBrush _textCursorForegroundBrush = new(Color.FromArgb(255, 255, 255, 255));
+    private readonly SolidColorBrush _textCursorLabelBackgroundBrush = new(Color.FromArgb(220, 88, 166, 255));
     private double _lastToolCursorDiameter;
     private Cursor? _lastAppliedWindowCursor;
     private bool _lastComputedShowToolCursor;
@@ -443,18 +443,18 @@ public partial class OverlayWindow : Window
     private bool _hasZoomSelectionVisualSample;
     private bool _hasZoomMainIconState;
     private int _activeSlotIndex;
-    private readonly Dictionary<int, SlotRuntimeState> _slotRuntimeByIndex;
-    private readonly Dictionary<int, SlotDocument> _slotDocumentsByIndex;
-    private readonly LinkedList<BackgroundHistoryEntry> _backgroundUndoStack;
-    private readonly LinkedList<BackgroundHistoryEntry> _backgroundRedoStack;
+    private readonly Dictionary<int, SlotRuntimeState> _slotRuntimeByIndex = new();
+    private readonly Dictionary<int, SlotDocument> _slotDocumentsByIndex = new();
+    private readonly LinkedList<BackgroundHistoryEntry> _backgroundUndoStack = new();
+    private readonly LinkedList<BackgroundHistoryEntry> _backgroundRedoStack = new();
     /// <summary>
     /// Records which history, move or background, each global undo step belongs to, so that undo
     /// and redo go to the right stack.
     /// </summary>
-    private readonly LinkedList<GlobalUndoOperationKind> _globalUndoStack;
-    private readonly LinkedList<GlobalUndoOperationKind> _globalRedoStack;
-    private readonly BackgroundLayerWindow _backgroundLayerWindow;
-    private readonly BackgroundLayerWindowManager _backgroundLayerWindowManager;
+    private readonly LinkedList<GlobalUndoOperationKind> _globalUndoStack = new();
+    private readonly LinkedList<GlobalUndoOperationKind> _globalRedoStack = new();
+    private readonly BackgroundLayerWindow _backgroundLayerWindow = new();
+    private readonly BackgroundLayerWindowManager _backgroundLayerWindowManager = new();
     /// <summary>
     /// Re-entrancy guards. While history is being applied, changes must not push new history
     /// entries.
@@ -462,8 +462,8 @@ public partial class OverlayWindow : Window
     private bool _isApplyingGlobalUndoRedo;
     private bool _isApplyingBackgroundHistory;
     private SlotBackgroundSnapshot? _activeBackground;
-    private readonly Rectangle _backgroundVisual;
-    private readonly Rectangle _backgroundPreviewVisual;
+    private readonly Rectangle _backgroundVisual = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+    private readonly Rectangle _backgroundPreviewVisual = new() { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
     private bool _isBackgroundDragInProgress;
     private bool _isBackgroundDragMoved;
     private Point _backgroundDragStartPoint;
@@ -471,9 +471,9 @@ public partial class OverlayWindow : Window
     private bool _lastZoomMainIconHasZoom;
     private bool _isEyedropperCaptureActive;
     private Color _eyedropperPreviewColor;
-    private readonly Rectangle _zoomSelectionVisual;
+    private readonly Rectangle _zoomSelectionVisual = new() { Stroke = new SolidColorBrush(System.Windows.Media.Colors.White), StrokeThickness = 1.5, StrokeDashArray = new System.Windows.Media.DoubleCollection { 4, 3 }, Visibility = Visibility.Collapsed, IsHitTestVisible = false };
     private readonly ShortcutManager _shortcutManager;
-    private readonly RadialShortcutActionResolver _radialShortcutActionResolver;
+    private readonly RadialShortcutActionResolver _radialShortcutActionResolver = new();
     private int _savedSelectionLimit;
     private bool _autoCaptureAllowed;
 
