@@ -293,7 +293,7 @@ public partial class App : System.Windows.Application
         _overlayHost.SetRadialPinned(true);
         // The overlay has to take mouse input while the pinned radial menu is open, or clicks
         // would pass through to the desktop.
-        SetOverlayClickThrough(clickThrough: false, reason: "MinimalModeOpen");
+        SetOverlayClickThrough(false, "MinimalModeOpen");
         ApplyCurrentToolLayoutOrder(_overlayHost);
         _overlayHost.ShowRadialMenuAnchored(_radialOrigin);
         _overlayHost.HighlightSelection(null, null);
@@ -349,7 +349,7 @@ public partial class App : System.Windows.Application
         // then bring back the last drawing tool.
         if (_appModeStore.State.CurrentTool == DrawingTool.Pointer)
         {
-            EnterIdle(reason: "PointerActivationStarted", clearCanvas: true);
+            EnterIdle("PointerActivationStarted", true);
         }
 
         if (_appModeStore.State.CurrentTool == DrawingTool.Idle && _lastNonIdleTool.HasValue)
@@ -357,10 +357,10 @@ public partial class App : System.Windows.Application
             DrawingTool toRestore = _lastNonIdleTool.Value;
             TransitionTool(
                 toRestore,
-                reason: "IdleActivationRestoreLastTool",
-                shouldPersist: true,
-                resetSession: toRestore == DrawingTool.Pointer,
-                enableStrongTextDeselection: toRestore == DrawingTool.Move);
+                "IdleActivationRestoreLastTool",
+                true,
+                toRestore == DrawingTool.Pointer,
+                toRestore == DrawingTool.Move);
         }
     }
 
@@ -374,7 +374,7 @@ public partial class App : System.Windows.Application
         _minimalModeRadialSessionActive = false;
         _isPinnedRadialVisible = false;
         _overlayHost.SetRadialPinned(false);
-        ResetRadialUiState(_overlayHost, forceOverlayStop: false);
+        ResetRadialUiState(_overlayHost, false);
         ApplyPointerMode();
 
         // The launcher returns to where the radial menu was anchored, not to its earlier dock
@@ -500,7 +500,7 @@ public partial class App : System.Windows.Application
             System.Windows.Application.Current.MainWindow = null;
         }
 
-        _overlayHost?.SetForceNativeMouseCursor(forceNativeCursor: false);
+        _overlayHost?.SetForceNativeMouseCursor(false);
         ResetIdleTimeout();
     }
 
@@ -509,7 +509,7 @@ public partial class App : System.Windows.Application
         // The native cursor is forced only while settings are visible and not minimized. Closing
         // the window always turns it off.
         bool shouldForceNativeCursor = window.IsVisible && window.WindowState != WindowState.Minimized;
-        _overlayHost?.SetForceNativeMouseCursor(forceNativeCursor: shouldForceNativeCursor);
+        _overlayHost?.SetForceNativeMouseCursor(shouldForceNativeCursor);
     }
 
     private bool IsMainWindowInteractionVisible()

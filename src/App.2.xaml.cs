@@ -572,12 +572,12 @@ public partial class App : System.Windows.Application
         return overlayHost.CanSafelyAutoEnterIdle();
     }
 
-    private bool EnterIdle(string reason, bool applyOverlayImmediately)
+    private bool EnterIdle(string reason, bool applyOverlayImmediately = true)
     {
         return TransitionTool(DrawingTool.Idle, reason, applyOverlayImmediately, setPointerSelection: false, setMoveSelection: false);
     }
 
-    private bool EnterPointer(string reason, bool applyOverlayImmediately)
+    private bool EnterPointer(string reason, bool applyOverlayImmediately = true)
     {
         return TransitionTool(DrawingTool.Pointer, reason, applyOverlayImmediately, setPointerSelection: true, setMoveSelection: false);
     }
@@ -587,7 +587,7 @@ public partial class App : System.Windows.Application
         return TransitionTool(DrawingTool.Move, reason, applyOverlayImmediately, setPointerSelection: false, setMoveSelection: true);
     }
 
-    private bool TransitionTool(DrawingTool targetTool, string reason, bool applyOverlayImmediately, bool setPointerSelection, bool setMoveSelection)
+    private bool TransitionTool(DrawingTool targetTool, string reason, bool applyOverlayImmediately = true, bool setPointerSelection = false, bool setMoveSelection = false)
     {
         var startedTicks = System.Diagnostics.Stopwatch.GetTimestamp();
         // Any tool switch except to Idle ends an eyedropper capture, unless the switch comes from
@@ -597,7 +597,7 @@ public partial class App : System.Windows.Application
             _overlayHost != null &&
             targetTool != DrawingTool.Idle)
         {
-            EndEyedropperCapture(_overlayHost, restoreScreenshot: false, commitSelection: false, $"ToolSwitch:{targetTool}");
+            EndEyedropperCapture(_overlayHost, false, false, $"ToolSwitch:{targetTool}");
         }
 
         var previousTool = _appModeStore.State.CurrentTool;

@@ -20,7 +20,7 @@ using Point = System.Windows.Point;
 
 namespace QuickPen.App;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     /// <summary>
     /// Maps a radial sector and its active child tool to the string option id used for that
@@ -160,7 +160,7 @@ public partial class App : Application
             return;
         }
 
-        EnterPointer($"IdleScreenClick", suppressFeedback: true);
+        EnterPointer($"IdleScreenClick", true);
 
         // While screenshot mode or a recording is active, the mode still switches but the click is
         // not replayed, so it never reaches the desktop.
@@ -193,7 +193,7 @@ public partial class App : Application
             return;
         }
 
-        EnterPointer("IdleSecondaryInput", suppressFeedback: true);
+        EnterPointer("IdleSecondaryInput", true);
 
         if (_isScreenshotModeActive || IsRecordingInProgress())
         {
@@ -257,7 +257,7 @@ public partial class App : Application
             return;
         }
 
-        EnterIdle("CanvasBecameEmptyAfterDelete", suppressFeedback: true);
+        EnterIdle("CanvasBecameEmptyAfterDelete", true);
         overlayHost.ShowActionFeedbackNearCursor("Idle", _lastCursorPoint);
     }
 
@@ -272,7 +272,7 @@ public partial class App : Application
             return;
         }
 
-        EnterIdle("PinnedRadialHoverAutoIdle", suppressFeedback: true);
+        EnterIdle("PinnedRadialHoverAutoIdle", true);
         overlayHost.ShowActionFeedbackNearCursor("Idle", _lastCursorPoint);
     }
 
@@ -313,7 +313,7 @@ public partial class App : Application
     {
         if (_isEyedropperCaptureActive)
         {
-            EndEyedropperCapture(overlayHost, restoreToolState: true, suppressFeedback: true, reason: "Escape");
+            EndEyedropperCapture(overlayHost, true, true, "Escape");
             return;
         }
 
@@ -332,7 +332,7 @@ public partial class App : Application
             _isPinnedRadialVisible = false;
             overlayHost.SetRadialPinned(false);
             _ignoreNextActivationEnded = true;
-            ResetRadialUiState(overlayHost, collapsePanel: false);
+            ResetRadialUiState(overlayHost, false);
             ApplyPointerMode();
             RestoreMinimalModeLauncherAfterPinnedRadialClose();
             return;
@@ -361,7 +361,7 @@ public partial class App : Application
         // so the recording keeps running.
         if (IsRecordingInProgress())
         {
-            EnterIdle("EscapeKeyDuringRecording", suppressFeedback: true);
+            EnterIdle("EscapeKeyDuringRecording", true);
             return;
         }
 
@@ -373,13 +373,13 @@ public partial class App : Application
             _isPinnedRadialVisible = false;
             overlayHost.SetRadialPinned(false);
             _ignoreNextActivationEnded = true;
-            ResetRadialUiState(overlayHost, collapsePanel: false);
+            ResetRadialUiState(overlayHost, false);
 
             EnterPointer(
                 preservePrintscreenSelectionWhenIdle
                     ? "EscapeKeyPreservePrintscreenSelection"
                     : "EscapeKeyPreserveRecordingSelection",
-                suppressFeedback: true);
+                true);
             RestoreMinimalModeLauncherAfterPinnedRadialClose();
 
             Drawing.Point preserveCursor = System.Windows.Forms.Cursor.Position;
@@ -393,7 +393,7 @@ public partial class App : Application
         _isScreenshotModeActive = false;
         _isMultiCapturePassiveSelectionActive = false;
         overlayHost.CancelScreenshotMode();
-        RestoreScreenshotAnnotationSession(overlayHost, restorePreviousDrawingTool: true);
+        RestoreScreenshotAnnotationSession(overlayHost, true);
         // The policy is evaluated against the tool in use before EnterIdle replaces it; after
         // EnterIdle the current tool would always be Idle.
         bool resetUndo = PointerEscapeUndoResetPolicy.ShouldResetUndoRedoHistory(_appModeStore.State.CurrentTool);
@@ -401,10 +401,10 @@ public partial class App : Application
         _isPinnedRadialVisible = false;
         overlayHost.SetRadialPinned(false);
         _ignoreNextActivationEnded = true;
-        ResetRadialUiState(overlayHost, collapsePanel: false);
+        ResetRadialUiState(overlayHost, false);
         RestoreMinimalModeLauncherAfterPinnedRadialClose();
         ClearActiveScreenFreezeCapture();
-        EnterIdle("EscapeKey", suppressFeedback: true);
+        EnterIdle("EscapeKey", true);
         if (resetUndo)
         {
             overlayHost.ClearUndoRedoHistory();
@@ -452,7 +452,7 @@ public partial class App : Application
 
     private bool IsSettingsWindowOpen()
     {
-        return Application.Current.MainWindow is MainWindow main && main.IsVisible;
+        return System.Windows.Application.Current.MainWindow is MainWindow main && main.IsVisible;
     }
 
     /// <summary>
@@ -521,9 +521,9 @@ public partial class App : Application
                 // paste leaves the current tool active.
                 _toolSelectionState.SetActiveTool(ToolId.Focus);
                 ApplyToolFromChildSelection(
-                    selectedToolId: ToolId.Focus,
-                    selectedChildToolId: ToolId.FocusSnapshot,
-                    feedbackLabel: "Focus Snapshot");
+                    ToolId.Focus,
+                    ToolId.FocusSnapshot,
+                    "Focus Snapshot");
                 ApplyOverlayMode();
                 ApplyPointerMode();
             }

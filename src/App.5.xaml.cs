@@ -231,9 +231,9 @@ public partial class App : System.Windows.Application
         TransitionTool(
             tool,
             $"ToolSelection:{childToolId}",
-            forceRemoveRadialFocus: false,
-            alignPointerWithSubmenu: alignPointerWithSubmenuTool,
-            alignMoveWithSubmenu: alignMoveWithSubmenuTool);
+            false,
+            alignPointerWithSubmenuTool,
+            alignMoveWithSubmenuTool);
         // Runs after TransitionTool so the sub-tool choice and the remembered child describe the
         // tool that was actually switched to.
         _appModeStore.SetSubToolSelection(tool, childToolId.ToString());

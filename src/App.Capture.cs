@@ -134,7 +134,7 @@ public partial class App
             if (mode == ScreenshotMode.Printscreen && _appModeStore.State.CurrentTool == DrawingTool.Pointer)
             {
                 // Preserve the frozen selection, but restore draw-capable overlay input after the capture tool click.
-                EnterIdle("PrintscreenSelectionPreserved", keepInteractive: true);
+                EnterIdle("PrintscreenSelectionPreserved", true);
             }
 
             ApplyPointerMode();
@@ -159,7 +159,7 @@ public partial class App
         if (_isScreenshotModeActive)
         {
             overlayHost.CancelScreenshotMode();
-            RestoreScreenshotAnnotationSession(overlayHost, restoreOriginalState: true);
+            RestoreScreenshotAnnotationSession(overlayHost, true);
             ClearActiveScreenFreezeCapture();
         }
 
@@ -171,13 +171,13 @@ public partial class App
         _isPendingScreenshotSelectionInteractionEnabled = true;
         overlayHost.SetTimedExpirationSuppressed(false);
         _recordingControlsHoverTimer.Start();
-        SetOverlayClickThrough(clickThrough: false, "ScreenshotModeStart");
+        SetOverlayClickThrough(false, "ScreenshotModeStart");
         // The freeze lock must be set before StartScreenshotMode so the overlay starts in the
         // right mode.
         overlayHost.SetScreenshotFreezeLocked(IsEffectiveScreenshotFreezeLocked(overlayHost));
         if (lockSelectionRequested && IsRadialSessionVisible())
         {
-            ResetRadialUiState(overlayHost, autoFocusPrimaryPointer: true);
+            ResetRadialUiState(overlayHost, true);
         }
         overlayHost.StartScreenshotMode(mode);
         // The capture runs after the overlay has entered screenshot mode. On failure, every flag
@@ -190,7 +190,7 @@ public partial class App
                 _isMultiCapturePassiveSelectionActive = false;
                 overlayHost.SetTimedExpirationSuppressed(false);
                 overlayHost.CancelScreenshotMode();
-                RestoreScreenshotAnnotationSession(overlayHost, restoreOriginalState: true);
+                RestoreScreenshotAnnotationSession(overlayHost, true);
                 ClearActiveScreenFreezeCapture();
                 return mode == ScreenshotMode.Ocr ? "OCR freeze failed" : "Printscreen freeze failed";
             }
@@ -269,7 +269,7 @@ public partial class App
 
     private void OnScreenshotCaptureCancelled(IOverlayHost overlayHost)
     {
-        overlayHost.CompleteCaptureSelectionWorkflow(captureExecuted: false, cancelled: true);
+        overlayHost.CompleteCaptureSelectionWorkflow(false, true);
 
         if (_activeRecordingSession is not null)
         {
@@ -288,10 +288,10 @@ public partial class App
         overlayHost.SetTimedExpirationSuppressed(false);
         overlayHost.SetRecordingZoomFrameState(null);
         overlayHost.SetRecordingZoomLevel(VideoRecordingZoomLevel.Zoom1x);
-        RestoreScreenshotAnnotationSession(overlayHost, restoreOriginalState: true);
+        RestoreScreenshotAnnotationSession(overlayHost, true);
         ClearActiveScreenFreezeCapture();
         overlayHost.ShowActionFeedbackNearCursor("Screenshot cancelled", _lastCursorPoint);
-        EnterIdle("CaptureCancelled", keepInteractive: true);
+        EnterIdle("CaptureCancelled", true);
         RefreshRecordingControlsRadialUi();
     }
 
@@ -299,8 +299,8 @@ public partial class App
     {
         if (request.Mode is not (ScreenshotMode.Video or ScreenshotMode.Gif))
         {
-            ClearActiveRecordingAudioState(clearPath: true);
-            overlayHost.CompleteCaptureSelectionWorkflow(captureExecuted: false);
+            ClearActiveRecordingAudioState(true);
+            overlayHost.CompleteCaptureSelectionWorkflow(false);
             return;
         }
 
@@ -308,26 +308,26 @@ public partial class App
         if (!region.IsValid)
         {
             overlayHost.ShowActionFeedbackNearCursor("Invalid selection", _lastCursorPoint);
-            overlayHost.CompleteCaptureSelectionWorkflow(captureExecuted: false);
+            overlayHost.CompleteCaptureSelectionWorkflow(false);
             return;
         }
 
         if (_activeRecordingSession is not null)
         {
             overlayHost.ShowActionFeedbackNearCursor("Recording already active", _lastCursorPoint);
-            overlayHost.CompleteCaptureSelectionWorkflow(captureExecuted: false);
+            overlayHost.CompleteCaptureSelectionWorkflow(false);
             return;
         }
 
         if (!TryCreateRecordingSession(request, out RecordingSessionBase? session, out string modeLabel, out string failureReason))
         {
-            ClearActiveRecordingAudioState(clearPath: true);
+            ClearActiveRecordingAudioState(true);
             string message = string.IsNullOrWhiteSpace(failureReason)
                 ? "Failed to initialize recording."
                 : $"Failed to initialize recording. {failureReason}";
             _screenshotNotificationService?.ShowInfo(modeLabel, message);
             overlayHost.SetRecordingState(RecordingWorkflowState.ReadyToRecord, TimeSpan.Zero);
-            overlayHost.CompleteCaptureSelectionWorkflow(captureExecuted: false);
+            overlayHost.CompleteCaptureSelectionWorkflow(false);
             return;
         }
 
@@ -558,7 +558,7 @@ public partial class App
         {
             if (_isScreenshotModeActive)
             {
-                overlayHost.CompleteCaptureSelectionWorkflow(captureExecuted: false);
+                overlayHost.CompleteCaptureSelectionWorkflow(false);
                 _recordingControlsHoverTimer.Stop();
 
                 _isScreenshotModeActive = false;
@@ -571,11 +571,11 @@ public partial class App
                 overlayHost.SetRecordingZoomFrameState(null);
                 overlayHost.SetRecordingZoomLevel(VideoRecordingZoomLevel.Zoom1x);
                 overlayHost.CancelScreenshotMode();
-                RestoreScreenshotAnnotationSession(overlayHost, restoreOriginalState: true);
-                ClearActiveRecordingAudioState(clearPath: true);
+                RestoreScreenshotAnnotationSession(overlayHost, true);
+                ClearActiveRecordingAudioState(true);
                 ClearActiveScreenFreezeCapture();
                 overlayHost.ShowActionFeedbackNearCursor("Recording cancelled", _lastCursorPoint);
-                EnterIdle("CaptureCancelled", keepInteractive: true);
+                EnterIdle("CaptureCancelled", true);
                 RefreshRecordingControlsRadialUi();
             }
 

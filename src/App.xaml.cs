@@ -74,7 +74,7 @@ public partial class App : WinFormsApplication
         IGlobalInputMonitor monitor = new GlobalInputMonitor(
             _nativeInput,
             _shortcutManager,
-            () => _appModeStore.State.CurrentTool == ToolId.Pointer,
+            () => _appModeStore.State.CurrentTool == DrawingTool.Pointer,
             () => _overlayHost.AllowsInkUndoHotkeyFromOtherApps,
             () => _overlayHost.AllowsInkRedoHotkeyFromOtherApps,
             IsRadialSessionVisible,
@@ -93,7 +93,7 @@ public partial class App : WinFormsApplication
         var cursorPosition = System.Windows.Forms.Cursor.Position;
         _lastMinimalModeCursorPoint = new Point(cursorPosition.X, cursorPosition.Y);
         _lastMinimalModeCursorMoveUtc = DateTime.UtcNow;
-        _minimalModeVisibilityTimer.Tick += OnMinimalModeVisibilityTick;
+        _minimalModeVisibilityTimer.Tick += (_, _) => EvaluateMinimalModeVisibility();
         UpdateMinimalModeVisibilityTimerState();
 
         // The slot tool's active child can only be resolved once the slots service is bound to the
@@ -127,23 +127,23 @@ public partial class App : WinFormsApplication
         _overlayHost.RecordingCancelRequested += () => OnRecordingCancelRequested(overlayHost);
         _overlayHost.ScreenshotFreezeToggleRequested += () => OnScreenshotFreezeToggleRequested(overlayHost);
         _overlayHost.RecordingZoomLevelRequested += zoom => OnRecordingZoomLevelRequested(zoom, overlayHost);
-        _overlayHost.RecordingCursorCaptureToggled += enabled => OnRecordingCursorCaptureToggled(enabled, overlayHost);
+        _overlayHost.RecordingCursorCaptureToggled += enabled => OnRecordingCursorCaptureToggled(enabled);
         _overlayHost.RecordingSystemAudioCaptureToggled += enabled => OnRecordingSystemAudioCaptureToggled(enabled, overlayHost);
         _overlayHost.RecordingMicrophoneCaptureToggled += enabled => OnRecordingMicrophoneCaptureToggled(enabled, overlayHost);
         _overlayHost.RecordingVideoQualityChanged += quality => OnRecordingVideoQualityChanged(quality, overlayHost);
-        _overlayHost.RecordingSpeedMultiplierRequested += speed => OnRecordingSpeedMultiplierRequested(speed, overlayHost);
+        _overlayHost.RecordingSpeedMultiplierRequested += speed => OnRecordingSpeedMultiplierRequested(speed);
         _overlayHost.ScreenshotCaptureModeChanged += mode => OnScreenshotCaptureModeChanged(mode, overlayHost);
         _overlayHost.LayoutEditModeChanged += enabled => OnLayoutEditModeChanged(enabled, overlayHost);
         _overlayHost.LayoutResetRequested += () => OnLayoutResetRequested(overlayHost);
         _overlayHost.InteractionObserved += ResetIdleTimeout;
         _overlayHost.IdleCanvasPrimaryClickRequested += () => OnIdleCanvasPrimaryClickRequested(overlayHost);
-        _overlayHost.IdleCanvasSecondaryInputRequested += (kind, delta) => OnIdleCanvasSecondaryInputRequested(kind, delta, overlayHost);
-        _overlayHost.BatchDeleteCompleted += OnBatchDeleteCompleted;
+        _overlayHost.IdleCanvasSecondaryInputRequested += (kind, delta) => OnIdleCanvasSecondaryInputRequested(overlayHost, kind, delta);
+        _overlayHost.BatchDeleteCompleted += canvasEmpty => OnBatchDeleteCompleted(canvasEmpty, overlayHost);
         _overlayHost.PendingScreenshotBackgroundClickRequested += () => OnPendingScreenshotBackgroundClickRequested(overlayHost);
         _overlayHost.ScreenshotSelectionEditExitRequested += () => OnScreenshotSelectionEditExitRequested(overlayHost);
         _overlayHost.ScreenshotRecordingControlsClicked += () => OnScreenshotRecordingControlsClicked(overlayHost);
         _overlayHost.ScreenshotAutoCaptureRunningChanged += running => OnScreenshotAutoCaptureRunningChanged(running, overlayHost);
-        _overlayHost.OverlayBoundsRecoveryFailed += screenNumber => OnOverlayBoundsRecoveryFailed(screenNumber, overlayHost);
+        _overlayHost.OverlayBoundsRecoveryFailed += screenNumber => OnOverlayBoundsRecoveryFailed(screenNumber);
         _overlayHost.CaptureSelectionBookmarksChanged += () => OnCaptureSelectionBookmarksChanged(overlayHost);
         // Persisted values loaded earlier are pushed into the overlay only now, because the
         // overlay did not exist when LoadPersistedPreferences ran.
@@ -162,9 +162,9 @@ public partial class App : WinFormsApplication
         monitor.ShortcutActionRequested += actionKey => OnShortcutActionRequested(actionKey, overlayHost);
         monitor.GlobalRecordingZoomLevelRequested += zoom => OnRecordingZoomLevelRequested(zoom, overlayHost);
         monitor.PointerSpotlightHotkeyActiveChanged += active => OnPointerSpotlightHotkeyActiveChanged(active, overlayHost);
-        monitor.GlobalMouseWheelDetected += delta => overlayHost.HandleGlobalMouseWheel(delta);
-        monitor.GlobalMiddleMouseHoldChanged += isHeld => overlayHost.SetGlobalMiddleMouseHeld(isHeld);
-        monitor.GlobalAltHoldChanged += isHeld => overlayHost.SetGlobalAltHeld(isHeld);
+        monitor.GlobalMouseWheelDetected += delta => overlayHost.RegisterGlobalInputLabelWheel(delta);
+        monitor.GlobalMiddleMouseHoldChanged += isHeld => overlayHost.SetTemporaryToolOverride(TemporaryToolOverrideKind.MiddleMove, isHeld);
+        monitor.GlobalAltHoldChanged += isHeld => overlayHost.SetTemporaryToolOverride(TemporaryToolOverrideKind.AltEraser, isHeld);
         // Kept in a field so other members can reach it; its lifetime is driven by the coordinator
         // started below.
         _inputMonitor = monitor;
@@ -436,7 +436,7 @@ public partial class App : WinFormsApplication
             _radialActivationToken++;
             _isPinnedRadialVisible = false;
             overlayHost.SetRadialPinned(false);
-            ResetRadialUiState(overlayHost, resetSelection: false);
+            ResetRadialUiState(overlayHost, false);
             ApplyPointerMode();
             RestoreMinimalModeLauncherAfterPinnedRadialClose();
             overlayHost.ShowActionFeedbackNearCursor(

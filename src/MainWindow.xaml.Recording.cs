@@ -955,7 +955,7 @@ public partial class App
         var captureSw = System.Diagnostics.Stopwatch.GetTimestamp();
         basePngBytes = Array.Empty<byte>();
         var overlay = _overlayHost;
-        var mainWindow = Application.Current.MainWindow;
+        var mainWindow = System.Windows.Application.Current.MainWindow;
         var wasMainWindowVisible = mainWindow?.IsVisible == true;
         var previousMainWindowOpacity = mainWindow?.Opacity ?? 1.0;
         var previousMainWindowHitTestVisible = mainWindow?.IsHitTestVisible ?? true;

@@ -925,8 +925,8 @@ public partial class MainWindow : Window
     private void BindLanguageOptions()
     {
         LanguageComboBox.ItemsSource = AppLocalization.Current.SupportedLanguages;
-        LanguageComboBox.DisplayMemberPath = nameof(LanguageOption.DisplayName);
-        LanguageComboBox.SelectedValuePath = nameof(LanguageOption.Code);
+        LanguageComboBox.DisplayMemberPath = nameof(LocalizationLanguageOption.DisplayName);
+        LanguageComboBox.SelectedValuePath = nameof(LocalizationLanguageOption.Code);
 
         SelectLanguageCode(LocalizationService.ToCode(AppLocalization.Current.CurrentLanguage));
     }

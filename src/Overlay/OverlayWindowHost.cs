@@ -21,6 +21,7 @@ public sealed class OverlayWindowHost : IOverlayHost
 {
     private readonly ShortcutManager _shortcutManager;
     private OverlayWindow? _window;
+    private DrawingTool _activeTool = DrawingTool.Idle;
     private SlotsState? _pendingSlotsState;
     private bool _isRadialPinned;
     private CaptureSelectionBookmarksSnapshot _captureSelectionBookmarks = new();
@@ -249,8 +250,18 @@ public sealed class OverlayWindowHost : IOverlayHost
 
     public void SetTool(DrawingTool tool)
     {
+        _activeTool = tool;
         _window?.SetTool(tool);
     }
+
+    /// <summary>
+    /// While the overlay is shown with a drawing tool active, the global undo and redo hotkeys act
+    /// on its ink even when another application has the focus.
+    /// </summary>
+    public bool AllowsInkUndoHotkeyFromOtherApps =>
+        _window is { IsVisible: true } && _activeTool is not (DrawingTool.Idle or DrawingTool.Pointer);
+
+    public bool AllowsInkRedoHotkeyFromOtherApps => AllowsInkUndoHotkeyFromOtherApps;
 
     public void SetTemporaryToolOverride(TemporaryToolOverrideKind kind, bool active)
     {
