@@ -93,8 +93,11 @@ public partial class App
     /// <summary>
     /// The Shift double-tap hotkey lights the pointer spotlight only while the spotlight is on.
     /// </summary>
-    private void OnPointerSpotlightHotkeyActiveChanged(bool active, IOverlayHost overlayHost) =>
+    private void OnPointerSpotlightHotkeyActiveChanged(bool active, IOverlayHost overlayHost)
+    {
+        _isPointerSpotlightHotkeyActive = active;
         overlayHost.SetPointerSpotlightActive(active && _appModeStore.State.PointerSpotlightEnabled);
+    }
 
     private void OnSavedSelectionLimitReached() => _upgradePromptService.Show(Feature.UnlimitedSavedSelections);
 

@@ -546,15 +546,23 @@ public partial class OverlayWindow
     }
 
     /// <summary>
-    /// Left presses on the overlay canvas go to the screenshot tool while it is active, else to the
-    /// active tool; in Idle they are reported to the owner. A handled press captures the mouse
-    /// until release.
+    /// Left presses on the overlay canvas confirm the eyedropper colour while it samples, go to the
+    /// screenshot tool while it is active, else to the active tool; in Idle they are reported to the
+    /// owner. A handled press captures the mouse until release.
     /// </summary>
     private void OnOverlayCanvasMouseLeftButtonDown(object? sender, MouseButtonEventArgs e)
     {
         ReportInteraction();
         var point = e.GetPosition(OverlayCanvas);
         bool handled;
+        if (_isEyedropperCaptureActive)
+        {
+            UpdateEyedropperSampleFromCursor();
+            EyedropperColorCaptureConfirmed?.Invoke(_eyedropperPreviewColor);
+            e.Handled = true;
+            return;
+        }
+
         if (_screenshotTool.IsActive)
         {
             handled = _screenshotTool.HandleMouseDown(point, Keyboard.Modifiers);
