@@ -141,15 +141,13 @@ public abstract class RecordingSessionBase : IVideoRecordingSpeedSession, IDispo
 
         State = RecordingWorkflowState.Finalizing;
         _recordedClock.Stop();
-        await Task.Run(() =>
+        var completed = await Task.Run(() =>
         {
             StopCaptureThread();
             return _encoder.Complete();
-        }).ContinueWith(task =>
-        {
-            State = task.Result ? RecordingWorkflowState.Completed : RecordingWorkflowState.Cancelled;
-        }, TaskScheduler.Default).ConfigureAwait(false);
-        return State == RecordingWorkflowState.Completed && File.Exists(_encoder.OutputPath) ? _encoder.OutputPath : null;
+        });
+        State = completed ? RecordingWorkflowState.Completed : RecordingWorkflowState.Cancelled;
+        return completed && File.Exists(_encoder.OutputPath) ? _encoder.OutputPath : null;
     }
 
     /// <summary>
@@ -162,7 +160,7 @@ public abstract class RecordingSessionBase : IVideoRecordingSpeedSession, IDispo
         {
             StopCaptureThread();
             _encoder.Cancel();
-        }).ConfigureAwait(false);
+        });
         State = RecordingWorkflowState.Cancelled;
     }
 
