@@ -48,8 +48,8 @@ internal sealed class CanvasVisibilityAnimator
                     return;
                 }
 
-                ClearAnimations();
                 onCompleted();
+                ClearAnimations();
             };
             element.BeginAnimation(UIElement.OpacityProperty, animation);
         }

@@ -47,6 +47,7 @@ public partial class MinimalModeWindow : Window
         MouseLeftButtonDown += OnLauncherMouseLeftButtonDown;
         MouseMove += OnLauncherMouseMove;
         MouseLeftButtonUp += OnLauncherMouseLeftButtonUp;
+        Closing += (_, _) => _visibilityLocked = false;
         IsVisibleChanged += (_, _) =>
         {
             if (!IsVisible && _visibilityLocked)
