@@ -71,7 +71,7 @@ public sealed class NativeInput
     }
 
     public Point GetCursorPosition() =>
-        GetCursorPos(out var point) ? new Point(point.X, point.Y) : new Point(0, 0);
+        NativeMethods.TryGetCursorPosition(out var point) ? point : new Point(0, 0);
 
     public void SimulateLeftClick() => SendMouse(MouseEventLeftDown, MouseEventLeftUp, 0);
     public void SimulateRightClick() => SendMouse(MouseEventRightDown, MouseEventRightUp, 0);
@@ -94,19 +94,8 @@ public sealed class NativeInput
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int vKey);
 
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetCursorPos(out CursorPoint point);
-
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, Input[] inputs, int size);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct CursorPoint
-    {
-        public int X;
-        public int Y;
-    }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct Input
