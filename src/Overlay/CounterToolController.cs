@@ -605,6 +605,57 @@ internal sealed class CounterToolController
         return true;
     }
 
+    /// <summary>
+    /// Ends the gesture that HandleMouseDown began. A create press places the marker, with an arrow
+    /// to the release point when dragged far enough, and opens its label editor; a drag from the
+    /// body handle adds an arrow; a move becomes one undo entry; a plain click on the marker that
+    /// was already selected opens its editor.
+    /// </summary>
+    public bool HandleMouseUp(Point point)
+    {
+        if (!_isActive || _dragMode == CounterDragMode.None)
+        {
+            return false;
+        }
+
+        var dragMode = _dragMode;
+        _dragMode = CounterDragMode.None;
+        HideCreatePreview();
+        if (dragMode == CounterDragMode.CreateMarker)
+        {
+            BeginEditing(CreateMarker(point, IsArrowCreation(_pointerDown, point, _nextMarkerRadius)), isNewMarker: true);
+            _hideCursorUntilNextPointerMove = true;
+        }
+        else if (dragMode == CounterDragMode.CreateFromBodyHandle)
+        {
+            if (_arrowCreateSourceMarker is { } source && IsArrowCreation(_pointerDown, point, ResolveMarkerRadius(source)))
+            {
+                PushUndoSnapshot(_pendingDragSnapshot);
+                source.Arrows.Add(new CounterArrowAnnotation { TipX = point.X, TipY = point.Y });
+            }
+        }
+        else if (_dragMoved)
+        {
+            PushUndoSnapshot(_pendingDragSnapshot);
+        }
+        else if (dragMode == CounterDragMode.MoveBody && _pointerDownOnSelectedMarker && _selectedMarker is { } selected)
+        {
+            BeginEditing(selected);
+        }
+
+        if (dragMode == CounterDragMode.MoveBody)
+        {
+            MoveDragEnded?.Invoke();
+        }
+
+        _pendingDragSnapshot = null;
+        _arrowCreateSourceMarker = null;
+        _dragArrowId = null;
+        RefreshMarkerVisuals();
+        UpdatePreviewVisual();
+        return true;
+    }
+
     public bool HandleMouseWheel(int delta)
     {
         if (!_isActive)
@@ -1099,7 +1150,7 @@ internal sealed class CounterToolController
     /// The marker is placed at the press point (_pointerDown), and releasePoint is only used as the
     /// arrow tip.
     /// </summary>
-    private void CreateMarker(Point releasePoint, bool hasArrow)
+    private CounterAnnotation CreateMarker(Point releasePoint, bool hasArrow)
     {
         EndEditing();
         PushUndoSnapshot(CaptureSnapshot());
@@ -1142,6 +1193,7 @@ internal sealed class CounterToolController
         // last.
         UpdatePreviewAfterSequenceChange(forceDefault: true);
         RefreshMarkerVisuals();
+        return marker;
     }
 
     private void BeginEditing(CounterAnnotation marker, bool isNewMarker = false)

@@ -16,7 +16,6 @@ namespace QuickPen.App.Overlay;
 public partial class OverlayWindow
 {
     private const double DrawableRotationHandleSize = 12d;
-    private const double ShapeTextSwatchSpacing = 4d;
     private const double MaximumEditedStrokeWidth = 72d;
 
     private static readonly Color[] ShapeTextPaletteColors =
@@ -151,20 +150,13 @@ public partial class OverlayWindow
             return true;
         }
 
-        var bounds = ResolveSelectedDrawableBounds();
-        bounds.Inflate(DrawableRotationHandleOffset, DrawableRotationHandleOffset);
-        return !bounds.IsEmpty && bounds.Contains(pointerPosition);
-    }
-
-    private Rect ResolveSelectedDrawableBounds()
-    {
-        var bounds = Rect.Empty;
-        foreach (var stroke in GetEditableSelectedDrawableStrokes())
+        if (!TryGetDrawableSelectionBounds(out var bounds))
         {
-            bounds.Union(stroke.GetBounds());
+            return false;
         }
 
-        return bounds;
+        bounds.Inflate(DrawableRotationHandleOffset, DrawableRotationHandleOffset);
+        return bounds.Contains(pointerPosition);
     }
 
     /// <summary>
@@ -172,8 +164,7 @@ public partial class OverlayWindow
     /// </summary>
     private void RefreshDrawableSelectionVisuals()
     {
-        var bounds = ResolveSelectedDrawableBounds();
-        var visible = !bounds.IsEmpty && _drawingsVisible;
+        var visible = TryGetDrawableSelectionBounds(out var bounds) && _drawingsVisible;
         var outline = visible ? new RectangleGeometry(bounds) : null;
         _drawableSelectionOuterPath.Data = outline;
         _drawableSelectionInnerPath.Data = outline;
@@ -186,19 +177,26 @@ public partial class OverlayWindow
             visual.Visibility = showResize ? Visibility.Visible : Visibility.Collapsed;
             if (showResize)
             {
-                var center = ResolveResizeHandleCenter(handle, bounds);
+                var center = ResolveDrawableResizeHandleCenter(handle, bounds);
                 Canvas.SetLeft(visual, center.X - (DrawableEditHandleSize / 2));
                 Canvas.SetTop(visual, center.Y - (DrawableEditHandleSize / 2));
             }
         }
 
-        var showCorners = visible && TryResolveCornerRadiusEditableSelection(out _, out _, out _, out _, out _);
+        var showCorners = TryResolveCornerRadiusEditableSelection(out var baseBounds, out var topLeft, out var topRight, out var bottomRight, out var bottomLeft) && visible;
         foreach (var (handle, visual) in _drawableCornerRadiusHandles)
         {
             visual.Visibility = showCorners ? Visibility.Visible : Visibility.Collapsed;
             if (showCorners)
             {
-                var center = ResolveCornerRadiusHandleCenter(handle, bounds);
+                var radius = handle switch
+                {
+                    DrawableCornerRadiusHandle.TopLeft => topLeft,
+                    DrawableCornerRadiusHandle.TopRight => topRight,
+                    DrawableCornerRadiusHandle.BottomRight => bottomRight,
+                    _ => bottomLeft
+                };
+                var center = ResolveCornerRadiusHandleCenter(handle, baseBounds, radius);
                 Canvas.SetLeft(visual, center.X - (DrawableCornerRadiusHandleSize / 2));
                 Canvas.SetTop(visual, center.Y - (DrawableCornerRadiusHandleSize / 2));
             }
@@ -207,7 +205,7 @@ public partial class OverlayWindow
         _drawableRotationHandle.Visibility = showResize ? Visibility.Visible : Visibility.Collapsed;
         if (showResize)
         {
-            Canvas.SetLeft(_drawableRotationHandle, bounds.Left + (bounds.Width / 2) - (DrawableRotationHandleSize / 2));
+            Canvas.SetLeft(_drawableRotationHandle, bounds.Right + DrawableRotationHandleOffset - (DrawableRotationHandleSize / 2));
             Canvas.SetTop(_drawableRotationHandle, bounds.Top - DrawableRotationHandleOffset - (DrawableRotationHandleSize / 2));
         }
 
@@ -215,25 +213,13 @@ public partial class OverlayWindow
         RefreshShapeTextEditAffordance();
     }
 
-    private static Point ResolveResizeHandleCenter(DrawableResizeHandle handle, Rect bounds) => handle switch
-    {
-        DrawableResizeHandle.TopLeft => bounds.TopLeft,
-        DrawableResizeHandle.Top => new Point(bounds.Left + (bounds.Width / 2), bounds.Top),
-        DrawableResizeHandle.TopRight => bounds.TopRight,
-        DrawableResizeHandle.Right => new Point(bounds.Right, bounds.Top + (bounds.Height / 2)),
-        DrawableResizeHandle.BottomRight => bounds.BottomRight,
-        DrawableResizeHandle.Bottom => new Point(bounds.Left + (bounds.Width / 2), bounds.Bottom),
-        DrawableResizeHandle.BottomLeft => bounds.BottomLeft,
-        DrawableResizeHandle.Left => new Point(bounds.Left, bounds.Top + (bounds.Height / 2)),
-        _ => new Point(bounds.Left + (bounds.Width / 2), bounds.Top + (bounds.Height / 2))
-    };
-
     /// <summary>
-    /// Corner-radius handles sit just inside each corner, off the resize handles.
+    /// A corner-radius handle sits on the diagonal inside its corner, as far from the corner as the
+    /// radius that a drag to it sets, and at least the minimum inset off the resize handle.
     /// </summary>
-    private static Point ResolveCornerRadiusHandleCenter(DrawableCornerRadiusHandle handle, Rect bounds)
+    private static Point ResolveCornerRadiusHandleCenter(DrawableCornerRadiusHandle handle, Rect bounds, double radius)
     {
-        var inset = Math.Min(DrawableCornerRadiusHandleMinInset, Math.Min(bounds.Width, bounds.Height) / 4);
+        var inset = Math.Max(radius, DrawableCornerRadiusHandleMinInset) / Math.Sqrt(2);
         var corner = ResolveDrawableCornerForHandle(handle, bounds);
         return new Point(
             corner.X + (corner.X <= bounds.Left ? inset : -inset),
@@ -357,6 +343,10 @@ public partial class OverlayWindow
     {
         _shapeTextColorSwatchHits.Clear();
         var show = IsShapeTextEditing && !_shapeTextEditingBounds.IsEmpty;
+        var activeArgb = 0;
+        var hasActiveColor = _shapeTextEditingElementId is { } editingElementId && DrawingCanvas.Strokes.Any(stroke =>
+            DrawableStrokeMetadata.TryGetElementId(stroke, out var id) && id == editingElementId &&
+            DrawableStrokeMetadata.TryGetShapeTextColorArgb(stroke, out activeArgb));
         while (_shapeTextColorSwatches.Count < ShapeTextPaletteColors.Length)
         {
             var swatch = new Ellipse { Width = ShapeTextColorSwatchSize, Height = ShapeTextColorSwatchSize, Stroke = Brushes.White, StrokeThickness = 1, IsHitTestVisible = false };
@@ -375,11 +365,15 @@ public partial class OverlayWindow
             }
 
             var color = ShapeTextPaletteColors[index];
-            var left = _shapeTextEditingBounds.Left + (index * (ShapeTextColorSwatchSize + ShapeTextSwatchSpacing));
-            var top = _shapeTextEditingBounds.Top - ShapeTextColorSwatchSize - ShapeTextSwatchSpacing;
+            var left = _shapeTextEditingBounds.Left + (index * (ShapeTextColorSwatchSize + ShapeTextColorSwatchSpacing));
+            var top = _shapeTextEditingBounds.Top - ShapeTextColorSwatchSize - ShapeTextColorPaletteGap;
+            // The swatch of the text's current colour is drawn larger, centred on its slot.
+            var size = hasActiveColor && ToArgb(color) == activeArgb ? ShapeTextColorSwatchActiveSize : ShapeTextColorSwatchSize;
+            swatch.Width = size;
+            swatch.Height = size;
             swatch.Fill = new SolidColorBrush(color);
-            Canvas.SetLeft(swatch, left);
-            Canvas.SetTop(swatch, top);
+            Canvas.SetLeft(swatch, left - ((size - ShapeTextColorSwatchSize) / 2));
+            Canvas.SetTop(swatch, top - ((size - ShapeTextColorSwatchSize) / 2));
             _shapeTextColorSwatchHits.Add((new Rect(left, top, ShapeTextColorSwatchSize, ShapeTextColorSwatchSize), color));
         }
     }
@@ -398,7 +392,7 @@ public partial class OverlayWindow
                 continue;
             }
 
-            var argb = (color.A << 24) | (color.R << 16) | (color.G << 8) | color.B;
+            var argb = ToArgb(color);
             foreach (var stroke in DrawingCanvas.Strokes)
             {
                 if (DrawableStrokeMetadata.TryGetElementId(stroke, out var id) && id == _shapeTextEditingElementId.Value)
@@ -414,6 +408,8 @@ public partial class OverlayWindow
 
         return false;
     }
+
+    private static int ToArgb(Color color) => (color.A << 24) | (color.R << 16) | (color.G << 8) | color.B;
 
     /// <summary>
     /// The current colour, keeping each stroke's own alpha, becomes the colour of the selection.
@@ -501,12 +497,12 @@ public partial class OverlayWindow
     }
 
     /// <summary>
-    /// Each notch scales the colour channels by 5% brighter or darker.
+    /// Each notch scales the colour channels by one brightness step brighter or darker.
     /// </summary>
     private bool ApplySelectionBrightnessDelta(double notches)
     {
         var strokes = GetEditableSelectedDrawableStrokes();
-        var factor = Math.Max(0, 1 + (0.05 * notches));
+        var factor = Math.Max(0, 1 + (DrawableBrightnessWheelStep * notches));
         var changed = false;
         foreach (var stroke in strokes)
         {
@@ -543,6 +539,46 @@ public partial class OverlayWindow
     {
         _lastPointerPositionInOverlay = e.GetPosition(OverlayCanvas);
         UpdateToolCursorPosition(_lastPointerPositionInOverlay);
+        UpdatePostItPreviewPlacement(_lastPointerPositionInOverlay);
+        if (CanHandleCounterCanvasPointer(e.OriginalSource))
+        {
+            _counterTool.UpdatePointerPosition(_lastPointerPositionInOverlay);
+        }
+
+        if (e.LeftButton == MouseButtonState.Released)
+        {
+            UpdateHoverCursor(_lastPointerPositionInOverlay);
+        }
+    }
+
+    /// <summary>
+    /// The counter, text and drawable tools show the cursor of what lies under the pointer; the
+    /// text badge hides while the pointer is over a text element.
+    /// </summary>
+    private void UpdateHoverCursor(Point point)
+    {
+        if (_activeTool == DrawingTool.Counter && _counterTool.IsActive)
+        {
+            SetWindowCursor(_counterTool.ResolveHoverCursor(point));
+        }
+        else if (_activeTool is DrawingTool.Text or DrawingTool.LabelText or DrawingTool.InputLabel)
+        {
+            var isOverText = _textTool.IsPointerOverText(point);
+            if (isOverText != _isPointerOverTextElement)
+            {
+                _isPointerOverTextElement = isOverText;
+                UpdateToolCursorVisual();
+            }
+
+            if (TextCursorBadge.Visibility != Visibility.Visible)
+            {
+                SetWindowCursor(_textTool.ResolveCursor(point));
+            }
+        }
+        else if (IsDrawableInteractionTool(_activeTool))
+        {
+            SetWindowCursor(TryResolveDrawableHoverCursor(point, out var cursor) ? cursor : _lastComputedShowToolCursor ? Cursors.None : null);
+        }
     }
 
     /// <summary>
@@ -574,12 +610,15 @@ public partial class OverlayWindow
         }
         else
         {
-            handled = _activeTool switch
+            // As on the ink canvas, a shape tool's press first selects or edits an existing drawable.
+            _pendingDrawableTapStroke = null;
+            handled = (IsShapeTool(_activeTool) && TryBeginDrawableInteraction(point, e.ClickCount)) || _activeTool switch
             {
                 DrawingTool.Move => HandleMoveToolMouseLeftButtonDown(point, e.ClickCount),
                 DrawingTool.Zoom => HandleZoomMouseLeftButtonDown(point),
-                DrawingTool.Counter => _counterTool.HandleMouseDown(point),
+                DrawingTool.Counter => CanHandleCounterCanvasPointer(e.OriginalSource) && _counterTool.HandleMouseDown(point),
                 DrawingTool.PostIt => _postItTool.HandleMouseDown(point, e.ClickCount),
+                DrawingTool.InputLabel when !CanHandleInputLabelCanvasPointer(e.OriginalSource, point) => false,
                 DrawingTool.Text or DrawingTool.LabelText or DrawingTool.InputLabel => _textTool.HandleMouseDown(point, e.ClickCount, e.OriginalSource),
                 DrawingTool.FocusBlur or DrawingTool.FocusSpotlight or DrawingTool.FocusMask or DrawingTool.FocusSnapshot =>
                     _focusTool.HandleMouseDown(point, e.ClickCount, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)),
@@ -617,7 +656,7 @@ public partial class OverlayWindow
             DrawingTool.FocusBlur or DrawingTool.FocusSpotlight or DrawingTool.FocusMask or DrawingTool.FocusSnapshot =>
                 _focusTool.HandleMouseMove(point, leftPressed, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)),
             DrawingTool.BackgroundSolid or DrawingTool.BackgroundPattern or DrawingTool.BackgroundBlackCanvas => HandleBackgroundMouseMove(point, leftPressed),
-            _ when IsShapeTool(_activeTool) => HandleShapeMouseMove(point, leftPressed),
+            _ when IsShapeTool(_activeTool) => UpdateDrawableInteraction(point, leftPressed) || HandleShapeMouseMove(point, leftPressed),
             _ => false
         };
     }
@@ -636,12 +675,12 @@ public partial class OverlayWindow
             {
                 DrawingTool.Move => HandleMoveToolMouseLeftButtonUp(point),
                 DrawingTool.Zoom => HandleZoomMouseLeftButtonUp(point),
-                DrawingTool.Counter => _counterTool.HandleMouseMove(point, false),
+                DrawingTool.Counter => _counterTool.HandleMouseUp(point),
                 DrawingTool.PostIt => _postItTool.HandleMouseUp(),
                 DrawingTool.Text or DrawingTool.LabelText or DrawingTool.InputLabel => _textTool.HandleMouseUp(),
                 DrawingTool.FocusBlur or DrawingTool.FocusSpotlight or DrawingTool.FocusMask or DrawingTool.FocusSnapshot => _focusTool.HandleMouseUp(point),
                 DrawingTool.BackgroundSolid or DrawingTool.BackgroundPattern or DrawingTool.BackgroundBlackCanvas => HandleBackgroundMouseLeftButtonUp(point),
-                _ when IsShapeTool(_activeTool) => HandleShapeMouseLeftButtonUp(point),
+                _ when IsShapeTool(_activeTool) => EndDrawableInteraction() || HandleShapeMouseLeftButtonUp(point),
                 _ => false
             };
         }

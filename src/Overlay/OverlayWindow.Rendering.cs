@@ -101,6 +101,8 @@ public partial class OverlayWindow
         FocusLayer.Height = height;
         MoveSelectionLayer.Width = width;
         MoveSelectionLayer.Height = height;
+        MouseHighlightLayer.Width = width;
+        MouseHighlightLayer.Height = height;
 
         SyncBackgroundLayerWindowBounds();
         RenderBackgroundVisual();
