@@ -349,7 +349,7 @@ public partial class App : System.Windows.Application
         // then bring back the last drawing tool.
         if (_appModeStore.State.CurrentTool == DrawingTool.Pointer)
         {
-            EnterIdle("PointerActivationStarted", true);
+            EnterIdle("PointerActivationStarted");
         }
 
         if (_appModeStore.State.CurrentTool == DrawingTool.Idle && _lastNonIdleTool.HasValue)
@@ -374,7 +374,7 @@ public partial class App : System.Windows.Application
         _minimalModeRadialSessionActive = false;
         _isPinnedRadialVisible = false;
         _overlayHost.SetRadialPinned(false);
-        ResetRadialUiState(_overlayHost, false);
+        ResetRadialUiState(_overlayHost);
         ApplyPointerMode();
 
         // The launcher returns to where the radial menu was anchored, not to its earlier dock

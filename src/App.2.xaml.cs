@@ -345,7 +345,7 @@ public partial class App : System.Windows.Application
         // With an active screenshot child, only the region, window, full-screen and OCR modes
         // allow editing the selection.
         if (_toolSelectionState.TryGetActiveChild(ToolId.Screenshot, out var activeChildToolId) &&
-            activeChildToolId is not (ToolId.ScreenshotPrintscreen or ToolId.ScreenshotPrintscreen or ToolId.ScreenshotPrintscreen or ToolId.ScreenshotOcr))
+            activeChildToolId is not (ToolId.ScreenshotPrintscreen or ToolId.ScreenshotOcr))
         {
             return false;
         }

@@ -160,7 +160,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        EnterPointer($"IdleScreenClick", true);
+        EnterPointer($"IdleScreenClick");
 
         // While screenshot mode or a recording is active, the mode still switches but the click is
         // not replayed, so it never reaches the desktop.
@@ -193,7 +193,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        EnterPointer("IdleSecondaryInput", true);
+        EnterPointer("IdleSecondaryInput");
 
         if (_isScreenshotModeActive || IsRecordingInProgress())
         {
@@ -257,7 +257,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        EnterIdle("CanvasBecameEmptyAfterDelete", true);
+        EnterIdle("CanvasBecameEmptyAfterDelete");
         overlayHost.ShowActionFeedbackNearCursor("Idle", _lastCursorPoint);
     }
 
@@ -272,7 +272,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        EnterIdle("PinnedRadialHoverAutoIdle", true);
+        EnterIdle("PinnedRadialHoverAutoIdle");
         overlayHost.ShowActionFeedbackNearCursor("Idle", _lastCursorPoint);
     }
 
@@ -313,7 +313,7 @@ public partial class App : System.Windows.Application
     {
         if (_isEyedropperCaptureActive)
         {
-            EndEyedropperCapture(overlayHost, true, true, "Escape");
+            EndEyedropperCapture(overlayHost, restorePreviousTool: true, showFeedback: false, reason: "Escape");
             return;
         }
 
@@ -332,7 +332,7 @@ public partial class App : System.Windows.Application
             _isPinnedRadialVisible = false;
             overlayHost.SetRadialPinned(false);
             _ignoreNextActivationEnded = true;
-            ResetRadialUiState(overlayHost, false);
+            ResetRadialUiState(overlayHost);
             ApplyPointerMode();
             RestoreMinimalModeLauncherAfterPinnedRadialClose();
             return;
@@ -361,7 +361,7 @@ public partial class App : System.Windows.Application
         // so the recording keeps running.
         if (IsRecordingInProgress())
         {
-            EnterIdle("EscapeKeyDuringRecording", true);
+            EnterIdle("EscapeKeyDuringRecording");
             return;
         }
 
@@ -373,13 +373,12 @@ public partial class App : System.Windows.Application
             _isPinnedRadialVisible = false;
             overlayHost.SetRadialPinned(false);
             _ignoreNextActivationEnded = true;
-            ResetRadialUiState(overlayHost, false);
+            ResetRadialUiState(overlayHost);
 
             EnterPointer(
                 preservePrintscreenSelectionWhenIdle
                     ? "EscapeKeyPreservePrintscreenSelection"
-                    : "EscapeKeyPreserveRecordingSelection",
-                true);
+                    : "EscapeKeyPreserveRecordingSelection");
             RestoreMinimalModeLauncherAfterPinnedRadialClose();
 
             Drawing.Point preserveCursor = System.Windows.Forms.Cursor.Position;
@@ -401,10 +400,10 @@ public partial class App : System.Windows.Application
         _isPinnedRadialVisible = false;
         overlayHost.SetRadialPinned(false);
         _ignoreNextActivationEnded = true;
-        ResetRadialUiState(overlayHost, false);
+        ResetRadialUiState(overlayHost);
         RestoreMinimalModeLauncherAfterPinnedRadialClose();
         ClearActiveScreenFreezeCapture();
-        EnterIdle("EscapeKey", true);
+        EnterIdle("EscapeKey");
         if (resetUndo)
         {
             overlayHost.ClearUndoRedoHistory();
@@ -428,7 +427,8 @@ public partial class App : System.Windows.Application
         bool isToolletShortcut =
             action == ToolShortcutAction.FocusBlur ||
             action == ToolShortcutAction.ActivateScreenshotTool ||
-            action == ToolShortcutAction.ActivateTimerTool;
+            action is ToolShortcutAction.TimerDisabled or ToolShortcutAction.TimerOneSecond or ToolShortcutAction.TimerTwoSeconds
+                or ToolShortcutAction.TimerThreeSeconds or ToolShortcutAction.TimerFourSeconds or ToolShortcutAction.TimerFiveSeconds;
 
         // Toollet shortcuts never commit a pending screenshot selection.
         if (!isToolletShortcut && _isScreenshotModeActive && overlayHost.HasPendingScreenshotSelection())

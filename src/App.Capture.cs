@@ -134,7 +134,7 @@ public partial class App
             if (mode == ScreenshotMode.Printscreen && _appModeStore.State.CurrentTool == DrawingTool.Pointer)
             {
                 // Preserve the frozen selection, but restore draw-capable overlay input after the capture tool click.
-                EnterIdle("PrintscreenSelectionPreserved", true);
+                EnterIdle("PrintscreenSelectionPreserved");
             }
 
             ApplyPointerMode();
@@ -177,7 +177,7 @@ public partial class App
         overlayHost.SetScreenshotFreezeLocked(IsEffectiveScreenshotFreezeLocked(overlayHost));
         if (lockSelectionRequested && IsRadialSessionVisible())
         {
-            ResetRadialUiState(overlayHost, true);
+            ResetRadialUiState(overlayHost);
         }
         overlayHost.StartScreenshotMode(mode);
         // The capture runs after the overlay has entered screenshot mode. On failure, every flag
@@ -291,7 +291,7 @@ public partial class App
         RestoreScreenshotAnnotationSession(overlayHost, true);
         ClearActiveScreenFreezeCapture();
         overlayHost.ShowActionFeedbackNearCursor("Screenshot cancelled", _lastCursorPoint);
-        EnterIdle("CaptureCancelled", true);
+        EnterIdle("CaptureCancelled");
         RefreshRecordingControlsRadialUi();
     }
 
@@ -575,7 +575,7 @@ public partial class App
                 ClearActiveRecordingAudioState(true);
                 ClearActiveScreenFreezeCapture();
                 overlayHost.ShowActionFeedbackNearCursor("Recording cancelled", _lastCursorPoint);
-                EnterIdle("CaptureCancelled", true);
+                EnterIdle("CaptureCancelled");
                 RefreshRecordingControlsRadialUi();
             }
 

@@ -327,7 +327,7 @@ public partial class App
         _toolSelectionState.SetActiveTool(ToolId.Screenshot);
         var screenshotResult = ExecuteScreenshotAction(toolId, _overlayHost);
         // Only the one-shot capture actions return to pointer mode afterwards.
-        if (toolId is ToolId.ScreenshotPrintscreen or ToolId.ScreenshotPrintscreen)
+        if (toolId is ToolId.ScreenshotPrintscreen)
         {
             EnterPointer($"ScreenshotAction:{toolId}");
         }

@@ -551,7 +551,7 @@ public partial class App
 
         // If the active tool's sector or sub-option was hidden during editing, the app falls back
         // to pointer mode so no invisible tool stays active.
-        EnterPointer("LayoutToolHiddenFallback", true);
+        EnterPointer("LayoutToolHiddenFallback");
     }
 
     private bool IsCurrentToolVisible()

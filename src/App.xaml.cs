@@ -436,7 +436,7 @@ public partial class App : WinFormsApplication
             _radialActivationToken++;
             _isPinnedRadialVisible = false;
             overlayHost.SetRadialPinned(false);
-            ResetRadialUiState(overlayHost, false);
+            ResetRadialUiState(overlayHost);
             ApplyPointerMode();
             RestoreMinimalModeLauncherAfterPinnedRadialClose();
             overlayHost.ShowActionFeedbackNearCursor(

@@ -505,7 +505,7 @@ public partial class App
     {
         if (!_isScreenshotModeActive ||
             !_toolSelectionState.TryGetActiveChild(ToolId.Screenshot, out var activeChild) ||
-            activeChild is not (ToolId.ScreenshotVideo or ToolId.ScreenshotVideo or ToolId.ScreenshotGif))
+            activeChild is not (ToolId.ScreenshotVideo or ToolId.ScreenshotGif))
         {
             return;
         }
@@ -536,7 +536,7 @@ public partial class App
         SetPendingScreenshotSelectionInteractionEnabled(true);
 
         if (_toolSelectionState.TryGetActiveChild(ToolId.Screenshot, out var activeChild) &&
-            activeChild is ToolId.ScreenshotVideo or ToolId.ScreenshotVideo or ToolId.ScreenshotGif)
+            activeChild is ToolId.ScreenshotVideo or ToolId.ScreenshotGif)
         {
             _toolSelectionState.SetActiveChild(ToolId.Screenshot, activeChild);
         }

@@ -36,18 +36,5 @@ public enum DrawingTool
     BackgroundSolid,
     BackgroundPattern,
     BackgroundBlackCanvas,
-    PostIt,
-    ShapeTriangle,
-    ShapeTriangleFilled,
-    Simple,
-    Angle,
-    Multi,
-    SelectionMode,
-    ScreenshotMode,
-    PrintScreen,
-    Video,
-    RectangleMultiPoint,
-    EllipseMultiPoint,
-    Spray,
-    StarTool
+    PostIt
 }

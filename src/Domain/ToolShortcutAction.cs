@@ -34,6 +34,5 @@ public enum ToolShortcutAction
     ToggleDashedMode,
     ToggleCanvasVisibility,
     ClearAll,
-    ActivateScreenshotTool,
-    ActivateTimerTool
+    ActivateScreenshotTool
 }

@@ -25,19 +25,20 @@ internal static class AdaptiveDashColorResolver
     }
 
     /// <summary>
-    /// A gray that contrasts with the pixels offsetPixels around the point: 255 less
-    /// darkFallbackBrightness on a light background, lightFallbackBrightness on a dark one or when
-    /// nothing could be sampled. With 230 and 230 that is 25 or 230.
+    /// A colour that contrasts with the pixels offsetPixels around the point: 255 less
+    /// darkFallbackBrightness on a light background, pure white on a dark one, and a gray of
+    /// lightFallbackBrightness only when nothing could be sampled. With 230 and 230 that is 25,
+    /// 255 or 230.
     /// </summary>
     public static Color ResolveContrastColor(Point globalPixels, byte darkFallbackBrightness, byte lightFallbackBrightness, int offsetPixels)
     {
-        if (TrySampleLuminance(globalPixels, offsetPixels, out var luminance) && luminance >= LightBackgroundLuminance)
+        if (!TrySampleLuminance(globalPixels, offsetPixels, out var luminance))
         {
-            var dark = (byte)(255 - darkFallbackBrightness);
-            return Color.FromRgb(dark, dark, dark);
+            return Color.FromRgb(lightFallbackBrightness, lightFallbackBrightness, lightFallbackBrightness);
         }
 
-        return Color.FromRgb(lightFallbackBrightness, lightFallbackBrightness, lightFallbackBrightness);
+        var shade = luminance >= LightBackgroundLuminance ? (byte)(255 - darkFallbackBrightness) : (byte)255;
+        return Color.FromRgb(shade, shade, shade);
     }
 
     /// <summary>

@@ -215,7 +215,7 @@ namespace QuickPen.App.Overlay
             // Because of the short-circuit, geometry is built only for the listed tools. For any
             // other tool, the false result leaves geometry empty.
             return (tool == DrawingTool.Highlighter ||
-                    tool is DrawingTool.Simple or DrawingTool.Angle or DrawingTool.Multi or DrawingTool.HighlighterMultiPoint)
+                    tool is DrawingTool.ShapeCircleFilled or DrawingTool.ShapeRectangleFilled or DrawingTool.ShapeMultiPointFilled or DrawingTool.HighlighterMultiPoint)
                 && TryBuildPolygonGeometry(path, out geometry);
         }
 

@@ -767,7 +767,7 @@ namespace QuickPen.App.Overlay
             ApplyBackgroundWithHistory(updated);
             ShowActionFeedbackNearCursor(
                 $"BG Layer: {FormatBackgroundLayerMode(updated.LayerMode)}",
-                ResolveCursorPositionInWindowDip());
+                ResolveOverlayCursorPosition());
             return true;
         }
 
@@ -912,7 +912,7 @@ namespace QuickPen.App.Overlay
                 var averagePercent = (int)Math.Round((sumAlphas / strokes.Count) * 100.0);
                 ShowActionFeedbackNearCursor(
                     $"Alpha: {averagePercent}%",
-                    ResolveCursorPositionInWindowDip());
+                    ResolveOverlayCursorPosition());
             }
 
             return changed;

@@ -529,7 +529,7 @@ public partial class OverlayWindow : Window
         SetSelectedDrawableStrokes(replacementGroup);
         PushMoveToolHistory(before, CaptureMoveToolSnapshot());
 
-        var cursorPosition = ResolveCursorPositionInWindowDip();
+        var cursorPosition = ResolveOverlayCursorPosition();
         ShowActionFeedbackNearCursor(shouldDash ? "Dashed ON" : "Dashed OFF", cursorPosition);
         return true;
     }
@@ -571,7 +571,7 @@ public partial class OverlayWindow : Window
         SetSelectedDrawableStrokes(replacementGroup);
         PushMoveToolHistory(before, CaptureMoveToolSnapshot());
 
-        var cursorPosition = ResolveCursorPositionInWindowDip();
+        var cursorPosition = ResolveOverlayCursorPosition();
         ShowActionFeedbackNearCursor(shouldDash ? "Dashed ON" : "Dashed OFF", cursorPosition);
         return true;
     }

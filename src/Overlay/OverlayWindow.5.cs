@@ -973,8 +973,7 @@ public partial class OverlayWindow
     /// <see cref="F:QuickPen.App.Domain.DrawingTool.Pen" />
     /// <see cref="F:QuickPen.App.Domain.DrawingTool.ArrowPen" />
     private static bool IsDirectionalWipeTool(DrawingTool tool) =>
-        tool is DrawingTool.Pen or DrawingTool.ArrowPen or DrawingTool.RectangleMultiPoint
-             or DrawingTool.EllipseMultiPoint;
+        tool is DrawingTool.Pen or DrawingTool.ArrowPen;
 
     /// <summary>
     /// Advances one directional-wipe element for the current tick and returns true once it is

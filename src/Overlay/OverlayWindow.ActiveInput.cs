@@ -537,9 +537,9 @@ public partial class OverlayWindow
             _ => 0d
         };
 
-        if (_activeTool is DrawingTool.Pen or DrawingTool.ShapeLine or DrawingTool.Spray or DrawingTool.Eraser
-            or DrawingTool.ShapeRectangle or DrawingTool.ShapeCircle or DrawingTool.ShapeTriangle
-            or DrawingTool.ShapeMultiPoint or DrawingTool.StarTool or DrawingTool.ShapeArrow
+        if (_activeTool is DrawingTool.Pen or DrawingTool.ShapeLine or DrawingTool.Eraser
+            or DrawingTool.ShapeRectangle or DrawingTool.ShapeCircle or DrawingTool.ShapeMultiPoint
+            or DrawingTool.ShapeRectangleFilled or DrawingTool.ShapeCircleFilled or DrawingTool.ShapeMultiPointFilled
             or DrawingTool.ArrowPen or DrawingTool.ShapeArrow)
         {
             // Shape tools use the shape size, and the stroke tools in this list use the pen size.

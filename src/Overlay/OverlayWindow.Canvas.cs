@@ -299,7 +299,7 @@ public partial class OverlayWindow
     /// <summary>
     /// Applies a background snapshot and records history when actual state changes.
     /// </summary>
-    private void ApplyBackgroundWithHistory(SlotBackgroundSnapshot next, bool mergeWithPrevious = false)
+    private void ApplyBackgroundWithHistory(SlotBackgroundSnapshot next, bool mergeWithPrevious = false, bool recordHistoryAction = true)
     {
         var before = CloneBackground(_activeBackground);
         var normalizedNext = NormalizeBackground(next);
@@ -313,7 +313,7 @@ public partial class OverlayWindow
         }
 
         ApplyBackground(normalizedNext);
-        if (_isApplyingBackgroundHistory)
+        if (_isApplyingBackgroundHistory || !recordHistoryAction)
         {
             return;
         }

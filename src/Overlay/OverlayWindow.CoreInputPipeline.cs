@@ -304,7 +304,7 @@ public partial class OverlayWindow
             return true;
         }
 
-        return _activeTool is DrawingTool.SelectionMode or DrawingTool.ScreenshotMode or DrawingTool.PrintScreen or DrawingTool.Video;
+        return false;
     }
 
     public void StopScreenshotAutoCapture()
@@ -565,8 +565,8 @@ public partial class OverlayWindow
             return false;
         }
 
-        // Removal is recorded as its own history entry, not merged into the previous one.
-        ApplyBackgroundWithHistory(new SlotBackgroundSnapshot { Type = BackgroundType.None }, false);
+        // Removal is applied without recording a history action.
+        ApplyBackgroundWithHistory(new SlotBackgroundSnapshot { Type = BackgroundType.None }, recordHistoryAction: false);
         return true;
     }
 

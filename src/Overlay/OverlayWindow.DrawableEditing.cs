@@ -409,6 +409,11 @@ public partial class OverlayWindow
         return false;
     }
 
+    /// <summary>
+    /// The cursor in global pixels, as ShowActionFeedbackNearCursor takes it.
+    /// </summary>
+    private Point ResolveOverlayCursorPosition() => _nativeInput.GetCursorPosition();
+
     private static int ToArgb(Color color) => (color.A << 24) | (color.R << 16) | (color.G << 8) | color.B;
 
     /// <summary>
@@ -490,7 +495,7 @@ public partial class OverlayWindow
 
         if (changed)
         {
-            ShowActionFeedbackNearCursor($"Stroke: {Math.Round(sum / strokes.Count)}", ResolveCursorPositionInWindowDip());
+            ShowActionFeedbackNearCursor($"Stroke: {Math.Round(sum / strokes.Count)}", ResolveOverlayCursorPosition());
         }
 
         return changed;
@@ -525,7 +530,7 @@ public partial class OverlayWindow
 
         if (changed)
         {
-            ShowActionFeedbackNearCursor(notches > 0 ? "Brighter" : "Darker", ResolveCursorPositionInWindowDip());
+            ShowActionFeedbackNearCursor(notches > 0 ? "Brighter" : "Darker", ResolveOverlayCursorPosition());
         }
 
         return changed;

@@ -208,10 +208,10 @@ public partial class OverlayWindow
         return tool is
             DrawingTool.ShapeRectangle or
             DrawingTool.ShapeCircle or
-            DrawingTool.ShapeTriangle or
+            DrawingTool.ShapeMultiPoint or
             DrawingTool.ShapeRectangleFilled or
             DrawingTool.ShapeCircleFilled or
-            DrawingTool.ShapeTriangleFilled;
+            DrawingTool.ShapeMultiPointFilled;
     }
 
     /// <summary>
@@ -624,9 +624,9 @@ public partial class OverlayWindow
     private static bool IsShapeTool(DrawingTool tool)
     {
         return tool == DrawingTool.Highlighter ||
-               tool is DrawingTool.ShapeRectangle or DrawingTool.ShapeCircle or DrawingTool.ShapeTriangle or
+               tool is DrawingTool.ShapeRectangle or DrawingTool.ShapeCircle or DrawingTool.ShapeMultiPoint or
                    DrawingTool.ShapeLine or DrawingTool.ShapeArrow or
-                   DrawingTool.ShapeRectangleFilled or DrawingTool.ShapeCircleFilled or DrawingTool.ShapeTriangleFilled ||
+                   DrawingTool.ShapeRectangleFilled or DrawingTool.ShapeCircleFilled or DrawingTool.ShapeMultiPointFilled ||
                tool == DrawingTool.HighlighterMultiPoint;
     }
 

@@ -200,14 +200,13 @@ internal sealed partial class ScreenshotToolController
         // itself.
         _currentProcessId = Environment.ProcessId;
 
-        // The dark inner dashes are offset by 4 from the light outer ones. Pairing a light outer
-        // stroke with a dark dashed inner stroke keeps the selection edge visible on both light and
-        // dark content. The
+        // A dash length of 0 draws a solid line. Pairing a light outer stroke with a dark dashed
+        // inner stroke keeps the selection edge visible on both light and dark content. The
         // suggested-window borders reuse the pattern at lower alpha (77 of 255, about 30%).
-        ConfigureDashedBorder(_outerBorder, Color.FromArgb(230, 255, 255, 255), strokeThickness: 2, dashOffset: 0);
-        ConfigureDashedBorder(_innerBorder, Color.FromArgb(230, 15, 15, 15), strokeThickness: 1, dashOffset: 4);
-        ConfigureDashedBorder(_suggestedOuterBorder, Color.FromArgb(77, 255, 255, 255), strokeThickness: 1.5, dashOffset: 0);
-        ConfigureDashedBorder(_suggestedInnerBorder, Color.FromArgb(77, 15, 15, 15), strokeThickness: 1, dashOffset: 4);
+        ConfigureDashedBorder(_outerBorder, Color.FromArgb(230, 255, 255, 255), strokeThickness: 2, dashLength: 0);
+        ConfigureDashedBorder(_innerBorder, Color.FromArgb(230, 15, 15, 15), strokeThickness: 1, dashLength: 4);
+        ConfigureDashedBorder(_suggestedOuterBorder, Color.FromArgb(77, 255, 255, 255), strokeThickness: 1.5, dashLength: 0);
+        ConfigureDashedBorder(_suggestedInnerBorder, Color.FromArgb(77, 15, 15, 15), strokeThickness: 1, dashLength: 4);
         _selectionInteractionSurface = new Rectangle
         {
             Fill = Brushes.Transparent,

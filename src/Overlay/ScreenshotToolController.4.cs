@@ -239,12 +239,12 @@ internal sealed partial class ScreenshotToolController
         return new Rect(topLeft, bottomRight).NormalizeRect();
     }
 
-    private static void ConfigureDashedBorder(Rectangle rectangle, Color strokeColor, double strokeThickness, double dashOffset)
+    private static void ConfigureDashedBorder(Rectangle rectangle, Color strokeColor, double strokeThickness, double dashLength)
     {
         rectangle.Stroke = new SolidColorBrush(strokeColor);
         rectangle.StrokeThickness = strokeThickness;
-        rectangle.StrokeDashArray = DashedStrokePattern;
-        rectangle.StrokeDashOffset = dashOffset;
+        rectangle.StrokeDashArray = dashLength > 0 ? new DoubleCollection { dashLength, dashLength } : null;
+        rectangle.StrokeDashOffset = 0;
         rectangle.StrokeStartLineCap = PenLineCap.Flat;
         rectangle.StrokeEndLineCap = PenLineCap.Flat;
     }

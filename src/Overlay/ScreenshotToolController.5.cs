@@ -501,8 +501,8 @@ internal sealed partial class ScreenshotToolController
 
         ScreenshotRegion region = ScreenshotSelectionMath.CreateRegionFromGlobalRect(clampedSelection);
         TrackPendingBookmarkCommit(region);
-        // Auto captures always use fixed options: the selection stays active, cursor included, no
-        // audio, high quality and normal speed.
+        // Auto captures always use fixed options: cursor included, no audio, high quality and
+        // normal speed, closing the overlay and copying to the clipboard at once.
         CaptureConfirmed?.Invoke(new ScreenshotCaptureRequest(
             _mode,
             region,
