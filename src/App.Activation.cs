@@ -25,6 +25,8 @@ public partial class App
         }
 
         _radialActivationToken++;
+        // A release ignored after an Escape or a Ctrl-held click belongs to the gesture before.
+        _ignoreNextActivationEnded = false;
         RestoreLastToolForRadialOpenIfNeeded();
         _isRadialGestureActive = true;
         _fontStyleSubmenuActive = false;
@@ -55,14 +57,14 @@ public partial class App
     /// </summary>
     private void EndRadialActivation(Point cursor)
     {
-        if (_overlayHost is not { } overlayHost || !_isRadialGestureActive)
-        {
-            return;
-        }
-
         if (_ignoreNextActivationEnded)
         {
             _ignoreNextActivationEnded = false;
+            return;
+        }
+
+        if (_overlayHost is not { } overlayHost || !_isRadialGestureActive)
+        {
             return;
         }
 
@@ -84,9 +86,25 @@ public partial class App
         ApplyPointerMode();
     }
 
-    private void DispatchInkUndo(IOverlayHost overlayHost) => overlayHost.UndoDrawings();
+    /// <summary>
+    /// The global undo and redo hotkeys act on the ink only while the overlay allows it (shown with
+    /// a drawing tool); in pointer or idle mode the key passes without changing the canvas.
+    /// </summary>
+    private void DispatchInkUndo(IOverlayHost overlayHost)
+    {
+        if (_overlayHost.AllowsInkUndoHotkeyFromOtherApps)
+        {
+            overlayHost.UndoDrawings();
+        }
+    }
 
-    private void DispatchInkRedo(IOverlayHost overlayHost) => overlayHost.RedoDrawings();
+    private void DispatchInkRedo(IOverlayHost overlayHost)
+    {
+        if (_overlayHost.AllowsInkRedoHotkeyFromOtherApps)
+        {
+            overlayHost.RedoDrawings();
+        }
+    }
 
     private void OnOpenPinnedRadialRequested(IOverlayHost overlayHost) => ShowPinnedRadialMenu(overlayHost);
 

@@ -135,7 +135,7 @@ public partial class App : WinFormsApplication
         _overlayHost.ScreenshotCaptureModeChanged += mode => OnScreenshotCaptureModeChanged(mode, overlayHost);
         _overlayHost.LayoutEditModeChanged += enabled => OnLayoutEditModeChanged(enabled, overlayHost);
         _overlayHost.LayoutResetRequested += () => OnLayoutResetRequested(overlayHost);
-        _overlayHost.InteractionObserved += ResetIdleTimeout;
+        _overlayHost.InteractionObserved += () => OnOverlayInteractionObserved(overlayHost);
         _overlayHost.IdleCanvasPrimaryClickRequested += () => OnIdleCanvasPrimaryClickRequested(overlayHost);
         _overlayHost.IdleCanvasSecondaryInputRequested += (kind, delta) => OnIdleCanvasSecondaryInputRequested(overlayHost, kind, delta);
         _overlayHost.BatchDeleteCompleted += canvasEmpty => OnBatchDeleteCompleted(canvasEmpty, overlayHost);
@@ -160,7 +160,7 @@ public partial class App : WinFormsApplication
         monitor.RedoRequested += () => DispatchInkRedo(overlayHost);
         monitor.OpenPinnedRadialRequested += () => OnOpenPinnedRadialRequested(overlayHost);
         monitor.ShortcutActionRequested += actionKey => OnShortcutActionRequested(actionKey, overlayHost);
-        monitor.GlobalRecordingZoomLevelRequested += zoom => OnRecordingZoomLevelRequested(zoom, overlayHost);
+        monitor.GlobalRecordingZoomLevelRequested += zoom => OnGlobalRecordingZoomLevelRequested(zoom, overlayHost);
         monitor.PointerSpotlightHotkeyActiveChanged += active => OnPointerSpotlightHotkeyActiveChanged(active, overlayHost);
         monitor.GlobalMouseWheelDetected += delta => overlayHost.RegisterGlobalInputLabelWheel(delta);
         monitor.GlobalMiddleMouseHoldChanged += isHeld => overlayHost.SetTemporaryToolOverride(TemporaryToolOverrideKind.MiddleMove, isHeld);

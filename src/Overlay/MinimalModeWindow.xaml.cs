@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using QuickPen.App.Localization;
 using QuickPen.App.RadialMenu;
 
 namespace QuickPen.App.Overlay;
@@ -47,6 +48,11 @@ public partial class MinimalModeWindow : Window
         MouseMove += OnLauncherMouseMove;
         MouseLeftButtonUp += OnLauncherMouseLeftButtonUp;
         Closing += (_, _) => _visibilityLocked = false;
+        ContextMenuOpening += (_, _) =>
+        {
+            HideMenuItem.Header = AppLocalization.Current.Get("tray.hide");
+            ExitMenuItem.Header = AppLocalization.Current.Get("tray.exit");
+        };
         IsVisibleChanged += (_, _) =>
         {
             if (!IsVisible && _visibilityLocked)
@@ -142,8 +148,15 @@ public partial class MinimalModeWindow : Window
         TimerText.Text = timerText ?? string.Empty;
     }
 
-    private double ResolveFromDeviceScale() =>
-        PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.M11 ?? 1d;
+    /// <summary>
+    /// The window handle is made first, so the launcher has a PresentationSource and the real scale
+    /// even before it is first shown.
+    /// </summary>
+    private double ResolveFromDeviceScale()
+    {
+        new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
+        return PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.M11 ?? 1d;
+    }
 
     private void OnLauncherMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {

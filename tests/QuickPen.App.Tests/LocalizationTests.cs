@@ -43,7 +43,8 @@ public class LocalizationTests
     public void EveryKeyTheCodeAsksForIsTranslatedInEveryLanguage()
     {
         var sourceRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "src"));
-        var keyPattern = new Regex("(?:Get|Format|localize)\\(\"([a-z][A-Za-z_]*(?:\\.[A-Za-z_0-9]+)+)\"");
+        // The radial and the settings window also ask for the label key of each layout sub-option.
+        var keyPattern = new Regex("(?:(?:Get|Format|localize)\\(|RegisterSubmenu\\(RadialMenuSector\\.\\w+, \"\\w+\", )\"([a-z][A-Za-z_]*(?:\\.[A-Za-z_0-9]+)+)\"");
         var keys = Directory.EnumerateFiles(sourceRoot, "*.cs", SearchOption.AllDirectories)
             .Where(path => !path.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(path => keyPattern.Matches(File.ReadAllText(path)).Select(match => match.Groups[1].Value))
