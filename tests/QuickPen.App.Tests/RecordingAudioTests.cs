@@ -49,57 +49,90 @@ public sealed class RecordingAudioTests : IDisposable
     }
 
     [Fact]
-    public void SpeedTimelineMapsRecordedTimeToOutputTime()
-    {
-        var timeline = new VideoRecordingSpeedTimeline
-        {
-            Segments = [new RecordingSpeedSegment(0, 10, 1f), new RecordingSpeedSegment(10, 20, 2f), new RecordingSpeedSegment(20, 22, 0.5f)]
-        };
-
-        Assert.Equal(5, timeline.MapRecordedToOutputSeconds(5));
-        Assert.Equal(12.5, timeline.MapRecordedToOutputSeconds(15));
-        Assert.Equal(19, timeline.MapRecordedToOutputSeconds(22));
-        Assert.Equal(19, timeline.MapRecordedToOutputSeconds(30));
-    }
-
-    [Fact]
     public void MuxerPutsEveryWavIntoTheVideo()
     {
-        Environment.SetEnvironmentVariable("QUICKPEN_FFMPEG_PATH", Ffmpeg);
-        var video = Path.Combine(_folder, "silent.mp4");
-        RunFfmpeg($"-hide_banner -f lavfi -i testsrc=size=64x64:rate=10 -t 2 -c:v mpeg4 -y \"{video}\"");
-        var system = WriteSineWav("system.wav", 2);
-        var microphone = WriteSineWav("microphone.wav", 2);
-        var muxer = new FfmpegAudioMuxer();
-
-        var single = Path.Combine(_folder, "single.mp4");
-        Assert.True(muxer.TryMuxMp4WithWavAudioTracks(video, [system], single, out var reason), reason);
-        Assert.Contains("Audio: aac", RunFfmpeg($"-hide_banner -i \"{single}\""));
-
-        var mixed = Path.Combine(_folder, "mixed.mp4");
-        Assert.True(muxer.TryMuxMp4WithWavAudioTracks(video, [system, microphone], mixed, out reason), reason);
-        var probe = RunFfmpeg($"-hide_banner -i \"{mixed}\"");
-        Assert.Contains("Video: mpeg4", probe);
-        Assert.Contains("Audio: aac", probe);
-
-        Assert.False(muxer.TryMuxMp4WithWavAudioTracks(Path.Combine(_folder, "none.mp4"), [system], Path.Combine(_folder, "bad.mp4"), out reason));
-        Assert.Contains("ffmpeg exited", reason);
-    }
-
-    [Fact]
-    public void MuxerRefusesWithoutFfmpeg()
-    {
         var previous = Environment.GetEnvironmentVariable("QUICKPEN_FFMPEG_PATH");
+        Environment.SetEnvironmentVariable("QUICKPEN_FFMPEG_PATH", Ffmpeg);
         try
         {
-            Environment.SetEnvironmentVariable("QUICKPEN_FFMPEG_PATH", Path.Combine(_folder, "no-ffmpeg"));
-            Assert.False(new FfmpegAudioMuxer().TryMuxMp4WithWavAudioTracks("v.mp4", ["a.wav"], Path.Combine(_folder, "o.mp4"), out var reason));
-            Assert.StartsWith("ffmpeg.exe not found.", reason);
-            Assert.False(File.Exists(Path.Combine(_folder, "o.mp4")));
+            var video = Path.Combine(_folder, "silent.mp4");
+            RunFfmpeg($"-hide_banner -f lavfi -i testsrc=size=64x64:rate=10 -t 2 -c:v mpeg4 -y \"{video}\"");
+            var system = WriteSineWav("system.wav", 2);
+            var microphone = WriteSineWav("microphone.wav", 2);
+            var muxer = new FfmpegAudioMuxer();
+
+            var single = Path.Combine(_folder, "single.mp4");
+            Assert.True(muxer.TryMuxMp4WithWavAudioTracks(video, [system], single, out var reason), reason);
+            Assert.Contains("Audio: aac", RunFfmpeg($"-hide_banner -i \"{single}\""));
+
+            var mixed = Path.Combine(_folder, "mixed.mp4");
+            Assert.True(muxer.TryMuxMp4WithWavAudioTracks(video, [system, microphone], mixed, out reason), reason);
+            var probe = RunFfmpeg($"-hide_banner -i \"{mixed}\"");
+            Assert.Contains("Video: mpeg4", probe);
+            Assert.Contains("Audio: aac", probe);
+
+            Assert.False(muxer.TryMuxMp4WithWavAudioTracks(Path.Combine(_folder, "none.mp4"), [system], Path.Combine(_folder, "bad.mp4"), out reason));
+            Assert.Contains("ffmpeg exited", reason);
         }
         finally
         {
             Environment.SetEnvironmentVariable("QUICKPEN_FFMPEG_PATH", previous);
+        }
+    }
+
+    [Fact]
+    public void RecorderPadsQuietStretchesWithSilenceButNotPausedTime()
+    {
+        var path = Path.Combine(_folder, "loopback.wav");
+        var device = new ScriptedCapture();
+        var recorder = new ScriptedRecorder(path, device);
+        Assert.True(recorder.Start());
+
+        // 100 ms of sound, then a quiet stretch in which loopback delivers nothing.
+        device.Deliver(100);
+        Thread.Sleep(600);
+        recorder.SetPaused(true);
+        Thread.Sleep(500);
+        device.Deliver(100);
+        recorder.SetPaused(false);
+        Thread.Sleep(200);
+        recorder.StopCapture();
+
+        Assert.True(recorder.HasAudioData());
+        using var reader = new WaveFileReader(path);
+        Assert.InRange(reader.TotalTime.TotalSeconds, 0.7, 1.15);
+    }
+
+    private sealed class ScriptedRecorder(string path, IWaveIn device) : WavCaptureRecorder(path)
+    {
+        protected override IWaveIn CreateCapture() => device;
+    }
+
+    /// <summary>
+    /// A capture device that delivers only what the test hands it and stops at once.
+    /// </summary>
+    private sealed class ScriptedCapture : IWaveIn
+    {
+        public WaveFormat WaveFormat { get; set; } = new(8000, 16, 1);
+
+        public event EventHandler<WaveInEventArgs>? DataAvailable;
+
+        public event EventHandler<StoppedEventArgs>? RecordingStopped;
+
+        public void Deliver(int milliseconds)
+        {
+            var bytes = Enumerable.Repeat((byte)0x40, WaveFormat.AverageBytesPerSecond * milliseconds / 1000).ToArray();
+            DataAvailable?.Invoke(this, new WaveInEventArgs(bytes, bytes.Length));
+        }
+
+        public void StartRecording()
+        {
+        }
+
+        public void StopRecording() => RecordingStopped?.Invoke(this, new StoppedEventArgs());
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -67,6 +67,27 @@ public class UpdateTests
         Assert.Equal(UpdateInstallStatus.DownloadFailed, missing.Status);
     }
 
+    [Fact]
+    public async Task InstallerIsKeptOnlyWhenItMatchesItsPublishedHash()
+    {
+        using var server = new LoopbackHttpServer();
+        server.Route("/setup.exe", 200, "installer bytes");
+        var downloads = new InstallerDownloadService();
+        var release = new UpdateManifestEntry("2.0.0", DateTimeOffset.UtcNow, server.BaseUrl + "setup.exe", "", "notes");
+        var servedHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("installer bytes"u8));
+        var before = Directory.GetFiles(Path.GetTempPath(), "quickpen-update-*.exe").Length;
+
+        var tampered = await downloads.DownloadAndValidateAsync(release with { InstallerSha256 = new string('0', 64) }, CancellationToken.None);
+        Assert.False(tampered.Succeeded);
+        Assert.Equal(UpdateInstallStatus.HashMismatch, tampered.FailureStatus);
+        Assert.Equal(before, Directory.GetFiles(Path.GetTempPath(), "quickpen-update-*.exe").Length);
+
+        var genuine = await downloads.DownloadAndValidateAsync(release with { InstallerSha256 = $" {servedHash.ToLowerInvariant()} " }, CancellationToken.None);
+        Assert.True(genuine.Succeeded);
+        Assert.True(File.Exists(genuine.InstallerPath));
+        File.Delete(genuine.InstallerPath!);
+    }
+
     [Theory]
     [InlineData("1.2.3", "1.2.3", true)]
     [InlineData(" 1.2.3B ", "1.2.3b", true)]

@@ -20,11 +20,15 @@ public sealed class SystemAudioLoopbackRecorder(string outputPath) : WavCaptureR
 }
 
 /// <summary>
-/// Writes a capture device's data to a WAV file; data that arrives while paused is dropped.
+/// Writes a capture device's data to a WAV file; data that arrives while paused is dropped. The
+/// file stays as long as the time recorded: where the device delivers nothing (loopback while
+/// nothing plays), silence is written, and paused time adds nothing.
 /// </summary>
 public abstract class WavCaptureRecorder : IDisposable
 {
     private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan SilenceGapThreshold = TimeSpan.FromMilliseconds(100);
+    private readonly System.Diagnostics.Stopwatch _recordedClock = new();
     private readonly string _outputPath;
     private readonly object _sync = new();
     private readonly ManualResetEventSlim _stopped = new(true);
@@ -48,12 +52,25 @@ public abstract class WavCaptureRecorder : IDisposable
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_outputPath) ?? string.Empty);
-            _capture = CreateCapture();
+            // Made without the caller's SynchronizationContext, so the device raises RecordingStopped
+            // on its own thread and a stop on the UI thread can wait for it.
+            var callerContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                _capture = CreateCapture();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(callerContext);
+            }
+
             _writer = new WaveFileWriter(_outputPath, _capture.WaveFormat);
             _capture.DataAvailable += OnDataAvailable;
             _capture.RecordingStopped += OnRecordingStopped;
             _stopped.Reset();
             _capture.StartRecording();
+            _recordedClock.Restart();
             return true;
         }
         catch (Exception ex)
@@ -67,15 +84,35 @@ public abstract class WavCaptureRecorder : IDisposable
         }
     }
 
-    public void SetPaused(bool paused) => _paused = paused;
+    public void SetPaused(bool paused)
+    {
+        lock (_sync)
+        {
+            _paused = paused;
+            if (paused)
+            {
+                _recordedClock.Stop();
+            }
+            else if (_writer is not null)
+            {
+                _recordedClock.Start();
+            }
+        }
+    }
 
     public bool HasAudioData() => Interlocked.Read(ref _bytesWritten) > 0;
 
     /// <summary>
-    /// Asks the device to stop; the file is closed once it has.
+    /// Stops the device and waits until the WAV file, padded to the time recorded, is complete and
+    /// closed.
     /// </summary>
     public void StopCapture()
     {
+        lock (_sync)
+        {
+            _recordedClock.Stop();
+        }
+
         try
         {
             _capture?.StopRecording();
@@ -85,6 +122,8 @@ public abstract class WavCaptureRecorder : IDisposable
             AppLogger.Error("Audio capture failed to stop.", ex);
             _stopped.Set();
         }
+
+        _stopped.Wait(StopTimeout);
     }
 
     public void CancelAndDelete()
@@ -106,7 +145,6 @@ public abstract class WavCaptureRecorder : IDisposable
     public void BlockingDispose()
     {
         StopCapture();
-        _stopped.Wait(StopTimeout);
         Dispose();
     }
 
@@ -127,7 +165,14 @@ public abstract class WavCaptureRecorder : IDisposable
 
         lock (_sync)
         {
-            _writer?.Write(e.Buffer, 0, e.BytesRecorded);
+            if (_writer is null)
+            {
+                return;
+            }
+
+            // The packet ends now, so the silence before it fills the file up to its start.
+            WriteSilenceUpTo(_recordedClock.Elapsed - TimeSpan.FromSeconds((double)e.BytesRecorded / _writer.WaveFormat.AverageBytesPerSecond));
+            _writer.Write(e.Buffer, 0, e.BytesRecorded);
         }
 
         Interlocked.Add(ref _bytesWritten, e.BytesRecorded);
@@ -140,8 +185,38 @@ public abstract class WavCaptureRecorder : IDisposable
             AppLogger.Error("Audio capture stopped with an error.", e.Exception);
         }
 
+        lock (_sync)
+        {
+            WriteSilenceUpTo(_recordedClock.Elapsed);
+        }
+
         CloseWriter();
         _stopped.Set();
+    }
+
+    /// <summary>
+    /// Pads the file with silence (zero samples) up to the given recorded time; gaps shorter than
+    /// the threshold are left to the device's own jitter.
+    /// </summary>
+    private void WriteSilenceUpTo(TimeSpan recordedTime)
+    {
+        if (_writer is null)
+        {
+            return;
+        }
+
+        var format = _writer.WaveFormat;
+        var missing = (long)(recordedTime.TotalSeconds * format.AverageBytesPerSecond) - _writer.Length;
+        if (missing < (long)(SilenceGapThreshold.TotalSeconds * format.AverageBytesPerSecond))
+        {
+            return;
+        }
+
+        var silence = new byte[format.AverageBytesPerSecond];
+        for (missing -= missing % format.BlockAlign; missing > 0; missing -= silence.Length)
+        {
+            _writer.Write(silence, 0, (int)Math.Min(missing, silence.Length));
+        }
     }
 
     private void CloseWriter()
