@@ -502,7 +502,7 @@ internal sealed partial class ScreenshotToolController
         ScreenshotRegion region = ScreenshotSelectionMath.CreateRegionFromGlobalRect(clampedSelection);
         TrackPendingBookmarkCommit(region);
         // Auto captures always use fixed options: cursor included, no audio, high quality and
-        // normal speed, closing the overlay and copying to the clipboard at once.
+        // normal speed; the selection stays for the next capture.
         CaptureConfirmed?.Invoke(new ScreenshotCaptureRequest(
             _mode,
             region,
