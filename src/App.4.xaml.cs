@@ -234,6 +234,10 @@ public partial class App : System.Windows.Application
                 break;
             case ToolId.ScreenshotInputLabel:
                 message = ExecuteScreenshotAction(ToolId.ScreenshotInputLabel, overlayHost);
+                // The caller applies the overlay only for non-screenshot ids, and this one switches
+                // the tool.
+                ApplyOverlayMode();
+                ApplyPointerMode();
                 break;
             case ToolId.ScreenshotLock:
                 message = ExecuteScreenshotAction(ToolId.ScreenshotLock, overlayHost);

@@ -177,6 +177,8 @@ public partial class App
         overlayHost.SetScreenshotFreezeLocked(IsEffectiveScreenshotFreezeLocked(overlayHost));
         if (lockSelectionRequested && IsRadialSessionVisible())
         {
+            _isPinnedRadialVisible = false;
+            overlayHost.SetRadialPinned(false);
             ResetRadialUiState(overlayHost);
         }
         overlayHost.StartScreenshotMode(mode);

@@ -341,12 +341,6 @@ public partial class OverlayWindow : Window
         OverlayCanvas.MouseRightButtonDown += OnOverlayCanvasMouseRightButtonDown;
         OverlayCanvas.MouseDown += OnOverlayCanvasMouseDown;
         OverlayCanvas.MouseUp += OnOverlayCanvasMouseUp;
-        // The screenshot layer lies above the canvas; presses that no control on it takes go to
-        // the canvas handlers.
-        ScreenshotLayer.MouseLeftButtonDown += OnOverlayCanvasMouseLeftButtonDown;
-        ScreenshotLayer.MouseMove += OnOverlayCanvasMouseMove;
-        ScreenshotLayer.MouseLeftButtonUp += OnOverlayCanvasMouseLeftButtonUp;
-        ScreenshotLayer.MouseRightButtonDown += OnOverlayCanvasMouseRightButtonDown;
         PreviewMouseLeftButtonDown += OnWindowPreviewMouseLeftButtonDown;
         PreviewMouseMove += OnWindowPreviewMouseMove;
         PreviewMouseLeftButtonUp += OnWindowPreviewMouseLeftButtonUp;

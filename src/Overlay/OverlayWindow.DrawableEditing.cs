@@ -18,6 +18,9 @@ public partial class OverlayWindow
     private const double DrawableRotationHandleSize = 12d;
     private const double MaximumEditedStrokeWidth = 72d;
 
+    // True from a press that the screenshot tool took until its release.
+    private bool _screenshotToolOwnsPress;
+
     private static readonly Color[] ShapeTextPaletteColors =
     [
         Colors.White, Colors.Black, Color.FromRgb(0xE5, 0x39, 0x35), Color.FromRgb(0xFD, 0xD8, 0x35),
@@ -588,8 +591,8 @@ public partial class OverlayWindow
 
     /// <summary>
     /// Left presses on the overlay canvas confirm the eyedropper colour while it samples, go to the
-    /// screenshot tool while it is active, else to the active tool; in Idle they are reported to the
-    /// owner. A handled press captures the mouse until release.
+    /// screenshot tool while it is active, and to the active tool where it does not take them; in
+    /// Idle they are reported to the owner. A handled press captures the mouse until release.
     /// </summary>
     private void OnOverlayCanvasMouseLeftButtonDown(object? sender, MouseButtonEventArgs e)
     {
@@ -604,9 +607,11 @@ public partial class OverlayWindow
             return;
         }
 
-        if (_screenshotTool.IsActive)
+        // The press, its moves and its release stay with whichever took the press.
+        _screenshotToolOwnsPress = _screenshotTool.IsActive && _screenshotTool.HandleMouseDown(point, Keyboard.Modifiers);
+        if (_screenshotToolOwnsPress)
         {
-            handled = _screenshotTool.HandleMouseDown(point, Keyboard.Modifiers);
+            handled = true;
         }
         else if (_activeTool == DrawingTool.Idle)
         {
@@ -648,7 +653,10 @@ public partial class OverlayWindow
         if (_screenshotTool.IsActive)
         {
             _screenshotTool.HandleMouseMove(point, Keyboard.Modifiers, _activeTool, leftPressed);
-            return;
+            if (_screenshotToolOwnsPress)
+            {
+                return;
+            }
         }
 
         _ = _activeTool switch
@@ -670,8 +678,9 @@ public partial class OverlayWindow
     {
         var point = e.GetPosition(OverlayCanvas);
         bool handled;
-        if (_screenshotTool.IsActive)
+        if (_screenshotToolOwnsPress)
         {
+            _screenshotToolOwnsPress = false;
             handled = _screenshotTool.HandleMouseUp(point, Keyboard.Modifiers);
         }
         else

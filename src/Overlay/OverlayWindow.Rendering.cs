@@ -101,6 +101,8 @@ public partial class OverlayWindow
         FocusLayer.Height = height;
         MoveSelectionLayer.Width = width;
         MoveSelectionLayer.Height = height;
+        ScreenshotLayer.Width = width;
+        ScreenshotLayer.Height = height;
         MouseHighlightLayer.Width = width;
         MouseHighlightLayer.Height = height;
 

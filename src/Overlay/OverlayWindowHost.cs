@@ -255,11 +255,12 @@ public sealed class OverlayWindowHost : IOverlayHost
     }
 
     /// <summary>
-    /// While the overlay is shown with a drawing tool active, the global undo and redo hotkeys act
-    /// on its ink even when another application has the focus.
+    /// While the overlay is shown with a drawing tool active and none of its editors takes typed
+    /// text, the global undo and redo hotkeys act on its ink even when another application has the
+    /// focus.
     /// </summary>
     public bool AllowsInkUndoHotkeyFromOtherApps =>
-        _window is { IsVisible: true } && _activeTool is not (DrawingTool.Idle or DrawingTool.Pointer);
+        _window is { IsVisible: true } && _activeTool is not (DrawingTool.Idle or DrawingTool.Pointer) && !IsAnyTextEditingActive();
 
     public bool AllowsInkRedoHotkeyFromOtherApps => AllowsInkUndoHotkeyFromOtherApps;
 
