@@ -48,6 +48,20 @@ public sealed class RecordingAudioTests : IDisposable
         Assert.False(retimer.TryRetime(Path.Combine(_folder, "missing.wav"), segments, output, out _));
     }
 
+    /// <summary>
+    /// Decodes a file's audio to float samples; returns them with the samples per second (all
+    /// channels) and what ffmpeg printed about the input.
+    /// </summary>
+    private (float[] Samples, int Rate, string Probe) DecodeAudio(string media)
+    {
+        var wav = media + ".wav";
+        var probe = RunFfmpeg($"-hide_banner -i \"{media}\" -map 0:a -c:a pcm_f32le -y \"{wav}\"");
+        using var reader = new WaveFileReader(wav);
+        var samples = new float[reader.SampleCount * reader.WaveFormat.Channels];
+        reader.ToSampleProvider().Read(samples);
+        return (samples, reader.WaveFormat.SampleRate * reader.WaveFormat.Channels, probe);
+    }
+
     [Fact]
     public void MuxerPutsEveryWavIntoTheVideo()
     {
@@ -57,19 +71,24 @@ public sealed class RecordingAudioTests : IDisposable
         {
             var video = Path.Combine(_folder, "silent.mp4");
             RunFfmpeg($"-hide_banner -f lavfi -i testsrc=size=64x64:rate=10 -t 2 -c:v mpeg4 -y \"{video}\"");
-            var system = WriteSineWav("system.wav", 2);
+            var system = WriteSineWav("system.wav", 1);
             var microphone = WriteSineWav("microphone.wav", 2);
             var muxer = new FfmpegAudioMuxer();
 
             var single = Path.Combine(_folder, "single.mp4");
             Assert.True(muxer.TryMuxMp4WithWavAudioTracks(video, [system], single, out var reason), reason);
-            Assert.Contains("Audio: aac", RunFfmpeg($"-hide_banner -i \"{single}\""));
+            var (alone, rate, probe) = DecodeAudio(single);
+            Assert.Contains("Audio: aac", probe);
+            Assert.InRange(alone.Length / (double)rate, 0.9, 1.15);
 
+            // Both tracks: as long as the longer one, and twice as loud while both play.
             var mixed = Path.Combine(_folder, "mixed.mp4");
             Assert.True(muxer.TryMuxMp4WithWavAudioTracks(video, [system, microphone], mixed, out reason), reason);
-            var probe = RunFfmpeg($"-hide_banner -i \"{mixed}\"");
+            (var both, rate, probe) = DecodeAudio(mixed);
             Assert.Contains("Video: mpeg4", probe);
-            Assert.Contains("Audio: aac", probe);
+            Assert.InRange(both.Length / (double)rate, 1.9, 2.15);
+            float Peak(double from, double to) => both[(int)(from * rate)..(int)(to * rate)].Max(Math.Abs);
+            Assert.True(Peak(0.2, 0.8) > 1.5 * Peak(1.2, 1.8));
 
             Assert.False(muxer.TryMuxMp4WithWavAudioTracks(Path.Combine(_folder, "none.mp4"), [system], Path.Combine(_folder, "bad.mp4"), out reason));
             Assert.Contains("ffmpeg exited", reason);
@@ -81,26 +100,41 @@ public sealed class RecordingAudioTests : IDisposable
     }
 
     [Fact]
-    public void RecorderPadsQuietStretchesWithSilenceButNotPausedTime()
+    public void RecorderPadsQuietStretchesButNotLateDeliveriesOrPausedTime()
     {
         var path = Path.Combine(_folder, "loopback.wav");
         var device = new ScriptedCapture();
         var recorder = new ScriptedRecorder(path, device);
         Assert.True(recorder.Start());
+        var clock = System.Diagnostics.Stopwatch.StartNew();
 
-        // 100 ms of sound, then a quiet stretch in which loopback delivers nothing.
-        device.Deliver(100);
-        Thread.Sleep(600);
-        recorder.SetPaused(true);
+        // Sound, a quiet stretch in which loopback delivers nothing, then sound handed over late
+        // as a backlog of two packets that ends now.
+        device.Deliver(100, 1);
         Thread.Sleep(500);
-        device.Deliver(100);
+        var backlogEnd = clock.Elapsed.TotalSeconds;
+        device.Deliver(100, 2);
+        device.Deliver(100, 2);
+        Thread.Sleep(100);
+        var pause = System.Diagnostics.Stopwatch.StartNew();
+        recorder.SetPaused(true);
+        Thread.Sleep(300);
+        device.Deliver(100, 3);
         recorder.SetPaused(false);
-        Thread.Sleep(200);
+        pause.Stop();
+        Thread.Sleep(100);
+        var recorded = (clock.Elapsed - pause.Elapsed).TotalSeconds;
         recorder.StopCapture();
 
         Assert.True(recorder.HasAudioData());
         using var reader = new WaveFileReader(path);
-        Assert.InRange(reader.TotalTime.TotalSeconds, 0.7, 1.15);
+        var bytes = new byte[reader.Length];
+        reader.ReadExactly(bytes);
+        var bytesPerSecond = reader.WaveFormat.AverageBytesPerSecond;
+        Assert.Equal(0, Array.IndexOf(bytes, (byte)1));
+        Assert.InRange(Array.IndexOf(bytes, (byte)2) / (double)bytesPerSecond, backlogEnd - 0.24, backlogEnd - 0.16);
+        Assert.DoesNotContain((byte)3, bytes);
+        Assert.InRange(reader.TotalTime.TotalSeconds, recorded - 0.05, recorded + 0.05);
     }
 
     private sealed class ScriptedRecorder(string path, IWaveIn device) : WavCaptureRecorder(path)
@@ -109,7 +143,8 @@ public sealed class RecordingAudioTests : IDisposable
     }
 
     /// <summary>
-    /// A capture device that delivers only what the test hands it and stops at once.
+    /// A capture device that delivers only what the test hands it and, like a real one, reports
+    /// the stop a little later on its own thread.
     /// </summary>
     private sealed class ScriptedCapture : IWaveIn
     {
@@ -119,9 +154,9 @@ public sealed class RecordingAudioTests : IDisposable
 
         public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
-        public void Deliver(int milliseconds)
+        public void Deliver(int milliseconds, byte value)
         {
-            var bytes = Enumerable.Repeat((byte)0x40, WaveFormat.AverageBytesPerSecond * milliseconds / 1000).ToArray();
+            var bytes = Enumerable.Repeat(value, WaveFormat.AverageBytesPerSecond * milliseconds / 1000).ToArray();
             DataAvailable?.Invoke(this, new WaveInEventArgs(bytes, bytes.Length));
         }
 
@@ -129,7 +164,11 @@ public sealed class RecordingAudioTests : IDisposable
         {
         }
 
-        public void StopRecording() => RecordingStopped?.Invoke(this, new StoppedEventArgs());
+        public void StopRecording() => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            Thread.Sleep(100);
+            RecordingStopped?.Invoke(this, new StoppedEventArgs());
+        });
 
         public void Dispose()
         {

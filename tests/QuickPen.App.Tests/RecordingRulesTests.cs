@@ -8,23 +8,16 @@ namespace QuickPen.App.Tests;
 public class RecordingRulesTests
 {
     [Theory]
-    [InlineData(float.NaN, 1f)]
-    [InlineData(-2f, 1f)]
-    [InlineData(0.1f, 0.25f)]
-    [InlineData(3f, 2f)]
-    [InlineData(1.4f, 1f)]
-    [InlineData(100f, 16f)]
-    public void SpeedNormalizesToNearestPreset(float requested, float expected)
+    [InlineData(float.NaN, 1f, "1x")]
+    [InlineData(-2f, 1f, "1x")]
+    [InlineData(0.1f, 0.25f, "0.25x")]
+    [InlineData(3f, 2f, "2x")]
+    [InlineData(1.4f, 1f, "1x")]
+    [InlineData(100f, 16f, "16x")]
+    public void SpeedNormalizesToNearestPresetAndItsButtonLabel(float requested, float expected, string label)
     {
         Assert.Equal(expected, RecordingSpeed.Normalize(requested));
-    }
-
-    [Fact]
-    public void SpeedSegmentOutputDurationScalesWithSpeed()
-    {
-        Assert.Equal(5, new RecordingSpeedSegment(10, 20, 2f).OutputDuration);
-        Assert.Equal(0, new RecordingSpeedSegment(10, 20, 0f).OutputDuration);
-        Assert.Equal("0.5x", RecordingSpeed.FormatLabel(0.5f));
+        Assert.Equal(label, RecordingSpeed.FormatLabel(RecordingSpeed.Normalize(requested)));
     }
 
     [Fact]

@@ -27,11 +27,16 @@ public sealed class SystemAudioLoopbackRecorder(string outputPath) : WavCaptureR
 public abstract class WavCaptureRecorder : IDisposable
 {
     private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(3);
-    private static readonly TimeSpan SilenceGapThreshold = TimeSpan.FromMilliseconds(100);
+    private static readonly TimeSpan SilenceGapThreshold = TimeSpan.FromMilliseconds(50);
+    // Packets that arrive closer together than this are one burst handed over from the device's
+    // buffer.
+    private static readonly TimeSpan BurstGap = TimeSpan.FromMilliseconds(20);
     private readonly System.Diagnostics.Stopwatch _recordedClock = new();
     private readonly string _outputPath;
     private readonly object _sync = new();
     private readonly ManualResetEventSlim _stopped = new(true);
+    private readonly MemoryStream _burst = new();
+    private TimeSpan _burstEnd;
     private IWaveIn? _capture;
     private WaveFileWriter? _writer;
     private long _bytesWritten;
@@ -170,9 +175,17 @@ public abstract class WavCaptureRecorder : IDisposable
                 return;
             }
 
-            // The packet ends now, so the silence before it fills the file up to its start.
-            WriteSilenceUpTo(_recordedClock.Elapsed - TimeSpan.FromSeconds((double)e.BytesRecorded / _writer.WaveFormat.AverageBytesPerSecond));
-            _writer.Write(e.Buffer, 0, e.BytesRecorded);
+            // A late device hands over its backlog in a burst of packets, and only the last one
+            // ends now; so a burst is written once the next one starts, after the silence up to
+            // where its length says it began.
+            var now = _recordedClock.Elapsed;
+            if (now - _burstEnd > BurstGap)
+            {
+                WriteBurst();
+            }
+
+            _burst.Write(e.Buffer, 0, e.BytesRecorded);
+            _burstEnd = now;
         }
 
         Interlocked.Add(ref _bytesWritten, e.BytesRecorded);
@@ -187,11 +200,24 @@ public abstract class WavCaptureRecorder : IDisposable
 
         lock (_sync)
         {
+            WriteBurst();
             WriteSilenceUpTo(_recordedClock.Elapsed);
         }
 
         CloseWriter();
         _stopped.Set();
+    }
+
+    private void WriteBurst()
+    {
+        if (_writer is null || _burst.Length == 0)
+        {
+            return;
+        }
+
+        WriteSilenceUpTo(_burstEnd - TimeSpan.FromSeconds((double)_burst.Length / _writer.WaveFormat.AverageBytesPerSecond));
+        _writer.Write(_burst.GetBuffer(), 0, (int)_burst.Length);
+        _burst.SetLength(0);
     }
 
     /// <summary>
