@@ -18,8 +18,8 @@ public partial class OverlayWindow
     private const double DrawableRotationHandleSize = 12d;
     private const double MaximumEditedStrokeWidth = 72d;
 
-    // True from a press that the screenshot tool took until its release.
-    private bool _screenshotToolOwnsPress;
+    // True from a press that the active tool took during a capture until its release.
+    private bool _activeToolOwnsCapturePress;
 
     private static readonly Color[] ShapeTextPaletteColors =
     [
@@ -591,8 +591,9 @@ public partial class OverlayWindow
 
     /// <summary>
     /// Left presses on the overlay canvas confirm the eyedropper colour while it samples, go to the
-    /// screenshot tool while it is active, and to the active tool where it does not take them; in
-    /// Idle they are reported to the owner. A handled press captures the mouse until release.
+    /// screenshot tool while it is active, and to the active tool where it declines them outside the
+    /// recording controls; in Idle they are reported to the owner. A handled press captures the mouse
+    /// until release.
     /// </summary>
     private void OnOverlayCanvasMouseLeftButtonDown(object? sender, MouseButtonEventArgs e)
     {
@@ -607,16 +608,23 @@ public partial class OverlayWindow
             return;
         }
 
-        // The press, its moves and its release stay with whichever took the press.
-        _screenshotToolOwnsPress = _screenshotTool.IsActive && _screenshotTool.HandleMouseDown(point, Keyboard.Modifiers);
-        if (_screenshotToolOwnsPress)
+        // During a capture the active tool gets a press, its moves and its release only where it
+        // takes a press that the screenshot tool declines outside the recording controls.
+        var capturing = _screenshotTool.IsActive;
+        _activeToolOwnsCapturePress = false;
+        if (capturing && _screenshotTool.HandleMouseDown(point, Keyboard.Modifiers))
         {
             handled = true;
+        }
+        else if (capturing && e.OriginalSource is DependencyObject source && IsDescendantOf(source, RecordingControlsPanel))
+        {
+            return;
         }
         else if (_activeTool == DrawingTool.Idle)
         {
             IdleCanvasPrimaryClickRequested?.Invoke();
             handled = true;
+            _activeToolOwnsCapturePress = capturing;
         }
         else
         {
@@ -636,6 +644,7 @@ public partial class OverlayWindow
                 _ when IsShapeTool(_activeTool) => HandleShapeMouseLeftButtonDown(point, e.ClickCount),
                 _ => false
             };
+            _activeToolOwnsCapturePress = capturing && handled;
         }
 
         if (handled)
@@ -653,7 +662,7 @@ public partial class OverlayWindow
         if (_screenshotTool.IsActive)
         {
             _screenshotTool.HandleMouseMove(point, Keyboard.Modifiers, _activeTool, leftPressed);
-            if (_screenshotToolOwnsPress)
+            if (!_activeToolOwnsCapturePress)
             {
                 return;
             }
@@ -678,9 +687,8 @@ public partial class OverlayWindow
     {
         var point = e.GetPosition(OverlayCanvas);
         bool handled;
-        if (_screenshotToolOwnsPress)
+        if (_screenshotTool.IsActive && !_activeToolOwnsCapturePress)
         {
-            _screenshotToolOwnsPress = false;
             handled = _screenshotTool.HandleMouseUp(point, Keyboard.Modifiers);
         }
         else
@@ -699,6 +707,7 @@ public partial class OverlayWindow
             };
         }
 
+        _activeToolOwnsCapturePress = false;
         if (OverlayCanvas.IsMouseCaptured)
         {
             OverlayCanvas.ReleaseMouseCapture();
