@@ -115,6 +115,11 @@ public sealed class RecordingAudioTests : IDisposable
         var backlogEnd = clock.Elapsed.TotalSeconds;
         device.Deliver(100, 2);
         device.Deliver(100, 2);
+        // The next 100 ms packet 60 ms late, then one on time: both follow the backlog at once.
+        Thread.Sleep(160);
+        device.Deliver(100, 4);
+        Thread.Sleep(40);
+        device.Deliver(100, 5);
         Thread.Sleep(100);
         var pause = System.Diagnostics.Stopwatch.StartNew();
         recorder.SetPaused(true);
@@ -133,6 +138,7 @@ public sealed class RecordingAudioTests : IDisposable
         var bytesPerSecond = reader.WaveFormat.AverageBytesPerSecond;
         Assert.Equal(0, Array.IndexOf(bytes, (byte)1));
         Assert.InRange(Array.IndexOf(bytes, (byte)2) / (double)bytesPerSecond, backlogEnd - 0.24, backlogEnd - 0.16);
+        Assert.InRange((Array.IndexOf(bytes, (byte)5) - Array.IndexOf(bytes, (byte)2)) / (double)bytesPerSecond, 0.29, 0.33);
         Assert.DoesNotContain((byte)3, bytes);
         Assert.InRange(reader.TotalTime.TotalSeconds, recorded - 0.05, recorded + 0.05);
     }

@@ -177,10 +177,16 @@ public abstract class WavCaptureRecorder : IDisposable
 
             // A late device hands over its backlog in a burst of packets, and only the last one
             // ends now; so a burst is written once the next one starts, after the silence up to
-            // where its length says it began.
+            // where its length says it began. It ended no later than the next packet began.
             var now = _recordedClock.Elapsed;
             if (now - _burstEnd > BurstGap)
             {
+                var packetStart = now - TimeSpan.FromSeconds((double)e.BytesRecorded / _writer.WaveFormat.AverageBytesPerSecond);
+                if (packetStart < _burstEnd)
+                {
+                    _burstEnd = packetStart;
+                }
+
                 WriteBurst();
             }
 
