@@ -359,8 +359,8 @@ namespace QuickPen.App
 
         /// <summary>
         /// Subscribes to the dispatcher's post, start, complete and abort hooks to time queued
-        /// operations. Every handler runs on the UI thread, so the two dictionaries need no
-        /// locking.
+        /// operations. The post hook runs on the posting thread, so the two dictionaries are
+        /// accessed under a lock.
         /// </summary>
         private void AttachDispatcherDiagnostics()
         {
@@ -383,7 +383,10 @@ namespace QuickPen.App
         /// </summary>
         private void OnDispatcherOperationPosted(object sender, DispatcherHookEventArgs e)
         {
-            _dispatcherOpPostedAt[e.Operation] = Stopwatch.GetTimestamp();
+            lock (_dispatcherOpPostedAt)
+            {
+                _dispatcherOpPostedAt[e.Operation] = Stopwatch.GetTimestamp();
+            }
         }
 
         /// <summary>
@@ -393,11 +396,14 @@ namespace QuickPen.App
         private void OnDispatcherOperationStarted(object sender, DispatcherHookEventArgs e)
         {
             var startedAt = Stopwatch.GetTimestamp();
-            _dispatcherOpStartedAt[e.Operation] = startedAt;
-            if (_dispatcherOpPostedAt.TryGetValue(e.Operation, out var postedAt))
+            lock (_dispatcherOpPostedAt)
             {
-                var queueDelayMs = Stopwatch.GetElapsedTime(postedAt, startedAt).TotalMilliseconds;
-                _ = queueDelayMs;
+                _dispatcherOpStartedAt[e.Operation] = startedAt;
+                if (_dispatcherOpPostedAt.TryGetValue(e.Operation, out var postedAt))
+                {
+                    var queueDelayMs = Stopwatch.GetElapsedTime(postedAt, startedAt).TotalMilliseconds;
+                    _ = queueDelayMs;
+                }
             }
         }
 
@@ -408,13 +414,16 @@ namespace QuickPen.App
         private void OnDispatcherOperationCompleted(object sender, DispatcherHookEventArgs e)
         {
             var completedAt = Stopwatch.GetTimestamp();
-            if (_dispatcherOpStartedAt.TryGetValue(e.Operation, out var startedAt))
+            lock (_dispatcherOpPostedAt)
             {
-                var executionMs = Stopwatch.GetElapsedTime(startedAt, completedAt).TotalMilliseconds;
-                _ = executionMs;
+                if (_dispatcherOpStartedAt.TryGetValue(e.Operation, out var startedAt))
+                {
+                    var executionMs = Stopwatch.GetElapsedTime(startedAt, completedAt).TotalMilliseconds;
+                    _ = executionMs;
+                }
+                _dispatcherOpStartedAt.Remove(e.Operation);
+                _dispatcherOpPostedAt.Remove(e.Operation);
             }
-            _dispatcherOpStartedAt.Remove(e.Operation);
-            _dispatcherOpPostedAt.Remove(e.Operation);
         }
 
         /// <summary>
@@ -422,8 +431,11 @@ namespace QuickPen.App
         /// </summary>
         private void OnDispatcherOperationAborted(object sender, DispatcherHookEventArgs e)
         {
-            _dispatcherOpStartedAt.Remove(e.Operation);
-            _dispatcherOpPostedAt.Remove(e.Operation);
+            lock (_dispatcherOpPostedAt)
+            {
+                _dispatcherOpStartedAt.Remove(e.Operation);
+                _dispatcherOpPostedAt.Remove(e.Operation);
+            }
         }
     }
 }
