@@ -201,13 +201,16 @@ public partial class App : WinFormsApplication
         _minimalModeVisibilityTimer.Stop();
         if (_overlayHost is not null)
         {
-            // Skipped when the overlay was never created, as after a duplicate-instance exit,
-            // where PersistPreferences still runs with the bookmarks held in the field.
+            // Skipped when the overlay was never created, as after a duplicate-instance exit.
             FlushPendingSlotPersistence(_overlayHost);
             _slotsService.SyncFromOverlay(_overlayHost);
             EndEyedropperCapture(_overlayHost, false, false, "AppExit");
         }
-        PersistPreferences();
+        // Only the instance holding the lock saves, so a duplicate never overwrites the file.
+        if (_singleInstanceMutex is not null)
+        {
+            PersistPreferences();
+        }
         _coordinator?.Stop();
         DisposeActiveRecordingSession();
         _screenshotNotificationService?.Dispose();
