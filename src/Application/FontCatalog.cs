@@ -224,7 +224,9 @@ public static class FontCatalog
 
                 "fonts");
 
-            return new FontFamily(new Uri($"{baseDir}{Path.DirectorySeparatorChar}", UriKind.Absolute), "./#" + face);
+            if (!File.Exists(Path.Combine(baseDir, fileName)))
+                return null;
+            return new FontFamily(new Uri($"{baseDir}{Path.DirectorySeparatorChar}", UriKind.Absolute), "./" + fileName + "#" + face);
 
         }
 
