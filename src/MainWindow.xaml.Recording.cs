@@ -235,6 +235,7 @@ public partial class App
         _recordingControlsHoverTimer.Stop();
 
         string? savedPath = null;
+        int? sessionGifClipCount = null;
         var zoomTimeline = _activeRecordingSession is IVideoRecordingZoomSession zoomSession
             ? zoomSession.GetZoomTimeline()
             : null;
@@ -318,15 +319,16 @@ public partial class App
             _activeMicrophoneAudioRecorder?.BlockingDispose();
             _activeMicrophoneAudioRecorder = null;
 
+            sessionGifClipCount = (_activeRecordingSession as VideoRecordingSession)?.GifExportClipCount;
             DisposeActiveRecordingSession();
         }
 
         overlayHost.CompleteCaptureSelectionWorkflow(false, false);
         _isScreenshotModeActive = false;
         _isMultiCapturePassiveSelectionActive = false;
-        // Read after DisposeActiveRecordingSession set the session to null, so as written this
-        // evaluates to null.
-        int? gifClipCount = savedPath is not null ? (_activeRecordingSession as VideoRecordingSession)?.GifExportClipCount : null;
+        // The clip count was read from the session before DisposeActiveRecordingSession set it to
+        // null.
+        int? gifClipCount = savedPath is not null ? sessionGifClipCount : null;
         _activeCaptureProcessName = null;
         _latestRecordingZoomFrameState = null;
         _recordingZoomUiUpdateScheduled = false;
