@@ -1346,6 +1346,7 @@ public partial class MainWindow : Window
 
         var data = new DataObject("QuickPenToolParent", _draggingParent.Id);
         DragDrop.DoDragDrop(source, data, DragDropEffects.Move);
+        _draggingParent = null;
     }
 
     private void ToolParentsList_OnDragOver(object sender, DragEventArgs e)
@@ -1426,6 +1427,7 @@ public partial class MainWindow : Window
 
         var data = new DataObject("QuickPenSubtool", _draggingSubtool.Id);
         DragDrop.DoDragDrop(source, data, DragDropEffects.Move);
+        _draggingSubtool = null;
     }
 
     private void SubtoolRow_OnDragOver(object sender, DragEventArgs e)
