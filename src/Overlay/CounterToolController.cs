@@ -337,6 +337,11 @@ internal sealed class CounterToolController
         {
             var wasAlreadySelected = _selectedMarker?.Id == hit.Marker.Id;
             _pointerDownOnSelectedMarker = wasAlreadySelected;
+            if (!wasAlreadySelected && _selectedMarker is { IsEditing: true })
+            {
+                EndEditing();
+            }
+
             SelectMarker(hit.Marker);
             _pointerDown = point;
             _bodyStart = new Point(hit.Marker.BodyX, hit.Marker.BodyY);
