@@ -2718,6 +2718,11 @@ internal sealed class FocusToolController
             clone.PolygonPoints = points.Select(ToFocusPoint).ToList();
             if (clone.Mode == FocusMode.Snapshot)
             {
+                if (IsSnapshotTransformEnabled(clone) && points.Count > 0)
+                {
+                    ApplySnapshotRect(clone, ResolvePolygonBounds(points));
+                }
+
                 NormalizeSnapshotRegion(clone);
             }
             return clone;
