@@ -537,6 +537,7 @@ namespace QuickPen.App.Overlay
             MoveToolSnapshot? beforeSnapshot = null;
             if (textChanged)
             {
+                ApplyShapeTextToElement(elementId, _shapeTextEditSessionOriginalText);
                 beforeSnapshot = CaptureMoveToolSnapshot();
             }
 
