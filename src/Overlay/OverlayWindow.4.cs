@@ -816,9 +816,9 @@ namespace QuickPen.App.Overlay
                 return false;
             }
 
-            // The wheel delta is divided by MinimumLifetimeFadeMilliseconds to get a notch count,
-            // so its value sets how much one wheel event changes.
-            var notches = e.Delta / MinimumLifetimeFadeMilliseconds;
+            // The wheel delta is divided by the standard wheel step to get a notch count, so one
+            // wheel notch changes the property by one step.
+            var notches = e.Delta / (double)Mouse.MouseWheelDeltaForOneLine;
             if (Math.Abs(notches) < double.Epsilon)
             {
                 return true;
