@@ -399,7 +399,7 @@ public partial class OverlayWindow : Window
 
     private void ApplyDrawableResize(Point point, ModifierKeys modifiers)
     {
-        if (_activeDrawableResizeHandle is DrawableResizeHandle.None or DrawableResizeHandle.TopLeft ||
+        if (_activeDrawableResizeHandle is DrawableResizeHandle.None ||
             _drawableStartBounds.IsEmpty)
         {
             return;
