@@ -65,7 +65,9 @@ public partial class OverlayWindow
                 return true;
             }
 
-            current = VisualTreeHelper.GetParent(current);
+            current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(current)
+                : null;
         }
 
         return false;
