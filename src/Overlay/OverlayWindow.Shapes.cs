@@ -250,7 +250,7 @@ public partial class OverlayWindow
                 dpi)
             {
                 MaxTextWidth = availableWidth,
-                MaxTextHeight = availableHeight,
+                MaxTextHeight = double.MaxValue,
                 Trimming = TextTrimming.CharacterEllipsis,
                 TextAlignment = TextAlignment.Center
             };
