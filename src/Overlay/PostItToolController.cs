@@ -255,6 +255,7 @@ internal sealed class PostItToolController
             // title; lower down, it edits the body. The test uses the unrotated Y, so on a rotated
             // note the zone follows the screen axis.
             var isTitleZone = point2.Y <= hit.Bounds.Y + BodyTopOffset;
+            EndEditing();
             BeginEditing(hit, isTitleZone);
             RefreshVisuals();
             return true;
@@ -288,10 +289,13 @@ internal sealed class PostItToolController
             }
 
             var center = ResolveCenter(_selected.Bounds);
-            // The angle is measured from the note's centre to the cursor in screen degrees, from
-            // -180 to 180, where 0 points right. The handle sits up and to the right of the note,
-            // so the note jumps by roughly 45 degrees when grabbed.
-            var angle = Math.Atan2(point.Y - center.Y, point.X - center.X) * 180.0 / Math.PI;
+            // The angle is measured from the note's centre to the cursor in screen degrees, where
+            // 0 points right. The handle's unrotated angle is subtracted, so the handle tracks the
+            // cursor without the note jumping when grabbed.
+            var baseAngle = Math.Atan2(
+                (_selected.Bounds.Top - RotationHandleOffset) - center.Y,
+                (_selected.Bounds.Right + RotationHandleOffset) - center.X) * 180.0 / Math.PI;
+            var angle = (Math.Atan2(point.Y - center.Y, point.X - center.X) * 180.0 / Math.PI) - baseAngle;
 
             // Shift: snap a incrementos de 15 grados
             if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift))
