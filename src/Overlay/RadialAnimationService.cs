@@ -14,6 +14,7 @@ public sealed class RadialAnimationService
     private readonly RadialLayoutConfig _config;
     private readonly ScaleTransform _radialScale = new(0.92, 0.92);
     private readonly ScaleTransform _submenuScale = new(0.97, 0.97);
+    private DispatcherTimer? _menuHideTimer;
 
     public RadialAnimationService(RadialLayoutConfig config)
     {
@@ -36,6 +37,8 @@ public sealed class RadialAnimationService
     {
         // Clearing the opacity animation first lets the local value 1.0 take effect; a held close
         // animation would otherwise keep the element at 0.
+        _menuHideTimer?.Stop();
+        _menuHideTimer = null;
         radialRoot.BeginAnimation(UIElement.OpacityProperty, null);
         radialRoot.Visibility = Visibility.Visible;
         radialRoot.Opacity = 1.0;
@@ -51,13 +54,15 @@ public sealed class RadialAnimationService
         AnimateOpacity(radialRoot, 0.0, _config.CloseAnimationDuration);
         AnimateScale(_radialScale, 0.92, _config.CloseAnimationDuration);
 
+        _menuHideTimer?.Stop();
         var hideTimer = new DispatcherTimer
         {
             Interval = _config.CloseAnimationDuration + System.TimeSpan.FromMilliseconds(5.0)
         };
+        _menuHideTimer = hideTimer;
 
-        // If the menu reopens before this tick, the element still collapses; each close starts its
-        // own timer, and none is cancelled.
+        // If the menu reopens before this tick, the timer is stopped; a new close replaces any
+        // pending timer.
         hideTimer.Tick += (_, _) =>
         {
             hideTimer.Stop();
