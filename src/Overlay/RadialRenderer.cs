@@ -299,7 +299,7 @@ public sealed class RadialRenderer
             return;
         }
 
-        visual.IconImage.Source = _imageLoader.Load(iconAssetPath);
+        visual.IconImage.Source = LoadMainIcon(sector);
     }
 
     public void SetLayoutVisibility(
@@ -1062,8 +1062,8 @@ public sealed class RadialRenderer
             RenderTransform = new ScaleTransform(1.0, 1.0)
         };
 
-        // Locked sectors are dimmed to 0.30. ApplyLayoutVisibilityVisuals later resets IconImage
-        // opacity to 0.92 × hiddenOpacity, which overrides this in the normal layout.
+        // Locked sectors are dimmed to 0.30. ApplyLayoutVisibilityVisuals keeps this dimming,
+        // scaled by hiddenOpacity.
         if (_lockedRadialSectors.Contains(sector))
         {
             iconImage.Opacity = 0.30;
@@ -1394,9 +1394,9 @@ public sealed class RadialRenderer
             visual.IconImage.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
             visual.ExpandedLabelVisual.Group.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
             visual.NormalImage.Opacity = hiddenOpacity;
-            // This opacity applies to every main icon and replaces any lock dimming set at build
-            // time.
-            visual.IconImage.Opacity = 0.92 * hiddenOpacity;
+            // This opacity applies to every main icon and keeps the lock dimming for locked
+            // sectors.
+            visual.IconImage.Opacity = (_lockedRadialSectors.Contains(visual.Sector) ? 0.30 : 0.92) * hiddenOpacity;
             visual.HiddenSelectionPath.Opacity = hiddenPathVisible ? 1.0 : 0.0;
         }
 
