@@ -11,7 +11,7 @@ internal sealed partial class ScreenshotToolController
 {
     private void ConfirmCurrentSelection(bool keepSelectionActive = false)
     {
-        if (_selectionGlobal.Width < SelectionWheelOffsetX || _selectionGlobal.Height < SelectionWheelOffsetX)
+        if (!ScreenshotSelectionMath.IsSelectionValid(_selectionGlobal))
         {
             return;
         }
@@ -194,6 +194,7 @@ internal sealed partial class ScreenshotToolController
             var selectionForMask = ScreenshotSelectionMath.IsRenderableSelection(overlayRectGlobal) ? localSelection : Rect.Empty;
             ApplyOutsideMask(maskViewport, selectionForMask);
         }
+        var bookmarkPreviewOutlineShown = false;
         if (ScreenshotSelectionMath.IsRenderableSelection(overlayRectGlobal))
         {
             var canDrawSelection = !IsRecordingMode(_mode) || _recordingState == RecordingWorkflowState.ReadyToRecord;
@@ -216,6 +217,7 @@ internal sealed partial class ScreenshotToolController
                 // editable selection.
                 if (_isBookmarkPreviewSelection)
                 {
+                    bookmarkPreviewOutlineShown = true;
                     ApplyBorder(_suggestedOuterBorder, localSelection, 0);
                     _suggestedOuterBorder.Stroke = new SolidColorBrush(selectionDashColor);
                     _suggestedOuterBorder.StrokeThickness = 1.8;
@@ -290,7 +292,10 @@ internal sealed partial class ScreenshotToolController
         }
         else
         {
-            _suggestedOuterBorder.Visibility = Visibility.Collapsed;
+            if (!bookmarkPreviewOutlineShown)
+            {
+                _suggestedOuterBorder.Visibility = Visibility.Collapsed;
+            }
             _suggestedInnerBorder.Visibility = Visibility.Collapsed;
         }
 
