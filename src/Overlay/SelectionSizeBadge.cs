@@ -51,6 +51,11 @@ internal sealed class SelectionSizeBadge
                 : $"{widthPx} × {heightPx} px ({safeProcessName})";
             // Measuring with unbounded space gives the panel's natural size before it is
             // positioned. For example, "1920 × 1080 px" gets its full width.
+            if (_panel.Visibility == Visibility.Collapsed)
+            {
+                _panel.Visibility = Visibility.Hidden;
+            }
+
             _panel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
             _lastWidthPx = widthPx;
             _lastHeightPx = heightPx;
