@@ -161,7 +161,7 @@ internal sealed class TextToolController
     }
 
     public bool IsActive => _isActive;
-    public bool IsEditing => _selected?.Id == EditingElementId;
+    public bool IsEditing => EditingElementId is not null && _selected?.Id == EditingElementId;
     public bool HasSelection => _selected is not null;
     public double PreviewFontSize => _selected?.FontSize ?? _defaultFontSize;
     public event Action<Guid>? ElementInserted;
@@ -1275,10 +1275,11 @@ internal sealed class TextToolController
         if (string.IsNullOrWhiteSpace(_selected.Text))
         {
             var discardedEditSnapshot = _editSessionSnapshot;
+            var originalText = _editSessionOriginalText;
             var editedId = _selected.Id;
             CancelEditingUi();
             RemoveElement(editedId);
-            if (!string.IsNullOrWhiteSpace(_editSessionOriginalText))
+            if (!string.IsNullOrWhiteSpace(originalText))
             {
                 PushUndoSnapshot(discardedEditSnapshot);
             }
@@ -2255,7 +2256,9 @@ internal sealed class TextToolController
                 return true;
             }
 
-            current = VisualTreeHelper.GetParent(current);
+            current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(current)
+                : null;
         }
 
         return false;
