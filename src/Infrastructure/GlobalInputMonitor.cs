@@ -282,8 +282,7 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
             }
 
             var cursorPosition = _nativeInput.GetCursorPosition();
-            var now = nowUtc;
-            ProcessPointerSpotlightHotkey(now, isShiftPressed);
+            ProcessPointerSpotlightHotkey(nowUtc, isShiftPressed);
             // The hook may only raise this flag from its own thread; the double-Ctrl state is
             // reset here on the dispatcher. Exchange clears the flag even when the reset is
             // skipped, so a stale request never fires during a later, unrelated tap.
@@ -342,7 +341,7 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
             // window even if both are dequeued at t+320 ms.
             while (_ctrlEdgeQueue.TryDequeue(out var edgeEvent))
             {
-                var eventLagMs = (now - edgeEvent.AtUtc).TotalMilliseconds;
+                var eventLagMs = (nowUtc - edgeEvent.AtUtc).TotalMilliseconds;
                 if (eventLagMs > maxEventLagMs)
                 {
                     maxEventLagMs = eventLagMs;
@@ -477,7 +476,7 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
             // second press by a tick at 320 ms clears the sequence.
             if (_awaitingSecondCtrlPress && !ctrlEdgeDetectedInTick)
             {
-                if (now - _firstCtrlTapPressedAtUtc > TimeSpan.FromMilliseconds(DoubleTapWindowMilliseconds))
+                if (nowUtc - _firstCtrlTapPressedAtUtc > TimeSpan.FromMilliseconds(DoubleTapWindowMilliseconds))
                 {
                     ResetDoubleCtrlWindow();
                 }
@@ -492,7 +491,7 @@ public sealed class GlobalInputMonitor : IGlobalInputMonitor, IDisposable
                 {
                     ResetDoubleCtrlWindow();
                 }
-                else if (now - _secondCtrlPressedAtUtc >= TimeSpan.FromMilliseconds(SecondCtrlHoldMilliseconds))
+                else if (nowUtc - _secondCtrlPressedAtUtc >= TimeSpan.FromMilliseconds(SecondCtrlHoldMilliseconds))
                 {
                     _secondCtrlHoldInProgress = false;
                     _gestureActive = true;

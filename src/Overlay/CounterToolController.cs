@@ -1340,16 +1340,15 @@ internal sealed class CounterToolController
                 var arrowVisual = visual.ArrowVisuals[arrowIndex];
                 var shape = ResolveArrowShape(marker, arrow);
                 var end = shape.End;
-                var arrowBrush = tintedFill;
 
                 arrowVisual.ArrowLine.Visibility = Visibility.Visible;
                 arrowVisual.ArrowLine.Data = BuildArrowGeometry(shape);
-                arrowVisual.ArrowLine.Stroke = arrowBrush;
+                arrowVisual.ArrowLine.Stroke = tintedFill;
                 arrowVisual.ArrowLine.StrokeThickness = marker.IsSelected ? 2.4 : 1.8;
                 arrowVisual.ArrowLine.Fill = null;
 
                 arrowVisual.ArrowHead.Visibility = Visibility.Visible;
-                arrowVisual.ArrowHead.Fill = arrowBrush;
+                arrowVisual.ArrowHead.Fill = tintedFill;
                 // The head is aimed from 95% along the path to the tip, so on a curve it follows
                 // the curve's last direction, not the straight line back to the body.
                 var headBase = shape.GetPointAt(0.95);
@@ -1637,17 +1636,16 @@ internal sealed class CounterToolController
             return;
         }
 
-        var previewTip = currentTip;
         // The line starts at the body edge, not the centre, so it does not cross the badge.
-        var previewBodyEdge = ResolveBodyEdgePoint(_pointerDown, previewTip, previewStartRadius);
+        var previewBodyEdge = ResolveBodyEdgePoint(_pointerDown, currentTip, previewStartRadius);
 
-        _createPreviewLine.X1 = previewTip.X;
-        _createPreviewLine.Y1 = previewTip.Y;
+        _createPreviewLine.X1 = currentTip.X;
+        _createPreviewLine.Y1 = currentTip.Y;
         _createPreviewLine.X2 = previewBodyEdge.X;
         _createPreviewLine.Y2 = previewBodyEdge.Y;
         _createPreviewLine.Stroke = tintedBrush;
 
-        _createPreviewHead.Points = BuildArrowHeadPoints(previewTip.X, previewTip.Y, previewBodyEdge.X, previewBodyEdge.Y);
+        _createPreviewHead.Points = BuildArrowHeadPoints(currentTip.X, currentTip.Y, previewBodyEdge.X, previewBodyEdge.Y);
         _createPreviewHead.Fill = tintedBrush;
         _createPreviewLine.Visibility = Visibility.Visible;
         _createPreviewHead.Visibility = Visibility.Visible;

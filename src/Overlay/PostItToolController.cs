@@ -250,11 +250,10 @@ internal sealed class PostItToolController
         Select(hit);
         if (clickCount >= 2)
         {
-            var point2 = point;
             // A double-click at or above BodyTopOffset (28 px below the note's top) edits the
             // title; lower down, it edits the body. The test uses the unrotated Y, so on a rotated
             // note the zone follows the screen axis.
-            var isTitleZone = point2.Y <= hit.Bounds.Y + BodyTopOffset;
+            var isTitleZone = point.Y <= hit.Bounds.Y + BodyTopOffset;
             EndEditing();
             BeginEditing(hit, isTitleZone);
             RefreshVisuals();

@@ -63,12 +63,11 @@ internal sealed class SelectionSizeBadge
         }
 
         var panelSize = _panel.DesiredSize;
-        const double GapDip = TopGapDip;
 
         var left = selectionLocal.Left;
 
         // Prefer above the selection.
-        var aboveTop = selectionLocal.Top - panelSize.Height - GapDip;
+        var aboveTop = selectionLocal.Top - panelSize.Height - TopGapDip;
         // The fallback top is measured from the selection's top edge, not its bottom.
         var belowTop = selectionLocal.Top + FallbackBelowGapDip;
 
