@@ -829,7 +829,7 @@ public partial class MainWindow : Window
 
         // One wheel notch is a delta of 120, so each notch scrolls 24 pixels. A delta of -240
         // gives -2 notches, which scrolls 48 pixels down.
-        var notchCount = e.Delta / 120d;
+        var notchCount = e.Delta / (double)Mouse.MouseWheelDeltaForOneLine;
         var target = Math.Max(0, viewer.VerticalOffset - (notchCount * ShortcutsScrollPixelsPerNotch));
         viewer.ScrollToVerticalOffset(target);
         e.Handled = true;
@@ -845,7 +845,7 @@ public partial class MainWindow : Window
         }
 
         // Em aba de ferramentas, rolagem deve ser sempre pela barra principal.
-        var notchCount = e.Delta / 120d;
+        var notchCount = e.Delta / (double)Mouse.MouseWheelDeltaForOneLine;
         var target = Math.Max(0, ToolsScrollViewer.VerticalOffset - (notchCount * ToolsScrollPixelsPerNotch));
         ToolsScrollViewer.ScrollToVerticalOffset(target);
         e.Handled = true;

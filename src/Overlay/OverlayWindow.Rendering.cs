@@ -199,15 +199,15 @@ public partial class OverlayWindow
     {
         // With the radial menu pinned and no tool (Idle or ArrowPen), the canvas stops taking
         // input so clicks reach the desktop. Forced radial input overrides this.
-        var pinnedRadialShouldCaptureCanvasInput = _isRadialPinned &&
-                                                   _isRadialVisible &&
-                                                   !_forceRadialInputWhileVisible &&
-                                                   _activeTool is DrawingTool.Idle or DrawingTool.ArrowPen;
+        var pinnedRadialPassesClicksThrough = _isRadialPinned &&
+                                             _isRadialVisible &&
+                                             !_forceRadialInputWhileVisible &&
+                                             _activeTool is DrawingTool.Idle or DrawingTool.ArrowPen;
         var pinnedRadialWithActiveToolShouldPreserveCanvasInput = _forceRadialInputWhileVisible &&
                                                                  (_isRadialVisible || IsRadialInterfaceVisible()) &&
                                                                  _activeTool == DrawingTool.Counter;
         var shouldAcceptCanvasInput = _screenshotTool.RequiresPointerCapture(_activeTool) ||
-                                      (_isRadialVisible && !pinnedRadialShouldCaptureCanvasInput) ||
+                                      (_isRadialVisible && !pinnedRadialPassesClicksThrough) ||
                                       _activeTool is DrawingTool.Idle or DrawingTool.Move ||
                                       (_activeTool == DrawingTool.Counter && !pinnedRadialWithActiveToolShouldPreserveCanvasInput) ||
                                       _activeTool == DrawingTool.PostIt ||

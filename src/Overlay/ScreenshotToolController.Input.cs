@@ -480,21 +480,18 @@ internal sealed partial class ScreenshotToolController
             return true;
         }
 
-        // SelectionWheelOffsetX serves as the minimum width and height here. A smaller selection
-        // does not start a recording and falls through.
+        // A selection under the minimum selection size does not start a recording and falls
+        // through.
         if (IsRecordingMode(_mode) &&
             key == Key.Enter &&
             _recordingState == RecordingWorkflowState.ReadyToRecord &&
-            _selectionGlobal.Width >= SelectionWheelOffsetX &&
-            _selectionGlobal.Height >= SelectionWheelOffsetX)
+            ScreenshotSelectionMath.IsSelectionValid(_selectionGlobal))
         {
             OnRecordingStartRequested();
             return true;
         }
 
-        if (key == Key.Enter &&
-            _selectionGlobal.Width >= SelectionWheelOffsetX &&
-            _selectionGlobal.Height >= SelectionWheelOffsetX)
+        if (key == Key.Enter && ScreenshotSelectionMath.IsSelectionValid(_selectionGlobal))
         {
             // Clamping to the virtual desktop can leave an invalid rect, for example a selection
             // that lies entirely off-screen. Enter is then consumed without capturing anything.
