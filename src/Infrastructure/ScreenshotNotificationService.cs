@@ -161,9 +161,9 @@ public sealed class ScreenshotNotificationService : IDisposable
                     // Newest window goes first so it sits at the bottom edge and older ones are
                     // pushed upward by RepositionNotifications.
                     _activeWindows.Insert(0, window);
-                    RepositionNotifications();
-
+                    // Shown first, so the restack counts it as visible and keeps its bottom slot.
                     window.Show();
+                    RepositionNotifications();
                     window.StartDismissTimer();
                     AppLogger.Info($"Preview notification shown for '{filePath}' on monitor '{screen.DeviceName}'.");
                 }

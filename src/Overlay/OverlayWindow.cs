@@ -151,6 +151,8 @@ public partial class OverlayWindow : Window
                 if (points.Count >= 2) return CommitRecognizedPath(_shapeGeometryBuilder.BuildEllipse(points[0], points[1]), DrawingTool.ShapeCircle, shapeAttributes, dashed);
                 return new();
             case RecognizedShapeType.Rectangle:
+                // Four points are the corners of a rotated fit; two are the upright box's corners.
+                if (points.Count >= 4) return CommitRecognizedPath(_shapeGeometryBuilder.BuildPoly(points, true), DrawingTool.ShapeRectangle, bodyAttributes, dashed);
                 if (points.Count >= 2) return CommitRecognizedPath(_shapeGeometryBuilder.BuildRectangle(points[0], points[1]), DrawingTool.ShapeRectangle, bodyAttributes, dashed);
                 return new();
             case RecognizedShapeType.RoundedRectangle:

@@ -56,7 +56,7 @@ public sealed class RectangleRecognizer : IShapeRecognizer
         // whichever fit is tighter.
         var centroid = StrokeGeometry.Centroid(trimmed);
         double angle = PrincipalAngle(trimmed, centroid);
-        var (orientedWidth, orientedHeight, orientedOutlineDistance) = OrientedFit(trimmed, centroid, angle);
+        var (orientedWidth, orientedHeight, orientedOutlineDistance, orientedCorners) = OrientedFit(trimmed, centroid, angle);
 
         double orientedDiagonal = Math.Sqrt((orientedWidth * orientedWidth) + (orientedHeight * orientedHeight));
         if (orientedDiagonal <= double.Epsilon)
@@ -66,10 +66,14 @@ public sealed class RectangleRecognizer : IShapeRecognizer
         // Fill uses the same shoelace area with the oriented rectangle's area.
         double orientedFillRatio = area / (orientedWidth * orientedHeight);
 
+        // The axis fit gives its top-left and bottom-right corners; a tighter oriented fit gives
+        // its four corners in outline order, so the drawn rectangle keeps its rotation.
+        IReadOnlyList<Point> controlPoints = new[] { new Point(bounds.Left, bounds.Top), new Point(bounds.Right, bounds.Bottom) };
         if (orientedFitRatio < fitRatio)
         {
             fitRatio = orientedFitRatio;
             fillRatio = orientedFillRatio;
+            controlPoints = orientedCorners;
         }
 
         // A mean outline distance of 9% of the diagonal or more scores 0.
@@ -82,11 +86,7 @@ public sealed class RectangleRecognizer : IShapeRecognizer
         return new ShapeRecognitionResult(
             RecognizedShapeType.Rectangle,
             confidence,
-            new[]
-            {
-                new Point(bounds.Left, bounds.Top),
-                new Point(bounds.Right, bounds.Bottom),
-            });
+            controlPoints);
     }
 
     /// <summary>
@@ -186,10 +186,10 @@ public sealed class RectangleRecognizer : IShapeRecognizer
     }
 
     /// <summary>
-    /// Width/height and rigidity for the stroke rotated by <paramref name="angle"/>
+    /// Width/height, rigidity and corners for the stroke rotated by <paramref name="angle"/>
     /// around its own centroid.
     /// </summary>
-    private static (double Width, double Height, double OutlineMeanDistance) OrientedFit(
+    private static (double Width, double Height, double OutlineMeanDistance, Point[] Corners) OrientedFit(
         IReadOnlyList<Point> points,
         Point centroid,
         double angle)
@@ -234,6 +234,8 @@ public sealed class RectangleRecognizer : IShapeRecognizer
 
         // An empty list gives mean 0 with min/max left at their sentinel values.
         double mean = points.Count > 0 ? totalOutlineDistance / points.Count : 0;
-        return (width, height, mean);
+        // The fitted box's corners, turned back by +angle around the centroid.
+        Point Corner(double x, double y) => new(centroid.X + (x * cos) + (y * sin), centroid.Y - (x * sin) + (y * cos));
+        return (width, height, mean, new[] { Corner(minX, minY), Corner(maxX, minY), Corner(maxX, maxY), Corner(minX, maxY) });
     }
 }
